@@ -128,7 +128,7 @@ public sealed partial class FilterEngine
         if (badFilter)
         {
             // $badfilter names the rule it disables (raw text after the marker).
-            _badFilters.Add(line.Replace("$badfilter", "").Replace(",badfilter", ""));
+            _badFilters.Add(line.Replace(",badfilter", "").Replace("$badfilter,", "$").Replace("$badfilter", ""));
             return;
         }
 
