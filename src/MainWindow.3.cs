@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Net.NetworkInformation;
 using System.Speech.Synthesis;
 using System.Windows.Automation;

@@ -1,4 +1,3 @@
-using CyvaVo.Cb;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using System.Windows.Media.Animation;
@@ -16,7 +15,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using MessageBox = System.Windows.MessageBox;
-using CyvaVo.BrowserLib;
 using NAudio.Wave;
 using System.Speech.Recognition;
 

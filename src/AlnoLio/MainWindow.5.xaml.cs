@@ -57,7 +57,7 @@ public partial class MainWindow
         {
             try
             {
-                await CallsCall("/me", new ay<bool>(!dnd), false);
+                await CallsCall("/me", new { dnd = !dnd }, false);
                 cgo.ShowBar(cgo._active, "call", dnd ? "Do Not Disturb is off: calls will ring." : "Do Not Disturb is on: callers will see \"not available\".");
             }
             catch (Exception ex)
@@ -75,7 +75,7 @@ public partial class MainWindow
             }
             try
             {
-                await CallsCall("/me", new az<string>(name), false);
+                await CallsCall("/me", new { name }, false);
             }
             catch (Exception ex)
             {
@@ -221,9 +221,10 @@ public partial class MainWindow
             return c.Id == Str(m, "conv");
         }
 
-        internal da<string, long, string, string, string> ToReportRow(ChatMsg x)
+        // A method can't return an anonymous type; nothing reads the row's members, so object.
+        internal object ToReportRow(ChatMsg x)
         {
-            return new da<string, long, string, string, string>(x.Mine ? "Me (the person reporting)" : x.FromName.Length > 0 ? x.FromName : conv.Name, new DateTimeOffset(x.At).ToUnixTimeMilliseconds(), StampText(x), x.Id.StartsWith("M") ? x.Id : null, x.Deleted || x.Fk.Length == 0 ? null : x.Fk);
+            return new { who = x.Mine ? "Me (the person reporting)" : x.FromName.Length > 0 ? x.FromName : conv.Name, at = new DateTimeOffset(x.At).ToUnixTimeMilliseconds(), text = StampText(x), id = x.Id.StartsWith("M") ? x.Id : null, fk = x.Deleted || x.Fk.Length == 0 ? null : x.Fk };
         }
 
         internal bool IsTheMessage(ChatMsg x)
@@ -468,7 +469,7 @@ public partial class MainWindow
         }
     }
 
-    private sealed partial class lm
+    private sealed partial class DarkPagesPanel
     {
         public TextBlock times;
         public TextBox townBox;

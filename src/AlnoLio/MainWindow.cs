@@ -15,13 +15,10 @@ using System.Windows.Shell;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using AlnoLio.AdBlock;
-using AlnoLio.Payments;
-using AlnoLio.Scripting;
 using WinMenu = System.Windows.Controls.Menu;
 using WinMenuItem = System.Windows.Controls.MenuItem;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using AlnoLio.CallFriend;
 using Microsoft.Win32;
 
 namespace AlnoLio;

@@ -143,7 +143,7 @@ public partial class MainWindow : Window
                 S.SearchEngine = key;
                 S.Save();
                 if (S.HomePage == DefaultHomePage)
-                    foreach (WebTab tab in _tabs) tab.Web.Source = new Uri(DefaultHomePage);
+                    foreach (BrowserTab tab in _tabs) tab.View.Source = new Uri(DefaultHomePage);
             }
         };
         stack.Children.Add(engineBox);

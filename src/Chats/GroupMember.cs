@@ -1,0 +1,10 @@
+namespace AlnoLio;
+
+// One person in a group chat, as the server lists them.
+public sealed class GroupMember
+{
+    public string Pid { get; set; } = "";
+
+    // "member", "invited", ...
+    public string State { get; set; } = "";
+}

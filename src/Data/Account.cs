@@ -1,0 +1,18 @@
+namespace AlnoLio;
+
+/// <summary>The signed-in account as the account server sends it; names as in its JSON.</summary>
+public class Account
+{
+    public string email { get; set; } = "";
+    public bool live { get; set; }   // a paid plan is running
+    public string planName { get; set; } = "";
+    public bool ai { get; set; }
+    public bool vpn { get; set; }
+    public List<VpnCountry> countries { get; set; } = new();
+
+    public class VpnCountry
+    {
+        public string code { get; set; } = "";
+        public bool ready { get; set; }
+    }
+}
