@@ -70,7 +70,7 @@ internal static class SyncCore
         lg = p.LoginsGone.OrderBy(x => x.Key).Select(x => x.Key),
         n = p.NeverSites.OrderBy(x => x),
         ng = p.NeverGone.OrderBy(x => x.Key).Select(x => x.Key),
-        b = p.Bookmarks.Select(x => new { x.Url, x.Title, x.Folder, x.Updated }),
+        b = p.Bookmarks.OrderBy(x => x.Url).Select(x => new { x.Url, x.Title, x.Folder, x.Updated }),
         bg = p.BookmarksGone.OrderBy(x => x.Key).Select(x => x.Key),
         c = p.Contacts.OrderBy(x => x.Id).Select(x => new { x.Id, x.Updated }),
         cg = p.ContactsGone.OrderBy(x => x.Key).Select(x => x.Key),

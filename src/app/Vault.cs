@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace AlnoLio;
 
 /// <summary>One saved login. Key identifies it by origin and username.</summary>
@@ -7,6 +9,7 @@ public class Login {
   public string Password { get; set; } = "";
   public DateTime Saved { get; set; } = DateTime.Now;
   public string Key => Origin + "\x01" + Username;
+  [JsonIgnore] public string Host => Origin.Replace("https://", "");
 }
 
 /// <summary>A removal, remembered with when it happened.</summary>

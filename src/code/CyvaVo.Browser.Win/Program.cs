@@ -410,7 +410,7 @@ public partial class MainWindow
         if (p.Line1.Length == 0 && p.Email.Length == 0 && p.Phone.Length == 0) return;   // nothing worth keeping
 
         // Already saved? Then it needs no asking – and nothing happens for it.
-        if (Profiles.Any(x => x.Equals(p))) return;
+        if (Profiles.Any(new FillOffer { p = p }.SameAs)) return;   // same person and address; Equals only matched the same object
 
         ShowBar(tab, "af-save", "Save these details for next time? (" + Summary(p) + ")",
             new BarButton("Save", () =>
@@ -469,6 +469,7 @@ public partial class MainWindow
                 var row = Ui.Row(Ui.Btn("Edit…", () => EditProfile(w, p, Rebuild)), Ui.Btn("Delete", () =>
                 {
                     Vault.Data!.Profiles.Remove(p);
+                    Vault.Data.ProfilesGone.Add(new Gone { Key = p.Id, At = DateTime.Now });   // else sync brings it back
                     Vault.Save();
                     SyncSoon();
                     Rebuild();
@@ -484,6 +485,7 @@ public partial class MainWindow
                 var row = Ui.Row(Ui.Btn("Edit…", () => EditCard(w, c, Rebuild)), Ui.Btn("Delete", () =>
                 {
                     Vault.Data!.Cards.Remove(c);
+                    Vault.Data.CardsGone.Add(new Gone { Key = c.Id, At = DateTime.Now });
                     Vault.Save();
                     SyncSoon();
                     Rebuild();
