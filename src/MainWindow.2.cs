@@ -143,7 +143,7 @@ public partial class MainWindow
         if (windows.Count > 0) RestoreLayout(windows[0].Layout, windows[0].Boxes, opened, windows[0].BoxTabs, windows[0].Full);
         if (windows.Count > 0) ApplyRefresh(opened, windows[0].Refresh);
         if (!InLayout) RestoreLayout(SavedLayoutShape(), null, opened, null, null);
-        foreach (var w in windows.Skip(1)) OpenWindow(makeNew: false, urls: w.Urls, place: w.Place, shape: w);
+        foreach (var w in windows.Skip(1)) OpenWindow(false, w.Urls, w.Place, w);
         OfferRestore(offer);
     }
 

@@ -169,7 +169,7 @@ public partial class MainWindow : Window
                 var t = _tabs.FirstOrDefault(x => !used.Contains(x) && !x.IsPrivate && SavedUrl(x) == u);
                 if (t is null)
                 {
-                    try { t = await NewTabAsync(u, switchTo: false); }
+                    try { t = await NewTabAsync(u, makeActive: false); }
                     catch (Exception ex) { LogError("Layout tab: " + ex.Message); continue; }
                 }
                 used.Add(t);

@@ -69,7 +69,7 @@ public partial class MainWindow : Window
         {
             if (e.ChangedButton == MouseButton.Middle)
             {
-                _ = NewTabAsync(b.Url, focus: false);
+                _ = NewTabAsync(b.Url, makeActive: false);
                 e.Handled = true;
             }
         };

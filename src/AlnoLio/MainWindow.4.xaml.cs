@@ -138,7 +138,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class RefreshMenu
+    private sealed class RefreshMenuState
     {
         public BrowserTab tab = null!;
         public MainWindow main = null!;

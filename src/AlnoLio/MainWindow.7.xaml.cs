@@ -12,7 +12,7 @@ namespace AlnoLio;
 
 public partial class MainWindow : Window
 {
-    private async Task<bool> ConfirmCardFillAsync()
+    private async Task<bool> ConfirmForCardAsync()
     {
         if (S.CardCheck == "hello")
         {
@@ -55,7 +55,7 @@ public partial class MainWindow : Window
             box.Items.Add(new ComboBoxItem { Content = name, Tag = name, IsSelected = name == S.Camera });
     }
 
-    private static async Task FillMicrophonesAsync(ComboBox box)
+    private static async Task FillMicsAsync(ComboBox box)
     {
         var names = new List<string>();
         try
@@ -73,7 +73,7 @@ public partial class MainWindow : Window
             box.Items.Add(new ComboBoxItem { Content = name, Tag = name, IsSelected = name == S.Microphone });
     }
 
-    private async Task EndOutgoingCallAsync()
+    private async Task HangUpAsync()
     {
         var call = _outgoing;
         _outgoing = null;
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private static async Task OfferChatRestoreAsync()
+    private static async Task OfferRestoreAsync()
     {
         var backup = Chats().Backup;
         if (backup.RestoreOffered || Chats().Convs.Count > 0 || AccountToken() == null) return;

@@ -205,8 +205,7 @@ public partial class MainWindow : Window
                 times.Text = "Timed by Windows's own sunset and sunrise times.";
                 return;
             }
-            if (!double.TryParse(S.DarkLat, NumberStyles.Float, CultureInfo.InvariantCulture, out double la)
-                || !double.TryParse(S.DarkLon, NumberStyles.Float, CultureInfo.InvariantCulture, out double lo))
+            if (S.DarkLat is not double la || S.DarkLon is not double lo)
             {
                 times.Text = S.DarkTown.Length == 0 ? "Type your town to see today's times." : "Pick your town from the list so the right place is used.";
                 return;
@@ -398,7 +397,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Open the Help panel, optionally asking it a question.</summary>
-    internal void OpenHelp(string? search)
+    internal void OpenHelp(string? search = null)
     {
         HelpPanel.Visibility = Visibility.Visible;
         _ = FillHelpAsync(search);

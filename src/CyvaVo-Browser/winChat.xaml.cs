@@ -14,7 +14,7 @@ namespace AlnoLio;
 public partial class MainWindow
 {
     /// <summary>A message from the chats page into the window.</summary>
-    private async Task ChatWebMessageAsync(string json)
+    private async Task OnChatsMessageAsync(string json)
     {
         JsonElement m;
         try { m = JsonDocument.Parse(json).RootElement.Clone(); }

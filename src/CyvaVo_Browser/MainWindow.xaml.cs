@@ -8,7 +8,7 @@ namespace AlnoLio;
 
 public partial class MainWindow : Window
 {
-    private readonly List<(string, string)> _chat = new();
+    private readonly List<(string q, string a)> _chat = new();
     private readonly List<CapLine> _capLines = new();   // session lines, oldest first
     private readonly Dictionary<string, string> _capPartial = new(); // line → growing chunk prefix
     private readonly List<string> _callQuestions = new();
@@ -36,10 +36,15 @@ public partial class MainWindow : Window
         _appStarted = true;
         JoinWindows(place);
         var saveTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        saveTimer.Tick += (_, _) => { saveTimer.Stop(); WritePlacement(); };
-        LocationChanged += (_, _) => PlaceChanged();
-        SizeChanged += (_, _) => PlaceChanged();
-        StateChanged += (_, _) => PlaceChanged();
+        var setup = new WindowSetup { owner = this, urls = urls, saved = saved };   // opens the tabs, completes _ready
+        var load = new WindowSetupLoad { saveTimer = saveTimer, first = first, setup = setup };
+        saveTimer.Tick += load.OnSaveTick;   // a move or resize is saved once it settles
+        LocationChanged += load.OnMoved;
+        SizeChanged += load.OnSizeChanged;
+        StateChanged += load.OnStateChanged;
+        StateChanged += setup.OnStateChanged;
+        Loaded += setup.OnLoaded;
+        Loaded += load.OnLoaded;
         Loaded += async (_, _) =>
         {
             await Ready;   // _normalProfile must exist before we ask it anything
@@ -73,8 +78,8 @@ public partial class MainWindow : Window
         }
         Loaded += (_, _) => ReplayCapLines();
         Closing += OnClosingTidy;
-        SourceInitialized += (_, _) => HookWindowsEnd();
-        Closed += (_, _) => LeaveWindows();
+        SourceInitialized += setup.OnSourceReady;
+        Closed += setup.OnClosed;
         InitSidePanels();
 
         PreviewKeyDown += OnShortcut;   // window-level: keys fire wherever focus is, incl. the address bar
@@ -96,17 +101,18 @@ public partial class MainWindow : Window
         return await CoreWebView2Environment.CreateAsync(null, dataDir, options);
     }
 
-    internal async Task<BrowserTab> NewTabAsync(string? url, bool isPrivate = false)
+    internal async Task<BrowserTab> NewTabAsync(string? url, bool isPrivate = false, bool makeActive = true,
+                                                bool background = false, bool newWindow = false)
     {
-        if (!IsOpen)
+        if (!IsOpen || newWindow)   // this window has gone, or the tab wants a window of its own
         {
-            var live = RecentWindow(IsPrivateWindow);
+            var live = newWindow ? null : RecentWindow(IsPrivateWindow);
             if (live == null)
             {
                 live = OpenWindow(IsPrivateWindow, new List<string>());
                 await live.Ready;
             }
-            return await live.NewTabAsync(url, isPrivate);
+            return await live.NewTabAsync(url, isPrivate, makeActive, background);
         }
         isPrivate |= IsPrivateWindow;   // a normal window never holds a private tab
         var (containerId, cleaned, once) = SplitContainerUrl(url);   // container: open in that identity
@@ -123,7 +129,7 @@ public partial class MainWindow : Window
         PageHost.Children.Add(view);
         _tabs.Add(tab);
         AddTabHeader(tab);
-        Activate(tab);
+        if ((makeActive && !background) || _active == null) Activate(tab);   // a background tab waits behind the one showing
         RefreshPickers();
 
         var env = await GetEnvironmentAsync();

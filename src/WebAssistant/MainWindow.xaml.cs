@@ -15,7 +15,7 @@ namespace AlnoLio
     public partial class MainWindow : Window
     {
         /// <summary>Answers a profile, contact or call request sent from the Chats page.</summary>
-        async Task HandleChatsRequestAsync(JsonElement m)
+        async Task OnProfileMessageAsync(JsonElement m)
         {
             try
             {
@@ -105,7 +105,7 @@ namespace AlnoLio
         }
 
         /// <summary>Offers a restart once a major update has been downloaded.</summary>
-        static async void OfferUpdateRestart(string version)
+        internal static async void OnUpdateReady(string version)
         {
             try
             {
@@ -125,7 +125,7 @@ namespace AlnoLio
         }
 
         /// <summary>Lists the programs held in the layout's boxes, or null when none is open.</summary>
-        async Task<List<SavedProgram>> LayoutProgramsAsync()
+        async Task<List<SavedProgram?>?> ProgramsForLayoutAsync()
         {
             if (!InLayout || !_boxes.Any(b => b.Program != null && !b.Program.Closed)) return null;
             var list = new List<SavedProgram>();

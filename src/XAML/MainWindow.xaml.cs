@@ -24,7 +24,7 @@ public partial class MainWindow : Window
     // ---- windows: several browser windows can be open at once ----
 
     /// <summary>Open another browser window. urls null = a default window; urls given = that window starts with those tabs (a popup link, or restoring a saved session); saved gives the new window back its saved setup. place is the window's spot and size.</summary>
-    internal static MainWindow OpenWindow(bool isPrivate, List<string>? urls, string? place = null, SavedWindow? saved = null)
+    internal static MainWindow OpenWindow(bool isPrivate, List<string>? urls = null, string? place = null, SavedWindow? saved = null)
     {
         var win = new MainWindow(isPrivate, urls, place, saved);
         win.Show();

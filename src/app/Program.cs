@@ -4,14 +4,14 @@ using System.Windows.Media;
 
 namespace AlnoLio;
 
-static class Ui {
+static partial class Ui {
   public static readonly Brush Navy = new SolidColorBrush(Color.FromRgb(0x1F, 0x2A, 0x44));
   public static readonly Brush Muted = new SolidColorBrush(Color.FromRgb(0x5D, 0x65, 0x77));
   public static readonly Brush Panel = new SolidColorBrush(Color.FromRgb(0xF4, 0xF6, 0xFA));
 
-  public static Button Btn(string text, Action click, string? tip = null) {
-    var b = new Button { Content = text, Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 6, 0), ToolTip = tip };
-    b.Click += (_, _) => click();
+  public static Button Btn(string text, Action click, string? tip = null, bool enabled = true, string? copyLabel = null) {
+    var b = new Button { Content = text, Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 6, 0), ToolTip = tip, IsEnabled = enabled };
+    b.Click += (_, _) => { click(); if (copyLabel != null) Flash(b, copyLabel, text); };
     return b;
   }
 

@@ -197,7 +197,7 @@ public partial class MainWindow : Window
         _syncUnlockOffered = true;
         ShowBar(_active, "sync",
             "Sync is waiting for your vault passphrase, to keep your bookmarks and passwords up to date.",
-            new("Unlock and sync", () => { _syncUnlockOffered = false; _ = SyncNowAsync(true); }));
+            new BarButton("Unlock and sync", () => { _syncUnlockOffered = false; _ = SyncNowAsync(true); }));
     }
 
     async Task TurnOnSyncAsync(Window owner)
@@ -403,20 +403,20 @@ public partial class MainWindow : Window
     {
         if (!ReferenceEquals(tab.Win, this) || tab.Header is null) return;
         var menu = new ContextMenu { PlacementTarget = tab.Header, Placement = System.Windows.Controls.Primitives.PlacementMode.MousePoint };
-        menu.Items.Add(MenuItem("Move to new window", () => _ = MoveToNewWindowAsync(tab), _tabs.Count > 1));
+        menu.Items.Add(Mi("Move to new window", () => _ = MoveToNewWindowAsync(tab), _tabs.Count > 1));
         var others = _windows.Where(w => !ReferenceEquals(w, this) && w.IsOpen && w.IsPrivateWindow == tab.IsPrivate).ToList();
         if (others.Count > 0)
         {
             var move = new MenuItem { Header = "Move to window" };
             foreach (var w in others)
-                move.Items.Add(MenuItem(w.WindowName(), () => MoveTab(tab, w), true));
+                move.Items.Add(Mi(w.WindowName(), () => MoveTab(tab, w), true));
             menu.Items.Add(move);
         }
         menu.Items.Add(new Separator());
         menu.Items.Add(RefreshMenu(tab));
         menu.Items.Add(new Separator());
-        menu.Items.Add(MenuItem("New tab   (Ctrl+T)", () => NewTabAsync(StartUrl), true));
-        menu.Items.Add(MenuItem("Close tab   (Ctrl+W)", () => CloseTab(tab), true));
+        menu.Items.Add(Mi("New tab   (Ctrl+T)", () => NewTabAsync(StartUrl), true));
+        menu.Items.Add(Mi("Close tab   (Ctrl+W)", () => CloseTab(tab), true));
         menu.IsOpen = true;
     }
 

@@ -473,7 +473,7 @@ public partial class MainWindow
                     Vault.Save();
                     SyncSoon();
                     Rebuild();
-                }, Danger));
+                }, Ui.Danger));
                 list.Children.Add(Ui.Box($"{p.Label}", Summary(p), row));
             }
             list.Children.Add(Ui.Row(Ui.Btn("＋ Add a set of details", () => EditProfile(w, null, Rebuild))));
@@ -489,7 +489,7 @@ public partial class MainWindow
                     Vault.Save();
                     SyncSoon();
                     Rebuild();
-                }, Danger));
+                }, Ui.Danger));
                 list.Children.Add(Ui.Box("💳 " + (c.Label.Length > 0 ? c.Label : "Card"), Summary(c), row));
             }
             list.Children.Add(Ui.Row(Ui.Btn("＋ Add a card", () => EditCard(w, null, Rebuild))));
