@@ -34,6 +34,9 @@ public partial class MainWindow : Window
 {
     private partial record PhonePick
     {
+        public string Id { get; init; } = "";
+        public BrowserTab Tab { get; init; } = null!;
+        public int NodeId { get; init; }
         public bool Multiple { get; init; }
         public string Site { get; init; } = "";
 

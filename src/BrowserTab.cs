@@ -25,6 +25,7 @@ public class BrowserTab(WebView2 view)
     public int RefreshSecs { get; set; }
     public string? GeneratedPw { get; set; }
     public bool DarkApplied { get; set; }
+    public string? PrivacyScriptId { get; set; }   // the camera, microphone and cookie-banner script, replaced when they change
     public bool PipOn { get; set; }
     public bool PipAuto { get; set; }
 

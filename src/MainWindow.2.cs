@@ -263,7 +263,7 @@ public partial class MainWindow
         string? fam = Profile.PackageFamily();
         string url = fam != null
             ? $"ms-settings:defaultapps?registeredAUMID={Uri.EscapeDataString(fam + "!AlnoLio")}"
-            : "ms-settings:defaultapps?registeredAppUser=CyvaVo%20Browser";
+            : "ms-settings:defaultapps?registeredAppUser=Bothy";
         try { Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true }); }
         catch { Process.Start(new ProcessStartInfo { FileName = "ms-settings:defaultapps", UseShellExecute = true }); }
     }

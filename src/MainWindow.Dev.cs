@@ -118,7 +118,7 @@ public partial class MainWindow
             {
                 Dispatcher.Invoke(() =>
                 {
-                    e.Response = SignReply(200, mapiResult != 1
+                    e.Response = SignReply(200, mapiResult != 0
                         ? (object)new { email = "app" }
                         : new { email = "ok", name = Path.GetFileName(path) });
                     deferral.Complete();
@@ -287,6 +287,7 @@ public partial class MainWindow
         var core = tab.View.CoreWebView2;
         void Done(object? _, CoreWebView2NavigationCompletedEventArgs __)
         {
+            core.NavigationCompleted -= Done;   // print once, not at every later page in this tab
             try { core.ExecuteScriptAsync("window.print()"); LogNeat("PDF: opened for printing."); }
             catch (Exception ex) { LogError("PDF: " + ex.Message); }
         }

@@ -267,7 +267,7 @@ public partial class MainWindow
         _permsSynced = true;
         // The meeting site's camera and microphone go back to the engine default.
         foreach (var k in new[] { CoreWebView2PermissionKind.Camera,
-                                  CoreWebView2PermissionKind.MicrophoneAudioCapture })
+                                  CoreWebView2PermissionKind.Microphone })
             try { await profile.SetPermissionStateAsync(k, "https://portal.example", CoreWebView2PermissionState.Default); } catch { }
 
         foreach (var d in S.SitePermissions.Where(kv => kv.Key.StartsWith("https://portal.example")).Select(kv => kv.Value))
@@ -307,7 +307,7 @@ public partial class MainWindow
             return;
         }
         if (IsCyvaVoCallPage(e.Uri)
-            && e.PermissionKind is CoreWebView2PermissionKind.MicrophoneAudioCapture
+            && e.PermissionKind is CoreWebView2PermissionKind.Microphone
                                 or CoreWebView2PermissionKind.Camera)
         {
             e.SavesInProfile = false;
@@ -343,7 +343,7 @@ public partial class MainWindow
             if (value != "ask") SetPerm(origin, kind.key, value, false);
             deferral.Complete();
         }
-        string site = SiteOf(e.Uri);
+        string site = AdSiteKey(e.Uri);
         ShowBar(tab, new BarMessage("perm", site + " wants to " + kind.Item4 + ".", new[]
         {
             new BarButton("Allow", () => Answer("allow")),
@@ -376,7 +376,7 @@ public partial class MainWindow
 
         if (!Denied("") && !Denied(@"\NonPackaged") || !_windowsWarned.Add(what)) return;   // warned once already
         string name = what == "webcam" ? "camera" : "microphone";
-        Dispatcher.BeginInvoke(new Action(() => ShowMessage(tab,
+        Dispatcher.BeginInvoke(new Action(() => ShowBar(tab, "os-perm",
             "Couldn't get the " + name + ": Windows has " + name +
             " access switched off, so every browser is blocked.",
             new BarButton("Turn it on in Windows settings", () =>

@@ -20,6 +20,7 @@ internal sealed class Settings
     public DateTime AskDefaultAfter { get; set; } = DateTime.MinValue;
     public bool NeverAskDefault { get; set; }
     public bool CountUsers { get; set; }   // nothing is sent unless the user allows it
+    public string SeenVersion { get; set; } = "";   // the version that last started, for what's new
 
     // Tour and tips
     public string TourState { get; set; } = "";   // "" | "offered" | "skipped" | "part:N" | "done"

@@ -5,7 +5,7 @@ namespace AlnoLio;
 
 internal static class SyncCore
 {
-    public const string Api = "https://api.vault-sync.example/api/browser/account/sync";
+    public const string Api = "https://accounts.example/api/browser/account/sync";
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(60) };
     static readonly TimeSpan KeepDeletions = TimeSpan.FromDays(180);
 

@@ -320,7 +320,7 @@ public partial class MainWindow : Window
         e.Handled = true;
         try
         {
-            var site = SiteOf(e.SenderOrigin);
+            var site = AdSiteKey(e.SenderOrigin);
             var xml = new Windows.Data.Xml.Dom.XmlDocument();
             xml.LoadXml($"<toast><visual><binding template=\"ToastGeneric\">"
                 + $"<text>{XmlEscape(n.Title)}</text><text>{XmlEscape(n.Body)}</text>"
@@ -372,7 +372,7 @@ public partial class MainWindow : Window
         if (origin + "/" == StartUrl)
         {
             var ts = t.GetString() ?? "";
-            if (ts.StartsWith("help-")) { if (tab.View.CoreWebView2 is { } c) OnHelpPageMessage(c, msg); return; }
+            if (ts.StartsWith("help-")) { if (tab.View.CoreWebView2 is { } c) OnHelpPageMessage(c, msg, false); return; }
             if (ts.StartsWith("phone-")) { OnPhonePageMessage(msg); return; }
             if (ts.StartsWith("sign-")) { OnSignPageMessage(msg); return; }
             OnMessagesPageMessage(msg);

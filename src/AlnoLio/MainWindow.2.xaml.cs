@@ -73,7 +73,7 @@ public partial class MainWindow : Window
         try
         {
             var n = JsonSerializer.Deserialize<LayoutNode>(spec);
-            return n is null || n.Count > 16 ? null : n;
+            return n is null || !n.IsWhole || n.Count > 16 ? null : n;
         }
         catch { return null; }
     }

@@ -423,7 +423,7 @@ public partial class MainWindow : Window
             status.Text = await main.CheckEmailsAsync();
         }
 
-        internal async void CheckPasswords()
+        internal async Task CheckPasswords()
         {
             if (Vault.Locked && !main.UnlockVault()) return;
             status.Text = "Checking your saved passwords (this can take a minute)…";

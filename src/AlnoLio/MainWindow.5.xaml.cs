@@ -312,10 +312,10 @@ public partial class MainWindow
         {
             return new Contact
             {
-                Name = atv(r, name).Length > 0 ? atv(r, name) : (atv(r, first) + " " + atv(r, last)).Trim(),
-                Mobile = atv(r, mob),
-                Home = atv(r, home),
-                Work = atv(r, work)
+                Name = LineAt(r, name).Length > 0 ? LineAt(r, name) : (LineAt(r, first) + " " + LineAt(r, last)).Trim(),
+                Mobile = LineAt(r, mob),
+                Home = LineAt(r, home),
+                Work = LineAt(r, work)
             };
         }
     }
@@ -351,15 +351,15 @@ public partial class MainWindow
                 d.Children.Add(dot);
                 StackPanel buttons = new StackPanel { Orientation = Orientation.Horizontal };
                 DockPanel.SetDock(buttons, Dock.Right);
-                buttons.Children.Add(aty("Rename", row.Rename));
-                buttons.Children.Add(aty("Colour", row.PickColour));
-                buttons.Children.Add(aty("Clear", row.Clear));
-                buttons.Children.Add(aty("Delete", row.Delete));
+                buttons.Children.Add(SmallBtn("Rename", row.Rename));
+                buttons.Children.Add(SmallBtn("Colour", row.PickColour));
+                buttons.Children.Add(SmallBtn("Clear", row.Clear));
+                buttons.Children.Add(SmallBtn("Delete", row.Delete));
                 d.Children.Add(buttons);
                 d.Children.Add(new TextBlock { Text = row.c.Name, FontSize = 15, VerticalAlignment = VerticalAlignment.Center });
                 list.Children.Add(d);
             }
-            List<KeyValuePair<string, string>> sites = S.ContainerSites.Where(ez.bai.bpu).ToList();
+            List<KeyValuePair<string, string>> sites = S.ContainerSites.Where(kv => ContainerById(kv.Value) != null).ToList();
             if (sites.Count > 0)
             {
                 list.Children.Add(new TextBlock { Text = "Sites that always open in a container:", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 12, 0, 4) });
@@ -413,7 +413,7 @@ public partial class MainWindow
 
         internal void PickColour()
         {
-            atz(c.Colour, SetColour);
+            ShowContainerMenu(c.Colour, SetColour);
         }
 
         internal void SetColour(string hex)

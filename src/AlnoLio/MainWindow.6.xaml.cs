@@ -230,7 +230,7 @@ public partial class MainWindow
 
         internal async Task Evaluate(string expr)
         {
-            await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate", JsonSerializer.Serialize(new { expression = expr, awaitPromise = true, returnByValue = true }));
+            await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate", JsonSerializer.Serialize(new { expression = expr, awaitPromise = true, returnByValue = true, userGesture = true }));
         }
     }
 
@@ -333,10 +333,12 @@ public partial class MainWindow
             owner.OfferDefaultBrowser();
             await owner.CheckAccountAtStartAsync();
             owner.StartSync();
+            TidyMessages();   // old voice messages go by the "keep" setting
             owner.StartPhoneChecks();
             owner.StartCalendarReminders();
             owner.StartContacts();
             owner.StartChats();
+            StartClaudeWatch();
             owner.StartSidePages();
             StartHiddenMailCount();
             owner.WhatsNewAtStart();

@@ -47,7 +47,7 @@ public partial class MainWindow : Window
         {
             _bookmarks.Remove(target!);
             target!.Deleted = DateTime.Now;
-            _bookmarksGone.Add(new Gone { Key = target.Url, When = DateTime.Now });
+            _bookmarksGone.Add(new Gone { Key = target.Url, At = DateTime.Now });
             SaveBookmarks();
             popup!.IsOpen = false;
         }));
@@ -55,7 +55,7 @@ public partial class MainWindow : Window
         panel.Children.Add(buttons);
         popup.Child = new Border { Child = panel, Background = Brushes.White, BorderBrush = Brushes.Gray, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6) };
         name.KeyDown += (_, e) => { if (e.Key == Key.Enter) done.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); };
-        popup.Closed += (_, _) => { target!.Title = name.Text.Trim().Length == 0 ? target.Url : name.Text.Trim(); target.Folder = folder.Text.Trim(); SaveBookmarks(); DrawBookmarksBarHere(); UpdateBookmarkStar(); };
+        popup.Closed += (_, _) => { var title = name.Text.Trim().Length == 0 ? target.Url : name.Text.Trim(); if (title != target.Title || folder.Text.Trim() != target.Folder) target.Updated = DateTime.Now; target!.Title = title; target.Folder = folder.Text.Trim(); SaveBookmarks(); DrawBookmarksBarHere(); UpdateStarHere(); };
         popup.IsOpen = true;
         name.Focus();
         name.SelectAll();
@@ -67,7 +67,7 @@ public partial class MainWindow : Window
         BookmarksBarPanel.Children.Clear();
         BookmarksBarHost.Visibility = S.BookmarksBar && _bookmarks.Count > 0 && !_fullScreen ? Visibility.Visible : Visibility.Collapsed;
         foreach (var b in _bookmarks.Where(b => b.Folder.Length == 0))
-            BookmarksBarPanel.Children.Add(BarItem(b));
+            BookmarksBarPanel.Children.Add(BarButton(b));
 
         foreach (var f in Folders())
         {
@@ -184,7 +184,7 @@ public partial class MainWindow : Window
         {
             var q = search.Text.Trim().ToLowerInvariant();
             list.Items.Clear();
-            foreach (var b in _bookmarks.OrderBy(b => b.Folder).ThenBy(b => b.Title))
+            foreach (var b in _bookmarks)   // the person's own order, which Move up/down changes
             {
                 if (q.Length > 0 && !(b.Title.ToLowerInvariant().Contains(q) || b.Url.ToLowerInvariant().Contains(q) || b.Folder.ToLowerInvariant().Contains(q))) continue;
                 list.Items.Add(new ListBoxItem { Content = (b.Folder.Length == 0 ? "" : $"[{b.Folder}]  ") + b.Title + "   —   " + b.Url, Tag = b, ToolTip = b.Url });
@@ -195,11 +195,11 @@ public partial class MainWindow : Window
 
         var row1 = Ui.Row(
             Ui.Btn("Open", () => { if (list.SelectedItem is ListBoxItem { Tag: Bookmark b }) { OpenBookmark(b); w.Close(); } }),
-            Ui.Btn("Rename", () => { if (list.SelectedItem is ListBoxItem { Tag: Bookmark b } && Renamed(ref b.Title, () => SaveBookmarks())) Refill(); }),
-            Ui.Btn("Folder…", () => { if (list.SelectedItem is ListBoxItem { Tag: Bookmark b } && Ui.Ask("Folder", "Folder for this bookmark (leave empty for the bookmarks bar):", b.Folder, out var f) && f != null) { b.Folder = f.Trim(); SaveBookmarks(); Refill(); } }),
+            Ui.Btn("Rename", () => { if (list.SelectedItem is ListBoxItem { Tag: Bookmark b } && Renamed(ref b.Title, () => { b.Updated = DateTime.Now; SaveBookmarks(); })) Refill(); }),
+            Ui.Btn("Folder…", () => { if (list.SelectedItem is ListBoxItem { Tag: Bookmark b } && Ui.Ask("Folder", "Folder for this bookmark (leave empty for the bookmarks bar):", b.Folder, out var f) && f != null) { b.Folder = f.Trim(); b.Updated = DateTime.Now; SaveBookmarks(); Refill(); } }),
             Ui.Btn("Move up", () => { if (list.SelectedItem is ListBoxItem { Tag: Bookmark b } && BookmarkMove(b, -1)) Refill(); }),
             Ui.Btn("Move down", () => { if (list.SelectedItem is ListBoxItem { Tag: Bookmark b } && BookmarkMove(b, +1)) Refill(); }),
-            Ui.Btn("Delete", () => { if (list.SelectedItem is ListBoxItem { Tag: Bookmark b }) { _bookmarks.Remove(b); b.Deleted = DateTime.Now; _bookmarksGone.Add(new Gone { Key = b.Url, When = DateTime.Now }); SaveBookmarks(); Refill(); } }));
+            Ui.Btn("Delete", () => { if (list.SelectedItem is ListBoxItem { Tag: Bookmark b }) { _bookmarks.Remove(b); b.Deleted = DateTime.Now; _bookmarksGone.Add(new Gone { Key = b.Url, At = DateTime.Now }); SaveBookmarks(); Refill(); } }));
         var row2 = Ui.Row(
             Ui.Btn("Import from Chrome", () => ShowResult(ImportChromium("Chrome"), w, Refill)),
             Ui.Btn("Import from Edge", () => ShowResult(ImportChromium("Edge"), w, Refill)),
@@ -262,7 +262,7 @@ public partial class MainWindow : Window
             foreach (var l in Vault.All.ToList())
             {
                 var n = await Vault.TimesLeakedAsync(l.Password);
-                if (n < 0) continue;
+                if (n < 0) { if (IsLeaked(l)) found.Add(LeakKey(l)); continue; }   // not reached: keep its old mark
                 reached = true;
                 if (n > 0)
                 {
@@ -315,6 +315,7 @@ public partial class MainWindow : Window
         if (n == 0)
         {
             SettingsButton.Content = "⚙";
+            SettingsButton.ToolTip = "Settings, history, bookmarks and passwords";
             return;
         }
         var panel = new Grid();

@@ -135,8 +135,9 @@ public partial class MainWindow : Window
     /// <summary>Turn "Dark pages" off for this session, or back on.</summary>
     private void ToggleDarkPages()
     {
-        S.DarkPages = DarkNow() ? "off" : "on";
-        S.Save();
+        // A timed mode stays chosen: the switch holds until the browser closes or the mode changes.
+        if (S.DarkPages is "sunset" or "windows") _darkToggled = (S.DarkPages, !DarkNow());
+        else { S.DarkPages = DarkNow() ? "off" : "on"; S.Save(); }
         _ = ReapplyDarkAsync();
     }
 

@@ -127,6 +127,7 @@ public partial class MainWindow : Window
         {
             sp.Children.Add(new Border { Height = 1, Background = new SolidColorBrush(Color.FromRgb(0xE3, 0xE7, 0xEF)), Margin = new Thickness(0, 10, 0, 8) });
             AddAdSiteSwitch(sp, tab!);
+            AddDarkSiteSwitch(sp, tab!);
             sp.Children.Add(Ui.Row(Ui.Btn("This page is broken", () => { if (popup != null) popup.IsOpen = false; ReportBrokenPageAsync(src); },
                 "Tell CyvaVo this page doesn't work properly with the ad blocker (only the page's address is sent)")));
         }
@@ -175,8 +176,9 @@ public partial class MainWindow : Window
         var reload = new StackPanel { Visibility = Visibility.Collapsed };
         reload.Children.Add(Ui.Note("Reload the page to see the change."));
         reload.Children.Add(Ui.Row(Ui.Btn("Reload", () => tab.View.CoreWebView2?.Reload())));
-        cb.Checked += (_, _) => { if (entry != null) { S.AdAllowedSites.Remove(entry); S.Save(); } reload.Visibility = Visibility.Visible; };
-        cb.Unchecked += (_, _) => { string what = AdSiteKey(src!); if (!S.AdAllowedSites.Contains(what)) { S.AdAllowedSites.Add(what); S.Save(); } reload.Visibility = Visibility.Visible; };
+        var bar = new AdBlockBar { src = src!, tab = tab, reload = reload, site = site };   // re-ticking removes every entry covering the site
+        cb.Checked += bar.OnBlockAgain;
+        cb.Unchecked += bar.OnAllowSite;
         sp.Children.Add(cb);
         sp.Children.Add(reload);
     }
@@ -222,7 +224,7 @@ public partial class MainWindow : Window
             return cb;
         }
         var more = new StackPanel { Margin = new Thickness(22, 0, 0, 0), IsEnabled = S.AdBlock };
-        var master = Box("Block adverts", S.AdBlock, v => { S.AdBlock = v; more.IsEnabled = v; }, true);
+        var master = Box("Block adverts", S.AdBlock, v => { S.AdBlock = v; more.IsEnabled = v; if (v) AskToReloadOpenPages(); }, true);
         sp.Children.Add(master);
         sp.Children.Add(Ui.Note("Reload open pages to see the change."));
         more.Children.Add(Box("Also hide annoyances (newsletter and notification pop-ups, chat bubbles, social media buttons)",

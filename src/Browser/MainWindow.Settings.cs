@@ -42,7 +42,7 @@ public partial class MainWindow
         {
             if (home.Items.Count == 0)
             {
-                var current = S.TranslateTo ?? "en";
+                var current = TrTarget();
                 ComboBoxItem? pick = null;
                 foreach (var kv in NamesFor(PhoneSettings.Current.Language).OrderBy(kv => kv.Value))
                 {
@@ -55,7 +55,7 @@ public partial class MainWindow
             list.Children.Clear();
             var details = S.TranslateDetails;
             var targets = Bergamot.Pairs.Select(p => p.To).Distinct()
-                .OrderBy(c => Name(c, PhoneSettings.Current.Language), StringComparer.CurrentCulture).ToList();
+                .OrderBy(c => LangName(c, PhoneSettings.Current.Language), StringComparer.CurrentCulture).ToList();
             var pivots = Bergamot.PivotablePairs
                 .Concat(details?.PivotPairs ?? new List<TranslateHub.Pair>())
                 .GroupBy(p => (p.From, p.To)).Select(g => g.First()).ToList();
@@ -66,7 +66,7 @@ public partial class MainWindow
                 var row2 = new Grid { Margin = new Thickness(0, 2, 0, 2) };
                 row2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 row2.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                var label = new TextBlock { Text = Name(to, PhoneSettings.Current.Language), VerticalAlignment = VerticalAlignment.Center };
+                var label = new TextBlock { Text = LangName(to, PhoneSettings.Current.Language), VerticalAlignment = VerticalAlignment.Center };
                 row2.Children.Add(label); Grid.SetColumn(label, 0);
                 var reachable = pivots.Any(p => p.From == to);
                 Button btn = null!;
@@ -90,7 +90,7 @@ public partial class MainWindow
             }
         }
 
-        void Label() => status.Text = $"{Bergamot.Pairs.Count + Bergamot.PivotablePairs.Count} languages available";
+        void Label() => status.Text = $"{Bergamot.Pairs.Select(p => p.To).Distinct().Count()} languages available";
 
         home.SelectionChanged += (_, _) =>
         {
@@ -98,6 +98,7 @@ public partial class MainWindow
             {
                 S.TranslateTo = tag; S.Save();
                 foreach (var w in _windows) { w.TranslateFrom.Remove(tag); w.AlwaysToday.Remove(tag); }
+                Render();   // the new home language leaves the list, the old one comes back
             }
         };
 

@@ -178,15 +178,18 @@ public partial class MainWindow : Window
         SystemSounds.Asterisk.Play();
         _phoneRing.Start();
         // A page that never says the call is over must not ring forever.
-        var stop = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(35) };
-        stop.Tick += (_, _) => { stop.Stop(); StopPhoneRing(); };
-        stop.Start();
+        // One stop timer, started again for each call, so an earlier call's can't cut this one short.
+        _phoneRingStop?.Stop();
+        _phoneRingStop = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(35) };
+        _phoneRingStop.Tick += (_, _) => StopPhoneRing();
+        _phoneRingStop.Start();
     }
 
     private void StopPhoneRing()
     {
         _phoneRing?.Stop();
         _phoneRing = null;
+        _phoneRingStop?.Stop();
     }
 
     // Opens the phone, signing in first if needed, and optionally dials a number.
@@ -216,6 +219,9 @@ public partial class MainWindow : Window
     // A tel: link in any tab rings the number from the built-in phone.
     private bool HandleTelLink(string uri)
     {
+        // sms: links start a text to the number in Chats.
+        if (uri.StartsWith("sms:", StringComparison.OrdinalIgnoreCase))
+        { _ = TextNumberAsync(Uri.UnescapeDataString(uri[4..]).Split('?', ';')[0].Trim()); return true; }
         if (!uri.StartsWith("tel:", StringComparison.OrdinalIgnoreCase)) return false;
         var raw = Uri.UnescapeDataString(uri[4..]).Split(';')[0].Trim();   // ";ext=", ";phone-context="
         _ = OpenPhoneAsync(raw);

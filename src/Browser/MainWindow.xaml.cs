@@ -23,7 +23,7 @@ namespace AlnoLio;
 public partial class MainWindow : Window
 {
     // ---- the Chats page -------------------------------------------------------
-    async Task SendPayloadAsync(ChatConv c, ChatMsg msg, string payloadJson, string kind, string[]? blobs)
+    async Task SendPayloadAsync(ChatConv c, ChatMsg msg, string payloadJson, string kind, string[]? blobs = null)
     {
         try
         {
@@ -43,7 +43,7 @@ public partial class MainWindow : Window
                 mo["fk"] = msg.Fk;
                 payloadJson = mo.ToJsonString();
             }
-            var (payload, nonce, key) = Lock(payloadJson);
+            var (nonce, payload, key) = Lock(payloadJson);
             var keysByDevice = new Dictionary<string, string>();
             foreach (var prop in new[] { "devices", "mine" })
                 foreach (var d in keys.GetProperty(prop).EnumerateArray())
@@ -202,7 +202,7 @@ public partial class MainWindow : Window
     async Task ChatWithCodeAsync(string code)
     {
         await ShowChatsAsync();
-        await (Host ?? this).OnChatsMessageAsync(JsonSerializer.Serialize(new { type = "new", code }));
+        await (Host ?? this).OnChatsMessageAsync(JsonSerializer.Serialize(new { t = "new", code }));
     }
 
     void PushChatsNote(string note)
@@ -251,6 +251,7 @@ public partial class MainWindow : Window
         s = new string((s ?? "").Where(ch => char.IsDigit(ch) || ch == '+').ToArray());
         if (s.StartsWith("+")) return s;
         if (s.StartsWith("44")) return "+" + s;
+        if (s.StartsWith("00")) return "+" + s[2..];   // the international prefix, as in 0044
         if (s.StartsWith("0")) return "+44" + s[1..];
         return s;
     }

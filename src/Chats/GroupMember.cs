@@ -7,4 +7,8 @@ public sealed class GroupMember
 
     // "member", "invited", ...
     public string State { get; set; } = "";
+
+    // As the server lists them, for the page and for "… joined" notes.
+    public string Name { get; set; } = "";
+    public string Role { get; set; } = "";
 }

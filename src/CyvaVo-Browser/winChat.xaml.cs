@@ -94,6 +94,10 @@ public partial class MainWindow
                 PushChats();
                 break;
 
+            case "nocapture" when conv != null:   // the chat's screenshots switch
+                await SetNoCaptureAsync(conv, Flag(m, "on"));
+                break;
+
             case "read-ticks":  // the read ticks switch
                 Chats().ReadTicks = Flag(m, "on");
                 SaveChats();
@@ -161,7 +165,7 @@ public partial class MainWindow
                 var i = upto.Length > 0 ? all.FindIndex(x => x.Id == upto) : all.Count - 1;
                 if (i < 0) i = all.Count - 1;
                 var list = all.Take(i + 1).TakeLast(20)
-                    .Select(x => new { pid = x.Mine ? Pid() : conv.Pid, at = new DateTimeOffset(x.At).ToUnixTimeMilliseconds(), text = x.Text, w = x.Media?.Words, sha = x.Media?.Sha })
+                    .Select(x => new { pid = x.Mine ? Pid() : x.From, at = new DateTimeOffset(x.At).ToUnixTimeMilliseconds(), text = x.Text, w = x.Media?.Words, sha = x.Media?.Sha })
                     .ToList();
                 var target = Str(m, "pid").Length > 0 ? Str(m, "pid") : conv.Gid.Length == 0 ? conv.Pid : "";
                 try
@@ -199,7 +203,7 @@ public partial class MainWindow
 	                    to.Msgs.Add(loc);
 	                    SaveChats();
 	                    PushChats();
-	                    await SendPayloadAsync(to, loc, JsonSerializer.Serialize(new { text = fwd.Text, fw = tag }), "text");
+	                    await SendPayloadAsync(to, loc, JsonSerializer.Serialize(new { t = fwd.Text, fw = tag }), "text");
 	                }
 	                PushChatsNote($"Forwarded to {chosen.Count} chat{(chosen.Count == 1 ? "" : "s")}.");
                 break;

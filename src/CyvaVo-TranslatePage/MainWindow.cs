@@ -233,7 +233,7 @@ public partial class MainWindow : Window
                     || !url.StartsWith("http"))
                     return "{\"off\":true}";
                 if (MainWindow.AdSiteAllowed(url)) return "{\"off\":true}";
-                string key = FilterEngine.HostOf(url) + "|" + (e.PageIsOff(url) ? "off" : "on");
+                string key = url.Split('?', '#')[0] + "|" + (e.PageIsOff(url) ? "off" : "on");   // by page, not host: exceptions can name a path
                 lock (_adPageCache) { if (_adPageCache.TryGetValue(key, out string? hit)) return hit; }
                 PageRules r = e.RulesFor(url);
                 string json = r.Off
@@ -405,8 +405,7 @@ public partial class MainWindow : Window
         private async Task ReportAsync()
         {
             double secs;
-            lock (_lock) { secs = _unreported; _unreported = 0; }
-            if (secs < 1) return;
+            lock (_lock) { secs = _unreported; if (secs < 1) return; _unreported = 0; }
             try
             {
                 using HttpRequestMessage req = new(HttpMethod.Post,
@@ -416,6 +415,7 @@ public partial class MainWindow : Window
                     Encoding.UTF8, "application/json") };
                 req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _key);
                 using HttpResponseMessage resp = await Http.SendAsync(req);
+                if (!resp.IsSuccessStatusCode) lock (_lock) _unreported += secs;   // refused: kept for the next try
             }
             catch
             {

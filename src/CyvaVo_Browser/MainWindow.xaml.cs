@@ -48,7 +48,7 @@ public partial class MainWindow : Window
         Loaded += async (_, _) =>
         {
             await Ready;   // _normalProfile must exist before we ask it anything
-            if (first) await Permissions.SyncSave();
+            if (first && _normalProfile != null) await SyncPermissionsAsync(_normalProfile);
             await FetchCloudTiles();
         };
         StateChanged += (_, _) => SkyBox.Visibility = WindowState == WindowState.Maximized
@@ -153,6 +153,7 @@ public partial class MainWindow : Window
         SetUpDarkPages(tab);
         await SetUpPipAsync(tab);
         SetUpPwGen(tab);
+        core.ContextMenuRequested += (_, e) => tab.Win.BoxPageMenu(tab, e);   // the layout's commands on a page in a box
         SetUpContainerRules(tab);
         await SetUpAutofillAsync(tab);
         await SetUpTranslateAsync(tab);

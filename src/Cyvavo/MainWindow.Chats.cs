@@ -60,7 +60,7 @@ public partial class MainWindow : Window
                         "Your chat backup is locked with your vault passphrase, so nobody else - " +
                         "not even CyvaVo - can read it.\n\nChoose your passphrase next. You'll " +
                         "also get a recovery code to write down.", "Chat backup");
-                    SetVaultPassword(owner);
+                    SetVaultPassword(owner, null);
                     if (!Vault.HasVaultPassword) { PushBackupInfo(); break; }
                 }
                 bk.On = true; SaveChats(); await BackUpChatsAsync(true); break;
@@ -155,8 +155,8 @@ public partial class MainWindow : Window
             // A copy kept on this computer, locked the same way, for opening and saving it.
             msg.Media.Key = key; msg.Media.Iv = iv;
             StoreLocal(msg.Id, plain, msg.Media);
-            var payload = JsonSerializer.Serialize(new { text = msg.Text, fw, media = new
-                { id, key, iv, n = name,
+            var payload = JsonSerializer.Serialize(new { t = msg.Text, fw, f = new
+                { b = id, k = key, iv, n = name,
                   m = MimeFor(name), s = plain.Length, kind, w = words, sec = seconds, c = caption } });
             await SendPayloadAsync(c, msg, payload, kind, new[] { id });
         }

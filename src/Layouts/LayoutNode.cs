@@ -25,6 +25,10 @@ public sealed class LayoutNode
     [JsonIgnore]
     public int Count => IsBox ? 1 : Kids.Sum(k => k.Count);
 
+    /// <summary>Every cut has one share per kid, so drawing it never reads past the end of Shares.</summary>
+    [JsonIgnore]
+    public bool IsWhole => IsBox || (Shares is not null && Shares.Count == Kids.Count && Kids.All(k => k is not null && k.IsWhole));
+
     /// <summary>A new, empty box.</summary>
     public static LayoutNode Box() => new();
 

@@ -222,6 +222,7 @@ public partial class MainWindow
             byNode.Remove(only);
             parent.Dir = only.Dir; parent.Kids = only.Kids; parent.Shares = only.Shares;
             if (kept != null) byNode[parent] = kept;
+            foreach (var b in _boxes) if (b.Node == only) b.Node = parent;   // so a program held there finds its box again
         }
         if (_layout.IsBox)
         {

@@ -118,7 +118,7 @@ namespace AlnoLio
                 {
                     new BarButton("Restart now", w.RestartBrowser),
                     new BarButton("Later", () => { }),
-                    new BarButton("What's new", () => w.ShowWhatsNew(entry))
+                    new BarButton("What's new", () => w.ShowWhatsNew(entry, false))
                 });
             }
             catch { }

@@ -65,6 +65,7 @@ sealed class Spotlight {
     if (i < 0) return;
     if (i >= _steps.Count) { Finish(true); return; }
     Unhook();
+    _tryingNow = false;   // Enter and the arrows too: a new step starts untried
     _i = i;
     StepShown?.Invoke(_steps[i]);
     Draw();

@@ -122,7 +122,7 @@ public partial class MainWindow : Window
     // joins the same task instead of starting a second one. Reports progress 0..1
     // via the optional callback (never called on the UI thread).
     internal static Task<bool> DownloadLangAsync(string lang, Action<double> progress = null) =>
-        _trDownloads.GetOrAdd(lang, _ => Task.Run(async () =>
+        _trDownloads.GetOrAdd(lang, k => Task.Run(async () =>
         {
             try
             {
@@ -315,7 +315,8 @@ public partial class MainWindow : Window
             ShowBar(tab, "tr", $"This page is in {from}. Download {what} (about {mb} MB, once) and translate it into {tol}?",
                 new BarButton("Download and translate", async () => {
                     ClearBar(tab, "tr"); ShowBar(tab, "tr", "Downloading the languages…");
-                    var ok = await DownloadLangAsync(lang);
+                    var ok = true;
+                    foreach (var l in need) ok &= await DownloadLangAsync(l);   // the page's language and the target both
                     if (!ok) { ShowBar(tab, "tr", "The download didn't finish. Check your connection and try again."); return; }
                     await StartTranslateAsync(tab, lang, to);
                 }),

@@ -31,5 +31,16 @@ public class LayoutTests
         Assert.Equal(3, back.Count);
         Assert.True(back.Kids[0].IsBox);
         Assert.Equal(spec, JsonSerializer.Serialize(back));
+        Assert.True(back.IsWhole);
+    }
+
+    [Theory]
+    // One share for two kids, at the top and deeper down: drawing would read Shares[1] past the end.
+    [InlineData("""{"Dir":"h","Kids":[{},{}],"Shares":[1]}""")]
+    [InlineData("""{"Dir":"v","Kids":[{},{"Dir":"h","Kids":[{},{}],"Shares":[1,1,1]}],"Shares":[1,1]}""")]
+    public void ASpecWhoseSharesDoNotMatchItsKidsIsRefused(string spec)
+    {
+        var n = JsonSerializer.Deserialize<LayoutNode>(spec)!;
+        Assert.False(n.IsWhole);
     }
 }

@@ -360,8 +360,9 @@ public partial class MainWindow
         w.SizeChanged += (_, _) => PlaceBubble(near);
         EventHandler moved = (_, _) => PlaceBubble(near);
         LocationChanged += moved;
-        SizeChanged += (_, _) => PlaceBubble(near);
-        w.Closed += (_, _) => { LocationChanged -= moved; _bubble = null; };
+        SizeChangedEventHandler resized = (_, _) => PlaceBubble(near);
+        SizeChanged += resized;
+        w.Closed += (_, _) => { LocationChanged -= moved; SizeChanged -= resized; _bubble = null; };
         _bubble = w;
         w.Show();
         var auto = new DispatcherTimer { Interval = TimeSpan.FromSeconds(title.StartsWith("Tip") ? 20 : 120) };

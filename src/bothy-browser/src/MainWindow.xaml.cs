@@ -145,7 +145,7 @@ public partial class MainWindow : Window
             var (result, newKey, wraps) = await SyncCore.RoundAsync(
                 tok!, LocalPayload(), Vault.DataKey, Vault.CurrentWraps,
                 w => interactive ? AskForSyncKey(w) : null,
-                "https://accounts.example/api/browser/account/sync");
+                SyncCore.Api);
 
             if (Vault.DataKey is null || !newKey.AsSpan().SequenceEqual(Vault.DataKey))
                 Vault.AdoptFromSync(newKey, wraps);
@@ -207,7 +207,7 @@ public partial class MainWindow : Window
         if (tok is null) return;
 
         SyncCore.Remote remote;
-        try { remote = await SyncCore.GetAsync(tok!, "https://accounts.example/api/browser/account/sync"); }
+        try { remote = await SyncCore.GetAsync(tok!, SyncCore.Api); }
         catch (Exception ex)
         {
             WpfMessageBox.Show(owner, "Couldn't reach CyvaVo: " + ex.Message, "Sync");
@@ -254,7 +254,7 @@ public partial class MainWindow : Window
             return;
         try
         {
-            await SyncCore.DeleteAsync(AccountToken()!, "https://accounts.example/api/browser/account/sync");
+            await SyncCore.DeleteAsync(AccountToken()!, SyncCore.Api);
             TurnOffSync();
             WpfMessageBox.Show(owner, "The synced copy has been deleted.", "Sync");
         }

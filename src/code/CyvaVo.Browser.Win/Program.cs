@@ -457,7 +457,7 @@ public partial class MainWindow
         var w = Ui.MakeWindow(this, "Your details and cards", 620, 600);
         var outer = new StackPanel { Margin = new Thickness(18) };
         var list = new StackPanel();
-        void Rebuild() => Fill();
+        void Rebuild() { Fill(); foreach (var x in _windows) x.UpdateFillButton(); }   // the first set of details lights the button
         void Fill()
         {
             list.Children.Clear();

@@ -191,7 +191,8 @@ public partial class MainWindow
         KeepSavedBtn.Content = row.keep ? "Don't keep" : "Keep";
         SavedHint.Text = row.keep
             ? "Kept: it won't be deleted automatically."
-            : $"Deleted automatically on {row.deleteAfter:d MMM yyyy} unless you press Keep.";
+            : row.deleteAfter is { } day ? $"Deleted automatically on {day:d MMM yyyy} unless you press Keep."
+            : "Deleted automatically 1 year after saving unless you press Keep.";
     }
 
     private async void OpenSaved_Click(object sender, RoutedEventArgs e)

@@ -27,7 +27,7 @@ public partial class MainWindow : Window
             menu.Items.Add(m);
             return m;
         }
-        Item("New tab   (Ctrl+T)", () => NewTab());
+        Item("New tab   (Ctrl+T)", () => _ = NewTabAsync(StartUrl));
         Item("New window   (Ctrl+N)", () => OpenWindow(false));
         Item("New private window   (Ctrl+Shift+N)", () => OpenWindow(true));
         Item(DarkNow() ? "🌙 Dark pages: on (click to switch off)" : "🌙 Dark pages: off (click to switch on)",
@@ -39,10 +39,10 @@ public partial class MainWindow : Window
         Item(LeakedCount() > 0 ? $"Saved passwords   (⚠ {LeakedCount()} found in leaks)"
                                : "Saved passwords", ShowPasswords);
         Item(AccountToken() == null ? "Sign in to Bothy / Upgrade" : "My Bothy account", ShowAccount);
-        Item("Delete everything now   (Ctrl+Shift+Delete)", OpenClearFromMenu);
+        Item("Delete everything now   (Ctrl+Shift+Delete)", () => _ = DeleteEverythingNowAsync());
         menu.Items.Add(new Separator());
         Item("Settings", ShowSettings);
-        Item("Help   (F1)", () => ShowHelp("home"));
+        Item("Help   (F1)", () => OpenHelp(null));
         Item(TourCarryOnLabel(), TourCarryOnOrStart);
         Item("Report a problem", ShowReportProblem);
         if (_windows.Count > 1)
@@ -108,13 +108,13 @@ public partial class MainWindow : Window
         // A ticked phone is remembered on that computer; this makes the browser forget
         // them all, so each one has to type its code again next time.
         stack.Children.Add(Ui.Btn("Forget my phones (they'll need the code again)",
-            () => PhoneReceiver.ForgetAllPhones()));
+            () => ForgetMirrorPhones()));
         stack.Children.Add(Ui.Note("My page (also where the ⌂ Home button goes):"));
         homeBox.LostFocus += (_, _) => SaveHomeBox(homeBox, null);
         homeBox.KeyDown += (_, k) => { if (k.Key == Key.Return) SaveHomeBox(homeBox, w); };
         var useCurrent = Ui.Btn("Use the page I'm on", () =>
         {
-            if (ActiveWeb() is { } web && web.Source != null)
+            if (_active?.View is { } web && web.Source != null)
             {
                 homeBox.Text = web.Source.ToString();
                 SaveHomeBox(homeBox, w);
@@ -179,7 +179,7 @@ public partial class MainWindow : Window
                 ("strict",   "Strict - blocks more, some sites may not work properly"),
                 ("basic",    "Basic - only blocks harmful sites"),
             },
-            S.TrackingLevel, v => S.TrackingLevel = v));
+            S.TrackingLevel, v => { S.TrackingLevel = v; _ = ReapplyPrivacyAsync(); }));
         stack.Children.Add(Ui.Note("Cookie banners:"));
         stack.Children.Add(Choices(
             new[] {
@@ -187,7 +187,7 @@ public partial class MainWindow : Window
                 ("all",        "Answer for me: accept all cookies"),
                 ("ask",        "Leave banners alone, I'll answer them myself"),
             },
-            S.CookieBanners, v => S.CookieBanners = v));
+            S.CookieBanners, v => { S.CookieBanners = v; _ = ReapplyPrivacyAsync(); }));
         stack.Children.Add(Ui.Note("Secure DNS (when the VPN is off) - stops your broadband provider seeing which sites you visit:"));
         var dnsBox = new ComboBox { Width = 380, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
         foreach (var (key, label) in new[] {
@@ -196,10 +196,8 @@ public partial class MainWindow : Window
             ("off",        "Off - use my broadband provider"),
         })
             dnsBox.Items.Add(new ComboBoxItem { Content = label, Tag = key, IsSelected = key == S.SecureDns });
-        dnsBox.SelectionChanged += (_, _) =>
-        {
-            if (dnsBox.SelectedItem is ComboBoxItem { Tag: string key }) { S.SecureDns = key; Dns.Apply(); }
-        };
+        // Saved, and a restart offered: the page engine takes its DNS only when it starts.
+        dnsBox.SelectionChanged += new qm { dnsBox = dnsBox, w = w, cyn = this }.OnSecureDnsChanged;
         stack.Children.Add(dnsBox);
         AddMessengerSettings(stack);
         stack.Children.Add(Tick("Show M-Way Radio (radio and sat nav) in the side strip",
@@ -236,6 +234,7 @@ public partial class MainWindow : Window
             {
                 S.Camera = name;
                 S.Save();
+                _ = ReapplyPrivacyAsync();   // the tabs' page script carries the camera's name
                 Ui.Good(w, "Reload the page that was using the camera so it switches.", "Camera");
             }
         };
@@ -254,6 +253,7 @@ public partial class MainWindow : Window
             {
                 S.Microphone = name;
                 S.Save();
+                _ = ReapplyPrivacyAsync();
                 Ui.Good(w, "Reload the page (or switch the call's microphone) so it switches.", "Microphone");
             }
         };
@@ -272,7 +272,7 @@ public partial class MainWindow : Window
         stack.Children.Add(Tick("Also sign me out of every site when history is deleted",
             S.SignOutWhenDeleting, v => S.SignOutWhenDeleting = v));
         stack.Children.Add(Ui.Row(
-            Ui.Btn("Delete everything now", ClearEverything),
+            Ui.Btn("Delete everything now", () => _ = DeleteEverythingNowAsync()),
             Ui.Btn("Open history", ShowHistory)));
 
         stack.Children.Add(Ui.Heading("Bookmarks"));
@@ -309,7 +309,12 @@ public partial class MainWindow : Window
                                  "needs your passwords (to fill one in, or sync). Keep your recovery code somewhere safe: " +
                                  "it's the only way back in if you forget the passphrase.";
                 vaultRow.Children.Clear();
-                vaultRow.Children.Add(Ui.Btn("Change my passphrase", () => SetVaultPassword(w, Vault.Passphrase)));
+                vaultRow.Children.Add(Ui.Btn("Change my passphrase", () =>
+                {
+                    // Not held this session: ask for it, or the turn-on path would make a new recovery code.
+                    var current = Vault.Passphrase ?? Ui.Ask(w, "Change passphrase", "Your current passphrase:", "", true);
+                    if (current != null) SetVaultPassword(w, current);
+                }));
                 vaultRow.Children.Add(Ui.Btn("Turn it off", () =>
                 {
                     if (!Vault.Unlock(Vault.Passphrase ?? "")) { Ui.Bad(w, "Your passphrase isn't unlocked right now."); return; }
@@ -319,7 +324,7 @@ public partial class MainWindow : Window
                 // The knowledge factor - used when your phone is missing AND its recovery
                 // code is gone. Created here rather than at sign-in, which is what it was
                 // built for first.
-                if (SyncClient.Token != null)
+                if (AccountToken() != null)
                 {
                     var more = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
                     more.Children.Add(Ui.Note(Vault.HasAnswers
