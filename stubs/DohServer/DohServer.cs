@@ -1,17 +1,15 @@
-// Stand-in for a DNS-over-HTTPS provider (dns.quad9.net, cloudflare-dns.com) that SecureDnsRelay asks - not a real resolver.
+// Stand-in for a DNS-over-HTTPS provider (dns.quad9.net, cloudflare-dns.com) that SecureDnsRelay asks: it answers
+// from this machine's own resolver.
 using System.Net;
 
 namespace AlnoLio.Stubs;
 
-/// <summary>Answers RFC 8484 GET queries (?dns=base64url) on a loopback prefix: every A query gets
-/// the one address it was made with, every other type an empty answer. Keeps the names asked.</summary>
+/// <summary>Answers RFC 8484 GET queries (?dns=base64url) on a loopback prefix: an A query gets the
+/// name's IPv4 addresses (NXDOMAIN when it has none), every other type an empty answer. Keeps the names asked.</summary>
 public sealed class DohServer
 {
     readonly HttpListener _listener = new();
-    readonly IPAddress _answer;
     public List<string> Asked { get; } = new();
-
-    public DohServer(IPAddress answer) => _answer = answer;
 
     public void Start(string prefix)
     {
@@ -44,12 +42,16 @@ public sealed class DohServer
         while (query[i] != 0) { labels.Add(System.Text.Encoding.ASCII.GetString(query, i + 1, query[i])); i += query[i] + 1; }
         int end = i + 5;                                   // the name's 0, type, class
         int type = query[i + 1] << 8 | query[i + 2];
-        lock (Asked) Asked.Add(string.Join('.', labels));
+        string name = string.Join('.', labels);
+        lock (Asked) Asked.Add(name);
+        IPAddress[] found = [];
+        if (type == 1)
+            try { found = Dns.GetHostAddresses(name, System.Net.Sockets.AddressFamily.InterNetwork); } catch { }
         var r = new List<byte>(query[..end]);
-        r[2] = 0x81; r[3] = 0x80;                          // a reply, recursion available, no error
-        bool a = type == 1 && _answer.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork;
-        r[7] = (byte)(a ? 1 : 0);
-        if (a) { r.AddRange(new byte[] { 0xC0, 12, 0, 1, 0, 1, 0, 0, 0, 60, 0, 4 }); r.AddRange(_answer.GetAddressBytes()); }
+        r[2] = 0x81;                                       // a reply, recursion desired
+        r[3] = (byte)(type == 1 && found.Length == 0 ? 0x83 : 0x80);   // recursion available; no such name
+        r[7] = (byte)found.Length;
+        foreach (var ip in found) { r.AddRange(new byte[] { 0xC0, 12, 0, 1, 0, 1, 0, 0, 0, 60, 0, 4 }); r.AddRange(ip.GetAddressBytes()); }
         return r.ToArray();
     }
 }

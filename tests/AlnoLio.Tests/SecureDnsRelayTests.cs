@@ -54,18 +54,18 @@ public class SecureDnsRelayTests
             await c.GetStream().ReadExactlyAsync(b);
             await c.GetStream().WriteAsync(b);
         });
-        var doh = new DohServer(IPAddress.Loopback);
+        var doh = new DohServer();
         string prefix = $"http://127.0.0.1:{FreePort()}/";
         doh.Start(prefix);
         try
         {
             var s = await GreetAsync(SecureDnsRelay.Start(prefix + "dns-query"));
-            Assert.Equal(0, await ConnectByNameAsync(s, "echo.test", echoPort));
+            Assert.Equal(0, await ConnectByNameAsync(s, "localhost", echoPort));
             await s.WriteAsync("hello"u8.ToArray());
             var back = new byte[5];
             await s.ReadExactlyAsync(back);
             Assert.Equal("hello", Encoding.ASCII.GetString(back));
-            Assert.Contains("echo.test", doh.Asked);
+            Assert.Contains("localhost", doh.Asked);
         }
         finally { doh.Stop(); echo.Stop(); }
     }
@@ -73,13 +73,13 @@ public class SecureDnsRelayTests
     [Fact]
     public async Task A_name_the_provider_has_no_address_for_is_refused_as_unreachable()
     {
-        var doh = new DohServer(IPAddress.IPv6Loopback);   // answers A with nothing, and AAAA too
+        var doh = new DohServer();
         string prefix = $"http://127.0.0.1:{FreePort()}/";
         doh.Start(prefix);
         try
         {
             var s = await GreetAsync(SecureDnsRelay.Start(prefix + "dns-query"));
-            Assert.Equal(4, await ConnectByNameAsync(s, "nowhere.test", 80));
+            Assert.Equal(4, await ConnectByNameAsync(s, "nowhere.invalid", 80));
         }
         finally { doh.Stop(); }
     }
