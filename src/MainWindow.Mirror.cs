@@ -22,10 +22,6 @@ public partial class MainWindow
     // When a meeting page in each tab last asked to share the phone (its helper page then may ask for local access).
     static readonly Dictionary<BrowserTab, DateTime> _phoneShareAsked = new();
 
-    /// <summary>The answer to "meet-phone-share": a token for the helper, or why there isn't one.</summary>
-    static string Json(string? token, string? error) =>
-        JsonSerializer.Serialize(new { t = "meet-phone-token", token, error });
-
     // M-Way Radio. Testers get the player with its map; everyone else the public site, until the apps are in the stores.
     const string MWaySite = "https://mway-radio.example/";
     const string MWayApp = MWaySite + "app";

@@ -158,7 +158,7 @@ public partial class MainWindow : Window
         if (kind != "meet-phone-share") return;
         var secret = _shareSecret;
         if (secret == null || _mirror is not { HasExited: false })
-        { TellMeetPage(tab, Json(null, "The phone screen isn't switched on in Bothy (Settings).")); return; }
+        { TellMeetPage(tab, PhoneReply(null, "The phone screen isn't switched on in Bothy (Settings).")); return; }
         _phoneShareAsked[tab] = DateTime.UtcNow;
         string? token = null, error = null;
         try
@@ -176,7 +176,7 @@ public partial class MainWindow : Window
         catch (Exception ex) { error = "Couldn't reach the phone helper."; LogError("Phone share: token request failed: " + ex.Message); }
 
         if (!TabAlive(tab) || !IsMeetPage(tab.View.CoreWebView2?.Source)) return;   // navigated away while asking
-        TellMeetPage(tab, Json(token, token != null ? null : error ?? "Couldn't start sharing."));
+        TellMeetPage(tab, PhoneReply(token, token != null ? null : error ?? "Couldn't start sharing."));
     }
 
     bool AllowPhoneShareLocalAccess(BrowserTab tab, string uri)
