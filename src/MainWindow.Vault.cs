@@ -96,10 +96,6 @@ public partial class MainWindow
         w.ShowDialog();
     }
 
-    /// <summary>One saved set of details or card in DetailsList: its name and summary, Edit and Delete.</summary>
-    static UIElement ItemRow(string title, string sub, Action edit, Action delete) =>
-        Ui.Box(title, sub, Ui.Row(Ui.Btn("Edit…", edit), Ui.Btn("Delete", delete, Ui.Danger)));
-
     /// <summary>Brings the Windows Hello prompt in front of Bothy while it waits (CredentialLift).</summary>
     static void LiftHelloPrompt(DispatcherTimer lift, ref int tries)
     {

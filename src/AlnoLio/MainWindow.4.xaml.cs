@@ -96,7 +96,7 @@ public partial class MainWindow : Window
             if (Profiles.Count == 0) list.Children.Add(Ui.Note("None saved yet."));
             foreach (FillProfile p in Profiles.ToList())
             {
-                list.Children.Add(ItemRow(p.Label, Summary(p), () => main.EditProfile(w, p, Rebuild), () =>
+                list.Children.Add(SavedRow(p.Label, Summary(p), () => main.EditProfile(w, p, Rebuild), () =>
                 {
                     if (MessageBox.Show(w, "Delete \"" + p.Label + "\"?", "Your details", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
                     Vault.Data.Profiles.Remove(p);
@@ -111,7 +111,7 @@ public partial class MainWindow : Window
             if (Cards.Count == 0) list.Children.Add(Ui.Note("None saved yet."));
             foreach (SavedCard c in Cards.ToList())
             {
-                list.Children.Add(ItemRow(c.Label.Length > 0 ? c.Label : "Card", Summary(c), () => main.EditCard(w, c, Rebuild), () =>
+                list.Children.Add(SavedRow(c.Label.Length > 0 ? c.Label : "Card", Summary(c), () => main.EditCard(w, c, Rebuild), () =>
                 {
                     if (MessageBox.Show(w, "Delete the card ending " + c.Masked + "?", "Cards", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
                     Vault.Data.Cards.Remove(c);
