@@ -132,12 +132,10 @@ public partial class MainWindow
             e.AddList(File.ReadAllText(file), trusted: AdListIsUbo(l));
             lists++;
         }
-        if (lists == 0)   // nothing downloaded yet: a small built-in list until the real ones arrive
-            e.AddList(new StreamReader(typeof(MainWindow).Assembly.GetManifestResourceStream("adblock-builtin.txt")!).ReadToEnd());
         e.Finish();
         _ad = e;
         _adHasCosmetic = e.CosmeticCount > 0;
-        _adBuiltWith = lists == 0 ? "" : key;   // built-in only: rebuild as soon as a list is on disk
+        _adBuiltWith = lists == 0 ? "" : key;   // nothing downloaded yet: rebuild as soon as a list is on disk
         lock (_adPageCache) _adPageCache.Clear();
     }
 
