@@ -28,17 +28,10 @@ public partial class MainWindow
         }
         _calRemindFrom = until;
         if (!r.TryGetProperty("reminders", out var list) || list.ValueKind != JsonValueKind.Array) return;
-        var notifier = Notifier();
+        if (Notifier() is not { } notifier) return;
         foreach (var rem in list.EnumerateArray())
         {
             string title = Str(rem, "title"), when = Str(rem, "when");
-            if (notifier == null)   // no notifications on this computer: the bar will do
-            {
-                if (_active is { } tab)
-                    ShowBar(tab, "cal", "📅 " + title + (when.Length > 0 ? ", " + when : ""),
-                        new BarButton("Open the calendar", () => _ = OpenFullCalendarAsync()));
-                continue;
-            }
             try
             {
                 var xml = new Windows.Data.Xml.Dom.XmlDocument();

@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Channels;
@@ -161,17 +160,7 @@ public partial class MainWindow
     {
         var key = account ? AccountToken() : AccountKey();
         if (key == null) return null;
-        try
-        {
-            using var req = new HttpRequestMessage(HttpMethod.Post, CaptionsApi + path)
-            { Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json") };
-            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
-            using var res = await Http.SendAsync(req);
-            if (!res.IsSuccessStatusCode) return null;
-            var text = await res.Content.ReadAsStringAsync();
-            using var doc = JsonDocument.Parse(text.Length == 0 ? "{}" : text);
-            return doc.RootElement.Clone();
-        }
+        try { return await CallJsonAsync(Http, CaptionsApi + path, body, key); }
         catch { return null; }
     }
 

@@ -75,7 +75,7 @@ public partial class MainWindow
             }
             try
             {
-                var nm = SafeFileName(System.Web.HttpUtility.ParseQueryString(new Uri(e.Request.Uri).Query)["name"] ?? "signed.pdf");
+                var nm = ChatFileName(System.Web.HttpUtility.ParseQueryString(new Uri(e.Request.Uri).Query)["name"] ?? "signed.pdf");
                 if (!nm.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) nm += ".pdf";
                 var dest = UniquePath(DownloadsFolder(), nm);
                 using (var fs = new FileStream(dest, FileMode.CreateNew, FileAccess.Write))
@@ -340,7 +340,7 @@ public partial class MainWindow
                 if (!(e.Response.Headers.GetHeader("Content-Type") ?? "").StartsWith("application/pdf", StringComparison.OrdinalIgnoreCase)) return;
                 _showingPdf.Add(tab);
                 var uri = e.Request.Uri;
-                var name = SafeFileName(Uri.UnescapeDataString(new Uri(uri).Segments.LastOrDefault() ?? "form.pdf"));
+                var name = ChatFileName(Uri.UnescapeDataString(new Uri(uri).Segments.LastOrDefault() ?? "form.pdf"));
                 if (!name.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) name += ".pdf";
                 using var body = await e.Response.GetContentAsync();
                 if (body == null) return;

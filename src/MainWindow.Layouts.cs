@@ -152,6 +152,8 @@ public partial class MainWindow
         if (_enlarged && box != _activeBox) Enlarge(false);
         _activeBox = box;
         DrawBoxes();
+        foreach (var t in _tabs)   // the active tab's header is marked, as Activate does outside a layout
+            if (t.Header != null) t.Header.Background = t == tab ? (Brush)FindResource("ChromeLight") : Brushes.Transparent;
     }
 
     private void LayoutTitleChanged(BrowserTab tab)
@@ -244,7 +246,7 @@ public partial class MainWindow
             " if (n.id) { p.unshift('#' + CSS.escape(n.id)); return p.join(' > '); }" +
             " let i = 1; for (let s = n.previousElementSibling; s; s = s.previousElementSibling) if (s.tagName === n.tagName) i++;" +
             " p.unshift(n.tagName.toLowerCase() + ':nth-of-type(' + i + ')'); }" +
-            " return 'html > ' + p.join(' > '); })()";
+            " return p.length ? 'html > ' + p.join(' > ') : 'html'; })()";
         try
         {
             var r = t.View.CoreWebView2 is { } core ? await core.ExecuteScriptAsync(js) : "";

@@ -50,15 +50,13 @@ public partial class MainWindow
         })();
         """;
 
-    /// <summary>The site button: this site's connection, and each permission with Ask / Allow / Block.</summary>
+    /// <summary>The site button: each of this site's permissions with Ask / Allow / Block.</summary>
     void SiteButton_Click(object sender, RoutedEventArgs e)
     {
         string origin = PermOrigin(_active?.View.CoreWebView2?.Source ?? "");
         if (origin.Length == 0) return;
         var panel = new StackPanel { Margin = new Thickness(14), Width = 320 };
         panel.Children.Add(new TextBlock { Text = AdSiteKey(origin), FontWeight = FontWeights.SemiBold, FontSize = 15 });
-        panel.Children.Add(Ui.Note(origin.StartsWith("https:") ? "Your connection to this site is secure."
-            : "Not secure: what you send this site can be read on the way."));
         if (_active!.IsPrivate)
             panel.Children.Add(Ui.Note("In a private tab, sites are never given these."));
         foreach (var p in PermKinds)

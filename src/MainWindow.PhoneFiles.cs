@@ -86,8 +86,9 @@ public partial class MainWindow
             Directory.CreateDirectory(dir);
             foreach (var f in got.GetProperty("files").EnumerateArray())
             {
-                var path = Path.Combine(dir, Path.GetFileName(Str(f, "name")));
-                if (path == dir + Path.DirectorySeparatorChar || File.Exists(path)) continue;
+                var name = Path.GetFileName(Str(f, "name"));
+                var path = Path.Combine(dir, name);
+                if (name.Trim('.').Length == 0 || File.Exists(path)) continue;   // no name, or "." / "..": not a file here
                 await File.WriteAllBytesAsync(path, await ChatsHttp.GetByteArrayAsync(Str(f, "url")));
             }
         }

@@ -13,7 +13,7 @@ public partial class MainWindow
     /// <summary>What the sign page may load from sign/, by extension.</summary>
     static readonly Dictionary<string, string> SignTypes = new()
     {
-        [".js"] = "text/javascript", [".mjs"] = "text/javascript", [".css"] = "text/css", [".png"] = "image/png",
+        [".js"] = "text/javascript", [".mjs"] = "text/javascript", [".css"] = "text/css",
     };
 
     // App-wide: the page may be in another window by the time it asks.
@@ -34,15 +34,6 @@ public partial class MainWindow
         _signFiles[token] = new SignFile(name, data, path ?? "", from);
         ClearBar(from, "sign");
         await NewTabAsync(SignUrl + "?t=" + token, from.IsPrivate);
-    }
-
-    /// <summary>A name that Windows accepts for a file: no path parts or reserved characters.</summary>
-    static string SafeFileName(string name)
-    {
-        var bad = Path.GetInvalidFileNameChars().Concat(new[] { '<', '>', ':', '"', '/', '\\', '|', '?', '*' }).ToHashSet();
-        var s = new string(name.Select(c => bad.Contains(c) || char.IsControl(c) ? '_' : c).ToArray()).Trim().TrimEnd('.');
-        if (s.Length > 150) s = s[..150];
-        return s.Length == 0 ? "document" : s;
     }
 
     /// <summary>A path in dir for name that is not taken yet: "form.pdf", then "form (2).pdf" and so on.</summary>

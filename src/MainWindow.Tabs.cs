@@ -85,11 +85,17 @@ public partial class MainWindow
     /// the bar offers it instead. True when it was stopped.</summary>
     bool BlockPopup(BrowserTab tab, CoreWebView2NewWindowRequestedEventArgs e)
     {
-        if (!S.BlockPopups || e.IsUserInitiated) return false;
-        e.Handled = true;   // handled with no new window: nothing opens
         string url = e.Uri, site = AdSiteKey(tab.View.CoreWebView2?.Source ?? "");
-        ShowBar(tab, "popup", (site.Length > 0 ? site : "This page") + " tried to open a pop-up. Bothy stopped it.",
-            new BarButton("Open it", () => _ = tab.Win.NewTabAsync(url, tab.IsPrivate)));
+        if (!S.BlockPopups || e.IsUserInitiated || S.PopupAllowed.Contains(site)) return false;
+        e.Handled = true;   // handled with no new window: nothing opens
+        var buttons = new List<BarButton> { new("Open it", () => _ = tab.Win.NewTabAsync(url, tab.IsPrivate)) };
+        if (site.Length > 0)   // the list Settings shows under "Sites allowed to open pop-ups"
+            buttons.Add(new("Always allow on this site", () =>
+            {
+                S.PopupAllowed.Add(site); S.Save();
+                _ = tab.Win.NewTabAsync(url, tab.IsPrivate);
+            }));
+        ShowBar(tab, "popup", (site.Length > 0 ? site : "This page") + " tried to open a pop-up. Bothy stopped it.", buttons.ToArray());
         return true;
     }
 

@@ -42,7 +42,7 @@ public partial class MainWindow
         {
             if (home.Items.Count == 0)
             {
-                var current = TrTarget();
+                var current = NamesFor(PhoneSettings.Current.Language).ContainsKey(TrTarget()) ? TrTarget() : "en";   // a Windows language with no model: English, not the first in the list
                 ComboBoxItem? pick = null;
                 foreach (var kv in NamesFor(PhoneSettings.Current.Language).OrderBy(kv => kv.Value))
                 {

@@ -221,7 +221,11 @@ public partial class MainWindow : Window
     {
         // sms: links start a text to the number in Chats.
         if (uri.StartsWith("sms:", StringComparison.OrdinalIgnoreCase))
-        { _ = TextNumberAsync(Uri.UnescapeDataString(uri[4..]).Split('?', ';')[0].Trim()); return true; }
+        {
+            var n = Uri.UnescapeDataString(uri[4..]).Split('?', ';')[0].Trim();
+            _ = Dispatcher.InvokeAsync(async () => { if (await ChatsReadyAsync()) await TextNumberAsync(n); });   // Chats needs the phone started
+            return true;
+        }
         if (!uri.StartsWith("tel:", StringComparison.OrdinalIgnoreCase)) return false;
         var raw = Uri.UnescapeDataString(uri[4..]).Split(';')[0].Trim();   // ";ext=", ";phone-context="
         _ = OpenPhoneAsync(raw);

@@ -29,6 +29,8 @@ public partial class MainWindow
         (() => {
           const out = [];
           let n = 0;
+          // numbers from an earlier look would clash with this one's
+          document.querySelectorAll('[data-pt-field]').forEach(e => e.removeAttribute('data-pt-field'));
           for (const el of document.querySelectorAll('input, select, textarea')) {
             const type = (el.type || '').toLowerCase();
             if (['hidden', 'password', 'file', 'submit', 'button', 'reset', 'image'].includes(type) || el.disabled || el.readOnly) continue;
