@@ -35,13 +35,6 @@ public partial class MainWindow
         ("4 (two rows of two)", () => LayoutNode.Split("v", [Row(2), Row(2)])),
     };
 
-    private static MenuItem LayoutMenuItem(string header, Action onClick, bool enabled)
-    {
-        var m = new MenuItem { Header = header, IsEnabled = enabled };
-        m.Click += (_, _) => onClick();
-        return m;
-    }
-
     /// <summary>An item of a page's own right-click menu that runs on this window's thread.</summary>
     private CoreWebView2ContextMenuItem Cmd(CoreWebView2Environment env, string label, Action onClick, bool enabled) =>
         new BoxMenu { env = env, owner = this }.Item(label, onClick, enabled);

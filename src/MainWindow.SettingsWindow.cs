@@ -124,23 +124,7 @@ public partial class MainWindow
     }
 
     /// <summary>Page script: getUserMedia uses the microphone picked in Settings, found by its name.</summary>
-    static string MicrophoneInjection() => """
-        (() => {
-          const want = __MIC__;
-          const md = navigator.mediaDevices;
-          if (!want || !md || !md.getUserMedia) return;
-          const orig = md.getUserMedia.bind(md);
-          md.getUserMedia = async c => {
-            if (c && c.audio) {
-              try {
-                const mic = (await md.enumerateDevices()).find(d => d.kind === 'audioinput' && d.label === want);
-                if (mic) c = { ...c, audio: { ...(typeof c.audio === 'object' ? c.audio : {}), deviceId: { exact: mic.deviceId } } };
-              } catch (e) {}
-            }
-            return orig(c);
-          };
-        })();
-        """.Replace("__MIC__", JsonSerializer.Serialize(S.Microphone));
+    static string MicrophoneInjection() => DeviceInjection("audio", "audioinput", S.Microphone);
 
     /// <summary>Page script: answers a cookie banner the way Settings says ("essentials" or "all"); "ask" leaves it alone.
     /// Only buttons inside something that talks about cookies are pressed, for the first ten seconds of a page.</summary>

@@ -40,23 +40,6 @@ public partial class MainWindow
 
     static string IconFor(MessengerInfo m) => KnownMessengers.FirstOrDefault(k => k.kind == m.Kind).icon ?? "🌐";
 
-    /// <summary>A small button in a messenger's row.</summary>
-    static Button avu(string text, string tip, Action click)
-    {
-        var b = new Button { Content = text, ToolTip = tip, Padding = new Thickness(6, 1, 6, 1), Margin = new Thickness(4, 0, 0, 0) };
-        b.Click += (_, _) => click();
-        return b;
-    }
-
-    /// <summary>A tick in a messenger's row of alerts.</summary>
-    static CheckBox avv(string label, bool current, Action<bool> set)
-    {
-        var c = new CheckBox { Content = label, IsChecked = current, Margin = new Thickness(0, 2, 10, 2) };
-        c.Checked += (_, _) => set(true);
-        c.Unchecked += (_, _) => set(false);
-        return c;
-    }
-
     /// <summary>The Settings section: the list editor and a picker to add one.</summary>
     void AddMessengerSettings(StackPanel sp)
     {

@@ -43,23 +43,27 @@ public partial class MainWindow
     }
 
     /// <summary>Page script: getUserMedia uses the camera picked in Settings, found by its name.</summary>
-    static string CameraInjection() => """
+    static string CameraInjection() => DeviceInjection("video", "videoinput", S.Camera);
+
+    /// <summary>Page script: getUserMedia asks for the device of this kind whose name is <paramref name="want"/>.</summary>
+    static string DeviceInjection(string media, string kind, string want) => """
         (() => {
-          const want = __CAM__;
+          const want = __WANT__, media = __MEDIA__;
           const md = navigator.mediaDevices;
           if (!want || !md || !md.getUserMedia) return;
           const orig = md.getUserMedia.bind(md);
           md.getUserMedia = async c => {
-            if (c && c.video) {
+            if (c && c[media]) {
               try {
-                const cam = (await md.enumerateDevices()).find(d => d.kind === 'videoinput' && d.label === want);
-                if (cam) c = { ...c, video: { ...(typeof c.video === 'object' ? c.video : {}), deviceId: { exact: cam.deviceId } } };
+                const dev = (await md.enumerateDevices()).find(d => d.kind === __KIND__ && d.label === want);
+                if (dev) c = { ...c, [media]: { ...(typeof c[media] === 'object' ? c[media] : {}), deviceId: { exact: dev.deviceId } } };
               } catch (e) {}
             }
             return orig(c);
           };
         })();
-        """.Replace("__CAM__", JsonSerializer.Serialize(S.Camera));
+        """.Replace("__WANT__", JsonSerializer.Serialize(want)).Replace("__MEDIA__", JsonSerializer.Serialize(media))
+        .Replace("__KIND__", JsonSerializer.Serialize(kind));
 
     /// <summary>A Windows notice about a call or message; clicking it brings the browser forward.</summary>
     static void CallToast(string title, string body)

@@ -277,9 +277,9 @@ namespace AlnoLio
             StackPanel buttons = new StackPanel { Orientation = Orientation.Horizontal };
             DockPanel.SetDock(buttons, Dock.Right);
             item.i = S.Messengers.IndexOf(item.dar.m);
-            buttons.Children.Add(avu("↑", "Move up", item.das));
-            buttons.Children.Add(avu("↓", "Move down", item.dat));
-            buttons.Children.Add(avu("Remove", "Take it off the side bar", item.dar.dal));
+            buttons.Children.Add(IconBtn("↑", "Move up", item.das));
+            buttons.Children.Add(IconBtn("↓", "Move down", item.dat));
+            buttons.Children.Add(IconBtn("Remove", "Take it off the side bar", item.dar.dal));
             head.Children.Add(buttons);
             head.Children.Add(new TextBlock { Text = IconFor(item.dar.m) + "  " + item.dar.m.Name, FontSize = 15, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center });
             body.Children.Add(head);
@@ -300,11 +300,11 @@ namespace AlnoLio
               WrapPanel alerts = new WrapPanel();
               alerts.Margin = new Thickness(0, 6, 0, 0);
               alerts.Children.Add(new TextBlock { Text = "New messages: ", VerticalAlignment = VerticalAlignment.Center });
-              alerts.Children.Add(avv("red number", container.dav.dar.m.AlertBadge, container.dav.dar.dam));
-              alerts.Children.Add(avv("Windows pop-up", container.dav.dar.m.AlertPopup, container.dav.dar.dan));
-              alerts.Children.Add(avv("icon flashes", container.dav.dar.m.AlertFlash, container.dav.dar.dao));
-              alerts.Children.Add(avv("sound", container.dav.dar.m.AlertSound, container.dav.dar.dap));
-              alerts.Children.Add(avv("taskbar flashes", container.dav.dar.m.AlertTaskbar, container.dav.dar.daq));
+              alerts.Children.Add(Check("red number", container.dav.dar.m.AlertBadge, container.dav.dar.dam));
+              alerts.Children.Add(Check("Windows pop-up", container.dav.dar.m.AlertPopup, container.dav.dar.dan));
+              alerts.Children.Add(Check("icon flashes", container.dav.dar.m.AlertFlash, container.dav.dar.dao));
+              alerts.Children.Add(Check("sound", container.dav.dar.m.AlertSound, container.dav.dar.dap));
+              alerts.Children.Add(Check("taskbar flashes", container.dav.dar.m.AlertTaskbar, container.dav.dar.daq));
               body.Children.Add(alerts);
             }
             card.Child = body;
