@@ -23,7 +23,7 @@ public partial class MainWindow
     /// person's own order.</summary>
     static string TilesJson() => JsonSerializer.Serialize(_bookmarks
         .Where(b => b.Deleted == null)
-        .Select(b => new { title = b.Title, url = b.Url, folder = b.Folder }));
+        .Select(b => new { title = b.Title, url = b.Url }));
 
     /// <summary>Shows a bar on a tab; a tab has one bar at a time, so it replaces the last.</summary>
     void ShowBar(BrowserTab tab, string key, string text, params BarButton[] buttons) =>
@@ -58,8 +58,9 @@ public partial class MainWindow
         var tab = _active;
         var m = tab?.Bar;
         InfoBar.Child = null;
-        // Full screen keeps the bar hidden; leaving it shows it again.
-        if (!_fullScreen) InfoBar.Visibility = m == null ? Visibility.Collapsed : Visibility.Visible;
+        // Full screen keeps the bar hidden; leaving it shows it again (SetFullScreen restores _fsInfo).
+        var shown = m == null ? Visibility.Collapsed : Visibility.Visible;
+        if (_fullScreen) _fsInfo = shown; else InfoBar.Visibility = shown;
         if (tab == null || m == null) return;
 
         var row = new DockPanel();

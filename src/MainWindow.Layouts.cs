@@ -53,6 +53,7 @@ public partial class MainWindow
     {
         box.Row.Children.Clear();
         box.Row.Visibility = box.Tabs.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
+        if (box.Row.Parent is ScrollViewer sv) sv.Visibility = box.Row.Visibility;   // its 30 px scroller goes too
         if (box.Tabs.Count > 1)
             foreach (var t in box.Tabs)
             {

@@ -178,8 +178,7 @@ public partial class MainWindow
         if (string.IsNullOrEmpty(question)) return;
         var answer = Ui.Ask(owner, "Secret question", question, "", true)?.Trim();
         if (string.IsNullOrEmpty(answer)) return;
-        // Case and spacing aside, so the same answer typed later opens it.
-        Vault.SetAnswers(question + "\n" + string.Join(' ', answer.ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries)));
+        Vault.SetAnswers(question, answer);
         done();
     }
 

@@ -55,7 +55,7 @@ public partial class MainWindow
             list.Children.Clear();
             var details = S.TranslateDetails;
             var targets = Bergamot.Pairs.Select(p => p.To).Distinct()
-                .OrderBy(c => LangName(c, PhoneSettings.Current.Language), StringComparer.CurrentCulture).ToList();
+                .OrderBy(c => TrName(c), StringComparer.CurrentCulture).ToList();
             var pivots = Bergamot.PivotablePairs
                 .Concat(details?.PivotPairs ?? new List<TranslateHub.Pair>())
                 .GroupBy(p => (p.From, p.To)).Select(g => g.First()).ToList();
@@ -66,7 +66,7 @@ public partial class MainWindow
                 var row2 = new Grid { Margin = new Thickness(0, 2, 0, 2) };
                 row2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 row2.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                var label = new TextBlock { Text = LangName(to, PhoneSettings.Current.Language), VerticalAlignment = VerticalAlignment.Center };
+                var label = new TextBlock { Text = TrName(to), VerticalAlignment = VerticalAlignment.Center };
                 row2.Children.Add(label); Grid.SetColumn(label, 0);
                 var reachable = pivots.Any(p => p.From == to);
                 Button btn = null!;

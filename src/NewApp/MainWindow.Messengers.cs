@@ -10,14 +10,27 @@ public partial class MainWindow
         internal void dal()
         {
             S.Messengers.Remove(m);
+            DropSidePage(m.Id);
             editor.SaveAndRefresh();
         }
 
-        internal void dam(bool on) { m.AlertBadge = on; S.Save(); }
-        internal void dan(bool on) { m.AlertPopup = on; S.Save(); }
-        internal void dao(bool on) { m.AlertFlash = on; S.Save(); }
-        internal void dap(bool on) { m.AlertSound = on; S.Save(); }
-        internal void daq(bool on) { m.AlertTaskbar = on; S.Save(); }
+        internal void dam(bool on) { m.AlertBadge = on; Saved(); }
+        internal void dan(bool on) { m.AlertPopup = on; Saved(); }
+        internal void dao(bool on) { m.AlertFlash = on; Saved(); }
+        internal void dap(bool on) { m.AlertSound = on; Saved(); }
+        internal void daq(bool on) { m.AlertTaskbar = on; Saved(); }
+
+        // Alerts need the page loaded in the background; the red number shows or goes at once.
+        void Saved() { S.Save(); UpdateStripBadges(m.Id); Host?.StartSidePages(); }
+    }
+
+    // A messenger's cached side page is closed and let go; it is made again (in its container) when next needed.
+    static void DropSidePage(string key)
+    {
+        if (!_sidePages.Remove(key, out var sp)) return;
+        foreach (var w in _windows) if (w._sideOpen == key) w.CloseSidePage();
+        if (sp.View.Parent is Panel p) p.Children.Remove(sp.View);
+        sp.View.Dispose();
     }
 
     // One row's place in the list, for moving it up and down.
@@ -47,6 +60,8 @@ public partial class MainWindow
         {
             if (cBox.SelectedItem is not ComboBoxItem { Tag: string id }) return;
             dav.dar.m.ContainerId = id.Length == 0 ? null : id;
+            DropSidePage(dav.dar.m.Id);   // the open page is still signed in as the old container
+            Host?.StartSidePages();
             dav.dar.editor.SaveAndRefresh();
         }
     }

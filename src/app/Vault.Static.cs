@@ -15,7 +15,6 @@ public static class Vault
     static string PlainFile => Path.Combine(Profile.DataDir, "vault.dat");          // vault off, DPAPI
     static string BoxFile => Path.Combine(Profile.DataDir, "vault.json");           // vault on: sealed data and wraps
     static string KeyFile => Path.Combine(Profile.DataDir, "vault-key.dat");        // "remember on this computer", DPAPI
-    static string AnswersFile => Path.Combine(Profile.DataDir, "vault-answers.json");
 
     /// <summary>The open data; null while locked.</summary>
     public static VaultData? Data { get; private set; }
@@ -27,7 +26,7 @@ public static class Vault
     public static bool HasVaultPassword => CurrentWraps is not null;
     public static bool On => HasVaultPassword;
     public static bool Locked => HasVaultPassword && DataKey is null;
-    public static bool HasAnswers => File.Exists(AnswersFile);
+    public static bool HasAnswers => CurrentWraps?.ans is not null;
     public static event Action? Changed;
 
     public static void Load()
@@ -120,15 +119,25 @@ public static class Vault
         Passphrase = null;
         Save();
         Forget();
-        File.Delete(AnswersFile);
     }
 
-    /// <summary>A wrap of the key under the secret-question answer; null removes it.</summary>
-    public static void SetAnswers(string? answers)
+    /// <summary>A wrap of the key under the secret question and its answer, kept with the other
+    /// wraps so sync takes it to the account; a null question removes it.</summary>
+    public static void SetAnswers(string? question, string? answer = null)
     {
-        if (answers is null) File.Delete(AnswersFile);
-        else File.WriteAllText(AnswersFile, JsonSerializer.Serialize(WrapKey(DataKey!, answers)));
+        CurrentWraps!.q = question;
+        CurrentWraps.ans = question is null ? null : WrapKey(DataKey!, AnswerSecret(question, answer!));
+        CurrentWraps.at = DateTime.UtcNow;   // newer than the account's copy, so the next sync sends it
+        Save();
     }
+
+    /// <summary>The data key from the secret question's wrap, or null for a wrong answer.</summary>
+    public static byte[]? UnwrapWithAnswer(Wraps w, string answer) =>
+        w.ans is null ? null : UnwrapKey(w.ans, AnswerSecret(w.q!, answer));
+
+    // Case and spacing aside, so the same answer typed later opens it.
+    static string AnswerSecret(string question, string answer) =>
+        question + "\n" + string.Join(' ', answer.ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries));
 
     // ---- sync takes over the lock another computer made ----
 
@@ -211,14 +220,13 @@ public static class Vault
         DataKey = key;
         CurrentWraps = w;
         Save();
-        File.Delete(AnswersFile);   // they wrapped the old key
         if (RememberOnThisComputer) Remember();
     }
 
     static void NewPass(string passphrase)
     {
         Passphrase = passphrase;
-        CurrentWraps = new Wraps { pass = WrapKey(DataKey!, passphrase), rec = CurrentWraps!.rec };
+        CurrentWraps = new Wraps { pass = WrapKey(DataKey!, passphrase), rec = CurrentWraps!.rec, q = CurrentWraps.q, ans = CurrentWraps.ans };
         Save();
     }
 

@@ -46,5 +46,8 @@ public class Wrap {
 public class Wraps {
   public Wrap pass { get; set; } = null!;
   public Wrap rec { get; set; } = null!;
+  /// <summary>The secret question, and the key wrapped under it with its answer (none when unset).</summary>
+  public string? q { get; set; }
+  public Wrap? ans { get; set; }
   public DateTime at { get; set; } = DateTime.UtcNow;
 }

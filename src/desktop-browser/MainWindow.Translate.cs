@@ -42,8 +42,6 @@ public partial class MainWindow
     static IDictionary<string, string> NamesFor(string uiLang) =>
         TrManifestNow() is { languages.Count: > 0 } m ? m.languages : TrNamesBuiltIn;
 
-    static string LangName(string code, string uiLang) => TrName(code);
-
     // Fetch the model list afresh, then draw the Settings list and its count (or say why not).
     async void LoadLanguages(Action render, Action label, TextBlock status)
     {

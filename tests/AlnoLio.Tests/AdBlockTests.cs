@@ -49,7 +49,8 @@ public class AdBlockTests
     [Fact]
     public void Domain_option_takes_exclusions_and_entities()
     {
-        var e = Engine("ads.js$domain=foo.com|~bar.foo.com", "pop.js$domain=example.*", "track.js$domain=~good.com");
+        var e = Engine("ads.js$domain=foo.com|~bar.foo.com", "pop.js$domain=example.*", "track.js$domain=~good.com",
+            "only.js$domain=/^foo\\./");   // a regex site isn't matched, but it keeps the rule off other sites
         Assert.True(Blocks(e, "https://cdn.net/ads.js", "https://www.foo.com/"));
         Assert.False(Blocks(e, "https://cdn.net/ads.js", "https://bar.foo.com/"));
         Assert.False(Blocks(e, "https://cdn.net/ads.js", "https://other.com/"));
@@ -57,6 +58,7 @@ public class AdBlockTests
         Assert.False(Blocks(e, "https://cdn.net/pop.js", "https://example.com.evil.net/"));
         Assert.True(Blocks(e, "https://cdn.net/track.js", "https://any.org/"));
         Assert.False(Blocks(e, "https://cdn.net/track.js", "https://shop.good.com/"));
+        Assert.False(Blocks(e, "https://cdn.net/only.js", "https://other.com/"));
     }
 
     [Fact]

@@ -46,6 +46,18 @@ public class VaultTests : FreshVault
     }
 
     [Fact]
+    public void The_secret_answer_opens_the_key_after_a_new_passphrase()
+    {
+        Vault.TurnOnVault(Pass);
+        var key = Vault.DataKey;
+        Vault.SetAnswers("First pet?", "  Blue   Cat ");
+        Assert.True(Vault.ChangeVault(Pass, "a whole new passphrase", out _));
+        Vault.Load();
+        Assert.Null(Vault.UnwrapWithAnswer(Vault.CurrentWraps!, "blue dog"));
+        Assert.Equal(key, Vault.UnwrapWithAnswer(Vault.CurrentWraps!, "BLUE cat"));
+    }
+
+    [Fact]
     public void The_recovery_code_unlocks_and_resets_the_passphrase()
     {
         var code = Vault.TurnOnVault(Pass);

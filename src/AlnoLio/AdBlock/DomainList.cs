@@ -18,8 +18,10 @@ internal sealed class DomainList
             var name = raw.Trim().ToLowerInvariant();
             bool exclude = name.StartsWith('~');
             if (exclude) name = name[1..].Trim();
-            // uBO's /regex/ entries are not supported: they name nothing here.
-            if (name.Length == 0 || name.StartsWith('/')) continue;
+            // uBO's /regex/ entries are not supported: they name nothing here,
+            // but an included one still keeps the rule off every other site.
+            if (name.StartsWith('/')) { d.HasInclude |= !exclude; continue; }
+            if (name.Length == 0) continue;
             d._entries.Add((name, exclude));
             d.HasInclude |= !exclude;
         }

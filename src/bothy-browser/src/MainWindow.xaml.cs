@@ -113,6 +113,13 @@ public partial class MainWindow : Window
                     byte[]? fromCode = Vault.UnwrapKey(wraps.rec, Vault.NormaliseCode(code));
                     if (fromCode is not null) return fromCode;
                 }
+                // No recovery code to hand: the secret question, if one was set, is the last way in.
+                else if (wraps.q is { } q && Ui.Ask(this, "Sync", "Answer your secret question instead:\n\n" + q, "", true) is { } answer)
+                {
+                    if (Vault.UnwrapWithAnswer(wraps, answer) is { } fromAnswer) return fromAnswer;
+                    WpfMessageBox.Show(this, "That answer doesn't open your synced copy.", "Sync");
+                    continue;
+                }
                 WpfMessageBox.Show(this, "That recovery code doesn't open your synced copy.", "Sync");
             }
         }

@@ -202,6 +202,7 @@ public partial class MainWindow : Window
         AddMessengerSettings(stack);
         stack.Children.Add(Tick("Show M-Way Radio (radio and sat nav) in the side strip",
             S.MWayIcon, v => { S.MWayIcon = v; foreach (var mw in _windows) mw.BuildSideStrip(); }));
+        stack.Children.Add(Tick("Let the M-Way sat nav see where I am", S.MWayLocation, v => S.MWayLocation = v));
 
         AddAutofillSettings(stack);
         AddContainerSettings(stack);
