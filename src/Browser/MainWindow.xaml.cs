@@ -137,8 +137,12 @@ public partial class MainWindow : Window
             if (e.Source.StartsWith(MainWindow.StartUrl))
                 _ = (Host ?? this).OnChatsMessageAsync(e.TryGetWebMessageAsString());
         };
+        // The page has to be listening before ShowChatsAsync posts the chat to open.
+        var loaded = new TaskCompletionSource();
+        core.NavigationCompleted += (_, _) => loaded.TrySetResult();
         core.Navigate(MainWindow.StartUrl + "chats.html");
         _chatsView = w;
+        await loaded.Task;
     }
 
     async Task ShowChatsAsync(string? openConv = null)

@@ -4,7 +4,7 @@
   if (window.__ptPip) return;
   window.__ptPip = true;
   const post = on => { try { window.chrome.webview.postMessage({ t: 'pt-pip', on }); } catch (e) {} };
-  // Only the top page talks to the browser; PiP in a frame is still seen here as the frame's element.
+  // Only the top page talks to the browser, so a video in PiP inside a frame goes unreported.
   if (window.top === window) {
     document.addEventListener('enterpictureinpicture', () => post(true), true);
     document.addEventListener('leavepictureinpicture', () => post(false), true);
