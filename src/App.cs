@@ -12,6 +12,8 @@ public class App : Application
     public static void Main(string[] args)
     {
         Profile.Init(args);
+        // A restart (--after) waits for the old copy to go, so Setup can put a downloaded update in.
+        AlnoLio.MainWindow.WaitForPreviousCopy();
         // Before the mutex: Setup's own "is Bothy open?" test would otherwise see this copy.
         if (Setup.HandleStartup(args)) return;
         var links = AlnoLio.MainWindow.LinksFrom(args);

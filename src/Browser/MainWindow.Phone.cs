@@ -121,7 +121,7 @@ public partial class MainWindow
     void StartContacts()
     {
         RefreshContacts();
-        Vault.Changed += () =>
+        Action changed = () =>
         {
             void Again()
             {
@@ -131,6 +131,8 @@ public partial class MainWindow
             }
             if (UiThread.CheckAccess()) Again(); else UiThread.BeginInvoke(new Action(Again));
         };
+        Vault.Changed += changed;
+        Vault.Opened += changed;   // unlocking the vault opens its contacts too
     }
 
     void RefreshContacts()

@@ -141,6 +141,7 @@ public partial class MainWindow : Window
     private void ShowPhone(bool ringing = false, bool here = false)
     {
         if (_phoneGrid is null || _phoneWin is null) return;
+        if (ringing || here) ShowPhoneTab(null);   // a call or "My phone" shows the phone page, not Chats
         if (_phonePopped)
         {
             if (!_phoneWin.IsVisible) _phoneWin.Show();

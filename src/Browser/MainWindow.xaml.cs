@@ -162,13 +162,13 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Switch the phone page to one of its tabs, hiding Chats.</summary>
-    void ShowPhoneTab(string tab)
+    void ShowPhoneTab(string? tab)
     {
         if (_chatsView != null) _chatsView.Visibility = Visibility.Collapsed;
         if (_phoneView != null)
         {
             _phoneView.Visibility = Visibility.Visible;
-            _phoneView.CoreWebView2?.ExecuteScriptAsync("window.ptTab && window.ptTab(" + JsonSerializer.Serialize(tab) + ")");
+            if (tab != null) _phoneView.CoreWebView2?.ExecuteScriptAsync("window.ptTab && window.ptTab(" + JsonSerializer.Serialize(tab) + ")");
         }
         _chatsShown = false;
         _openConv = null;

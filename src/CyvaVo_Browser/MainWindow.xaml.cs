@@ -96,7 +96,7 @@ public partial class MainWindow : Window
     {
         string dataDir = DataDir;
         await Task.Run(() => WaitForPreviousCopy());
-        string args = await Task.Run(() => StartVpn());
+        string args = await Task.Run(() => StartVpn()) + $" --remote-debugging-port={ControlPort}";   // the assistant's control port
         var options = new CoreWebView2EnvironmentOptions { AdditionalBrowserArguments = args.Trim() };
         return await CoreWebView2Environment.CreateAsync(null, dataDir, options);
     }
@@ -411,7 +411,7 @@ public partial class MainWindow : Window
         if (tab.TitleText != null)
             tab.TitleText.Text = (tab.IsPrivate && !IsPrivateWindow ? "Private: " : "") +
                                  (string.IsNullOrWhiteSpace(title) ? "New tab" : title);
-        if (tab.Header != null) tab.Header.ToolTip = title;
+        if (tab.Header != null) tab.Header.ToolTip = ContainerById(tab.ContainerId) is { } inf ? $"Container: {inf.Name}\n{title}" : title;
         LayoutTitleChanged(tab);
         string appName = IsPrivateWindow ? "Bothy (Private)" : "Bothy";
         if (tab == _active)

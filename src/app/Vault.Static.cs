@@ -28,6 +28,8 @@ public static class Vault
     public static bool Locked => HasVaultPassword && DataKey is null;
     public static bool HasAnswers => CurrentWraps?.ans is not null;
     public static event Action? Changed;
+    /// <summary>Raised when an unlock opens the sealed data.</summary>
+    public static event Action? Opened;
 
     public static void Load()
     {
@@ -211,6 +213,7 @@ public static class Vault
             var box = ReadBox();
             Data = JsonSerializer.Deserialize<VaultData>(Open(key, box.nonce, box.tag, box.ct)!);
             DataKey = key;
+            Opened?.Invoke();
         }
         return true;
     }

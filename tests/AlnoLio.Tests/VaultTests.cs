@@ -35,6 +35,9 @@ public class VaultTests : FreshVault
         Assert.DoesNotContain("pw1", File.ReadAllText(Path.Combine(Profile.DataDir, "vault.json")));
 
         Vault.Load();
+        int opened = 0;
+        Action count = () => opened++;   // the phone reads the contacts again on it
+        Vault.Opened += count;
         Assert.True(Vault.Locked);
         Assert.Null(Vault.Data);
         Assert.Empty(Vault.For("https://a.example"));
@@ -43,6 +46,8 @@ public class VaultTests : FreshVault
         Assert.True(Vault.Unlock(Pass));
         Assert.Equal("pw1", Vault.For("https://a.example")[0].Password);
         Assert.True(Vault.Unlock(Pass));   // asked again before showing passwords
+        Vault.Opened -= count;
+        Assert.Equal(1, opened);
     }
 
     [Fact]

@@ -263,7 +263,7 @@ namespace AlnoLio
 			Application.Current.Shutdown();
 		}
 
-		private static void WaitForPreviousCopy()
+		internal static void WaitForPreviousCopy()
 		{
 			string[] args = Environment.GetCommandLineArgs();
 			int i = Array.IndexOf(args, "--after");

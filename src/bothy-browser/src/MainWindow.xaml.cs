@@ -419,6 +419,19 @@ public partial class MainWindow : Window
                 move.Items.Add(Mi(w.WindowName(), () => MoveTab(tab, w), true));
             menu.Items.Add(move);
         }
+        if (S.Containers.Count > 0 && !tab.IsPrivate)   // containers live in the disk profile
+        {
+            string url = tab.View.CoreWebView2?.Source ?? "", site = AdSiteKey(url);
+            var inContainer = new MenuItem { Header = "Container" };
+            foreach (var c in S.Containers)
+            {
+                var one = new MenuItem { Header = c.Name };
+                one.Items.Add(Mi("Open this page in it", () => _ = NewTabAsync($"container:{c.Id}:{url}"), url.StartsWith("http")));
+                one.Items.Add(Mi($"Always open {(site.Length > 0 ? site : "this site")} in it", () => { S.ContainerSites[site] = c.Id; S.Save(); }, site.Length > 0));
+                inContainer.Items.Add(one);
+            }
+            menu.Items.Add(inContainer);
+        }
         menu.Items.Add(new Separator());
         menu.Items.Add(RefreshMenu(tab));
         menu.Items.Add(new Separator());

@@ -231,7 +231,7 @@ public partial class MainWindow : Window
         _ = FillCamerasAsync(camBox);
         camBox.SelectionChanged += (_, _) =>
         {
-            if (camBox.SelectedItem is ComboBoxItem { Tag: string name })
+            if (camBox.SelectedItem is ComboBoxItem { Tag: string name } && name != S.Camera)   // not the saved one put back on opening
             {
                 S.Camera = name;
                 S.Save();
@@ -250,7 +250,7 @@ public partial class MainWindow : Window
         _ = FillMicsAsync(micBox);
         micBox.SelectionChanged += (_, _) =>
         {
-            if (micBox.SelectedItem is ComboBoxItem { Tag: string name })
+            if (micBox.SelectedItem is ComboBoxItem { Tag: string name } && name != S.Microphone)
             {
                 S.Microphone = name;
                 S.Save();
@@ -356,7 +356,7 @@ public partial class MainWindow : Window
                                  "computer are wrapped with it, so somebody who found the file can't read them. You'll be " +
                                  "asked for the passphrase once each time the browser opens.";
                 vaultRow.Children.Clear();
-                vaultRow.Children.Add(Ui.Btn("Choose a passphrase", () => SetVaultPassword(w, null)));
+                vaultRow.Children.Add(Ui.Btn("Choose a passphrase", () => { SetVaultPassword(w, null); RefreshVault(); }));
             }
         }
         RefreshVault();
