@@ -64,7 +64,7 @@ public partial class MainWindow
         {
             S.LeakedLogins.Add(LeakKey(saved));
             S.Save();
-            UpdateLeakDot();
+            foreach (var w in _windows) w.UpdateLeakDot();
         }
         ShowBar(tab, "pw", $"Saved. Warning: this password has appeared in {breaches:N0} data breach(es). " +
                            "Anyone could guess it - please change it on this site soon.",
@@ -123,7 +123,7 @@ public partial class MainWindow
                     var panel = Ui.Row(
                         Ui.Btn("Show", () => { shown[l] = DateTime.UtcNow.AddSeconds(S.PasswordAutohideSeconds); Reload(); }),
                         Ui.Btn("Copy", () => { ClipboardIo.SetSecret(l.Password); status.Text = $"Copied - will clear from your clipboard in {S.ClipboardClearSeconds} s"; }),
-                        Ui.Btn("Edit", () => OpenEditLogin(w, site2.Origin, l, status), Ui.Accent),
+                        Ui.Btn("Edit", () => { OpenEditLogin(w, site2.Origin, l, status); Reload(); }, Ui.Accent),
                         Ui.Btn("Delete", () => { if (MessageBox.Show(w, "Delete the login for " + l.Host + (l.Username.Length > 0 ? " (" + l.Username + ")" : "") + "?",
                             "Passwords", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return; Vault.Remove(site2.Origin, l); Reload(); }, Ui.Warn));
                     rows.Children.Add(Ui.Entry(l.Username.Length > 0 ? l.Username : l.Host, panel, pw));

@@ -132,7 +132,8 @@ public partial class MainWindow
         (() => {
           if (window !== window.top) return;
           const words = __WORDS__;
-          const aboutCookies = b => { for (let e = b, i = 0; e && i < 8; e = e.parentElement, i++) if (/cookie|consent|privacy/i.test(e.textContent || '')) return true; return false; };
+          // The banner itself: never <body> or <html>, and no longer than a banner's text (a whole page's mentions "Privacy" somewhere).
+          const aboutCookies = b => { for (let e = b, i = 0; e && e !== document.body && e !== document.documentElement && i < 8; e = e.parentElement, i++) { const t = e.textContent || ''; if (t.length < 2000 && /cookie|consent|privacy/i.test(t)) return true; } return false; };
           const tryAnswer = () => {
             for (const b of document.querySelectorAll('button, [role=button], a, input[type=button], input[type=submit]')) {
               const t = (b.innerText || b.value || '').trim().toLowerCase();

@@ -45,8 +45,7 @@ public partial class MainWindow
                 Vault.Remove(origin, l);
             }
             Vault.Put(origin, u, p);
-            status.Text = renamed ? "Saved. The list shows the new username when you next open it or search."
-                : "Saved the new password for " + l.Host + ".";
+            status.Text = renamed ? "Saved the new username for " + l.Host + "." : "Saved the new password for " + l.Host + ".";
             w.Close();
         });
         save.IsDefault = true;

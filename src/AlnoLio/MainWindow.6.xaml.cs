@@ -309,6 +309,7 @@ public partial class MainWindow
             owner.SetUpVpnButtonHere();
             owner.DrawBookmarksBarHere();
             owner.UpdateCallsBadgeHere();
+            owner.UpdateLeakDot();
             if (!first)
             {
                 List<BrowserTab> opened = new List<BrowserTab>();

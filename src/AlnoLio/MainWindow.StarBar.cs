@@ -120,16 +120,19 @@ public partial class MainWindow : Window
         var html = File.ReadAllText(path);
         var list = new List<Bookmark>();
         var folder = "";
+        var around = new Stack<string>();   // the folders a folder sits in, back to at its </DL>
         foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(html,
-            @"<H3[^>]*>(.*?)</H3>|<A\s[^>]*HREF=""([^""]+)""[^>]*>(.*?)</A>",
+            @"<H3[^>]*>(.*?)</H3>|<A\s[^>]*HREF=""([^""]+)""[^>]*>(.*?)</A>|</DL>",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline))
         {
             if (m.Groups[1].Success)
             {
+                around.Push(folder);
                 folder = System.Net.WebUtility.HtmlDecode(m.Groups[1].Value.Trim());
                 if (System.Text.RegularExpressions.Regex.IsMatch(folder, @"^(bookmarks bar|favorites bar|bookmarks toolbar)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                     folder = "";
             }
+            else if (!m.Groups[2].Success) { if (around.Count > 0) folder = around.Pop(); }
             else
             {
                 list.Add(new Bookmark { Url = System.Net.WebUtility.HtmlDecode(m.Groups[2].Value), Title = System.Net.WebUtility.HtmlDecode(m.Groups[3].Value.Trim()), Folder = folder });
@@ -373,14 +376,7 @@ public partial class MainWindow : Window
             })));
         sp.Children.Add(status);
         sp.Children.Add(Ui.Row(
-            Ui.Btn("Check all my saved passwords now", async () =>
-            {
-                status.Text = "Checking…";
-                var n = await WeeklyLeakCheckAsync(now: true);
-                status.Text = n < 0 ? "Could not check right now. Try again soon." :
-                    n == 0 ? "No saved passwords found in known data leaks. Good." :
-                    $"{n} of your saved passwords appear in known data leaks. See 'Saved passwords' for the ones to change.";
-            })));
+            Ui.Btn("Check all my saved passwords now", () => { _ = CheckAllAsync(status); })));   // unlocks first
     }
 
     // ---- calendar panel (needs a signed-in account) ----

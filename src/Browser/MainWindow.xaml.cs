@@ -428,6 +428,7 @@ public partial class MainWindow : Window
             if (existing.Any(h => h.Name.Equals(c.Name, StringComparison.CurrentCultureIgnoreCase)
                                   && h.Mobile == c.Mobile && h.Home == c.Home)) continue;
             SaveContact(c);
+            existing.Add(c);   // listed twice in the file: added once
             added++;
         }
         return added;

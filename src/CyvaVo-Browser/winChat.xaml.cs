@@ -189,6 +189,7 @@ public partial class MainWindow
             {
 	                var chosen = m.TryGetProperty("convs", out var cv2) ? cv2.EnumerateArray().Select(x => x.GetString() ?? "").Take(5).ToList() : new List<string>();
 	                var tag = fwd.Fw + 1;   // a forward of a forward gets a larger count
+	                int sent = 0;
 	                foreach (var tid in chosen)
 	                {
 	                    var to = Chats().Convs.FirstOrDefault(x => x.Id == tid && !x.Blocked && !x.Left && !x.Invited && x.Phone.Length == 0);
@@ -196,7 +197,7 @@ public partial class MainWindow
 	                    if (fwd.Media is { } am)
 	                    {
 	                        var mbytes = OpenMedia(fwd);
-	                        if (mbytes is not null) await SendFileAsync(to, am.Name, mbytes, am.Kind, am.Words, am.Seconds, am.Caption, tag);
+	                        if (mbytes is not null) { await SendFileAsync(to, am.Name, mbytes, am.Kind, am.Words, am.Seconds, am.Caption, tag); sent++; }
 	                        continue;
 	                    }
 	                    var loc = new ChatMsg { Id = "local-" + Guid.NewGuid().ToString("N"), Mine = true, Text = fwd.Text, At = DateTime.Now, Tick = "sending", Fw = tag };
@@ -204,8 +205,9 @@ public partial class MainWindow
 	                    SaveChats();
 	                    PushChats();
 	                    await SendPayloadAsync(to, loc, JsonSerializer.Serialize(new { t = fwd.Text, fw = tag }), "text");
+	                    sent++;
 	                }
-	                PushChatsNote($"Forwarded to {chosen.Count} chat{(chosen.Count == 1 ? "" : "s")}.");
+	                PushChatsNote($"Forwarded to {sent} chat{(sent == 1 ? "" : "s")}.");
                 break;
             }
 

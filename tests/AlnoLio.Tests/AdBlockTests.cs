@@ -21,7 +21,8 @@ public class AdBlockTests
     [Fact]
     public void Patterns_block_what_they_name_and_nothing_else()
     {
-        var e = Engine("||doubleclick.net^", "/banner/*/ad.", @"/\/ad[0-9]+\.js/", "||img.site.com^$image", "||form.com^$method=post");
+        var e = Engine("||doubleclick.net^", "/banner/*/ad.", @"/\/ad[0-9]+\.js/", "||img.site.com^$image", "||form.com^$method=post",
+            "/promo/banner-$image", "/adframe.$domain=news.test", "/ads/*$script,third-party");
         var v = e.Match("https://ads.g.doubleclick.net/pixel", "https://news.com/", ReqType.Image);
         Assert.True(v.Block);
         Assert.Equal("||doubleclick.net^", v.Filter);
@@ -34,6 +35,13 @@ public class AdBlockTests
         Assert.True(Blocks(e, "https://form.com/send", "https://news.com/", ReqType.Xhr, "POST"));
         Assert.False(Blocks(e, "https://form.com/send", "https://news.com/", ReqType.Xhr, "GET"));
         Assert.Same(Verdict.Allow, e.Match("about:blank", "https://news.com/", ReqType.Script));
+        // A rule that begins with "/" but is no whole /regex/ still takes its options.
+        Assert.True(Blocks(e, "https://cdn.com/promo/banner-1.png", "https://news.com/", ReqType.Image));
+        Assert.False(Blocks(e, "https://cdn.com/promo/banner-1.js", "https://news.com/"));
+        Assert.True(Blocks(e, "https://cdn.com/adframe.js", "https://news.test/"));
+        Assert.False(Blocks(e, "https://cdn.com/adframe.js", "https://other.test/"));
+        Assert.True(Blocks(e, "https://cdn.com/ads/x.js", "https://news.com/"));
+        Assert.False(Blocks(e, "https://news.com/ads/x.js", "https://news.com/"));
     }
 
     [Fact]

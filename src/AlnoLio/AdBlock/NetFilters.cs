@@ -23,7 +23,7 @@ public sealed partial class FilterEngine
         while (i >= 0)
         {
             var tail = body[(i + 1)..];
-            if (OptionsShape.IsMatch(tail) && !(body[..i].StartsWith('/') && body[..i].Length > 1 && !body[..i].EndsWith('/')))
+            if (OptionsShape.IsMatch(tail) && !(body[..i].StartsWith('/') && body[..i].Length > 1 && !body[..i].EndsWith('/') && body.EndsWith('/')))
             { optStr = tail; body = body[..i]; break; }
             i = i > 0 ? body.LastIndexOf('$', i - 1) : -1;
         }
