@@ -72,15 +72,9 @@ public partial class MainWindow
 
     // ---- links from another copy ----
 
-    /// <summary>A link handed over from another start: it opens in a normal window, which comes to
-    /// the front so the person sees it. fresh = a new tab; otherwise the tab showing goes there.</summary>
-    async Task LoadOnNextSight(string url, bool fresh)
-    {
-        var w = IsPrivateWindow || !IsOpen ? await NormalWindowAsync() : this;
-        w.BringForward();
-        if (!fresh && w._active?.View.CoreWebView2 is { } core) core.Navigate(url);
-        else await w.NewTabAsync(url);
-    }
+    /// <summary>A link handed over from another start: it opens in a new tab of a normal window, which
+    /// comes to the front so the person sees it (the callers always ask for a fresh tab).</summary>
+    async Task LoadOnNextSight(string url, bool fresh) => (await NewNormalTabAsync(url)).Win.BringForward();
 
     /// <summary>Links from the pipe (the older listener): as the newer one does, each in a fresh tab,
     /// and none just brings the browser forward.</summary>

@@ -217,12 +217,7 @@ public partial class MainWindow : Window
         if (_mwayTester == tester) return;
         _mwayTester = tester;
         // Drop a cached side page and build it again the next time it's opened.
-        if (_sidePages.Remove("mway", out var sp))
-        {
-            foreach (var w in _windows) if (w._sideOpen == "mway") w.CloseSidePage();
-            if (sp.View.Parent is Panel p) p.Children.Remove(sp.View);
-            sp.View.Dispose();
-        }
+        DropSidePage("mway");
     }
 
     void DrawMWayTabs()

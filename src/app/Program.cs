@@ -11,7 +11,7 @@ static partial class Ui {
 
   public static Button Btn(string text, Action click, string? tip = null, bool enabled = true, string? copyLabel = null) {
     var b = new Button { Content = text, Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 6, 0), ToolTip = tip, IsEnabled = enabled };
-    b.Click += (_, _) => { click(); if (copyLabel != null) Flash(b, copyLabel, text); };
+    b.Click += (_, _) => click();
     return b;
   }
 

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Threading;
 
 namespace AlnoLio;
 
@@ -17,14 +16,6 @@ static partial class Ui {
     b.Foreground = look == Look.Accent ? Brushes.White : look == Look.Warn ? Brushes.DarkOrange : Brushes.Firebrick;
     if (look == Look.Accent) b.Background = Navy;
     return b;
-  }
-
-  // After a click the button says copyLabel (e.g. "Copied") for two seconds, then its own text again.
-  static void Flash(Button b, string label, string text) {
-    b.Content = label;
-    var t = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
-    t.Tick += (_, _) => { t.Stop(); b.Content = text; };
-    t.Start();
   }
 
   public static void Good(Window owner, string text, string title) =>
@@ -50,18 +41,6 @@ static partial class Ui {
     var owner = Application.Current.Windows.OfType<Window>().FirstOrDefault(x => x.IsActive) ?? Application.Current.MainWindow;
     answer = Ask(owner, title, question, start);
     return answer != null;
-  }
-
-  // One saved item: its name and summary on the left, its buttons on the right.
-  public static UIElement Box(string title, string summary, UIElement buttons) {
-    var row = new DockPanel { Margin = new Thickness(0, 3, 0, 3) };
-    DockPanel.SetDock(buttons, Dock.Right);
-    row.Children.Add(buttons);
-    var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-    text.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.SemiBold });
-    text.Children.Add(new TextBlock { Text = summary, Foreground = Muted, TextTrimming = TextTrimming.CharacterEllipsis });
-    row.Children.Add(text);
-    return row;
   }
 
   public static TextBlock TextBlock(string text) =>

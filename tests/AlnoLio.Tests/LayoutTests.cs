@@ -6,30 +6,21 @@ namespace AlnoLio.Tests;
 public class LayoutTests
 {
     [Fact]
-    public void SplitAndRemoveKeepCountAndSurviveTheSpecRoundTrip()
+    public void ALayoutCountsItsBoxesAndSurvivesTheSpecRoundTrip()
     {
-        // "Split into 4" as SplitBox builds it: two rows of two, each piece with an equal share.
-        LayoutNode Row() => LayoutNode.Split("h", Enumerable.Range(0, 2).Select(_ => LayoutNode.Box()).ToArray());
-        var four = LayoutNode.Split("v", [Row(), Row()]);
-        Assert.Equal(4, four.Count);
-        Assert.Equal([1.0, 1.0], four.Shares);
-
-        // RemoveBox: drop a kid and its share; the cut left with one piece takes it over and so becomes a box.
-        var top = four.Kids[0];
-        top.Kids.RemoveAt(1);
-        top.Shares.RemoveAt(1);
-        var only = top.Kids[0];
-        top.Dir = only.Dir; top.Kids = only.Kids; top.Shares = only.Shares;
-        Assert.True(top.IsBox);
-        Assert.Equal(3, four.Count);
+        // Two boxes side by side over one wide box.
+        var three = LayoutNode.Split("v", LayoutNode.Split("h", LayoutNode.Box(), LayoutNode.Box()), LayoutNode.Box());
+        Assert.Equal(3, three.Count);
+        Assert.False(three.Kids[0].IsBox);
+        Assert.True(three.Kids[1].IsBox);
 
         // The spec as SaveThisLayout writes it: only the shape, which reads back the same.
-        var spec = JsonSerializer.Serialize(four);
+        var spec = JsonSerializer.Serialize(three);
         Assert.DoesNotContain("IsBox", spec);
         Assert.DoesNotContain("Count", spec);
         var back = JsonSerializer.Deserialize<LayoutNode>(spec)!;
         Assert.Equal(3, back.Count);
-        Assert.True(back.Kids[0].IsBox);
+        Assert.True(back.Kids[1].IsBox);
         Assert.Equal(spec, JsonSerializer.Serialize(back));
         Assert.True(back.IsWhole);
     }

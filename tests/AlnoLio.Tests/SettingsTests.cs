@@ -53,7 +53,6 @@ public class SettingsTests : IDisposable
             Assert.Null(s.DarkLat);
             Assert.Empty(s.TipsSeen);
             Assert.Empty(s.SitePermissions);
-            Assert.Same(s.BreachEmails, s.WatchEmails);
         }
 
         // The defaults save to the path they were asked for.

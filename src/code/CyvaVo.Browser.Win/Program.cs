@@ -466,15 +466,14 @@ public partial class MainWindow
             list.Children.Add(Ui.Note("Forms offer to fill these in, so a second address is one click away."));
             foreach (var p in Profiles)
             {
-                var row = Ui.Row(Ui.Btn("Edit…", () => EditProfile(w, p, Rebuild)), Ui.Btn("Delete", () =>
+                list.Children.Add(SavedRow($"{p.Label}", Summary(p), () => EditProfile(w, p, Rebuild), () =>
                 {
                     Vault.Data!.Profiles.Remove(p);
                     Vault.Data.ProfilesGone.Add(new Gone { Key = p.Id, At = DateTime.Now });   // else sync brings it back
                     Vault.Save();
                     SyncSoon();
                     Rebuild();
-                }, Ui.Danger));
-                list.Children.Add(Ui.Box($"{p.Label}", Summary(p), row));
+                }));
             }
             list.Children.Add(Ui.Row(Ui.Btn("＋ Add a set of details", () => EditProfile(w, null, Rebuild))));
 
@@ -482,15 +481,14 @@ public partial class MainWindow
             list.Children.Add(Ui.Note("Kept encrypted in your vault. Only the last four digits are ever shown. Before one fills in, you're asked to check it's you – and the 3-digit security code is never saved, so you type it in the form yourself."));
             foreach (var c in Cards)
             {
-                var row = Ui.Row(Ui.Btn("Edit…", () => EditCard(w, c, Rebuild)), Ui.Btn("Delete", () =>
+                list.Children.Add(SavedRow("💳 " + (c.Label.Length > 0 ? c.Label : "Card"), Summary(c), () => EditCard(w, c, Rebuild), () =>
                 {
                     Vault.Data!.Cards.Remove(c);
                     Vault.Data.CardsGone.Add(new Gone { Key = c.Id, At = DateTime.Now });
                     Vault.Save();
                     SyncSoon();
                     Rebuild();
-                }, Ui.Danger));
-                list.Children.Add(Ui.Box("💳 " + (c.Label.Length > 0 ? c.Label : "Card"), Summary(c), row));
+                }));
             }
             list.Children.Add(Ui.Row(Ui.Btn("＋ Add a card", () => EditCard(w, null, Rebuild))));
         }
