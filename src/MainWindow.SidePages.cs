@@ -143,7 +143,7 @@ public partial class MainWindow
         _sideOpen = null;
     }
 
-    /// <summary>Makes a strip entry's page (hidden until opened) in this window's side panel; null when the entry has gone.</summary>
+    /// <summary>Makes a strip entry's page (hidden until opened) in this window's side panel; null when the entry has gone or its page couldn't be made.</summary>
     async Task<SidePage?> MakeSidePageAsync(string key)
     {
         string url;
@@ -173,7 +173,7 @@ public partial class MainWindow
             core.DocumentTitleChanged += (_, _) => OnSidePageTitle(page, core.DocumentTitle ?? "");
             core.Navigate(url);
         }
-        catch (Exception ex) { LogError("Side page " + key + ": " + ex.Message); }
+        catch (Exception ex) { LogError("Side page " + key + ": " + ex.Message); DropSidePage(key); return null; }   // made afresh next time
         return page;
     }
 

@@ -224,7 +224,7 @@ namespace AlnoLio
             else if (kind == "pw-generated")
             {
                 // A password was filled in: remember it so Bothy can save it when the sign-up succeeds
-                tab.GeneratedPw = msg.TryGetProperty("p", out var p) ? p.GetString() : null;
+                tab.GeneratedPw = msg.TryGetProperty("p", out var p) && p.ValueKind == System.Text.Json.JsonValueKind.String ? p.GetString() : null;
                 ShowBar(tab, "pw", "Strong password filled in. When you finish signing up, it's saved to your passwords.");
             }
             else if (kind == "pw-genrules") AskPwRules(tab); // a site that refuses this password: ask its rules

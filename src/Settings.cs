@@ -82,6 +82,7 @@ internal sealed class Settings
     public string Microphone { get; set; } = "";
     public bool OfferPhoneForFiles { get; set; } = true;
     public bool PhoneMirror { get; set; }   // listens on the network, so only when asked
+    public bool AssistantPort { get; set; }   // lets a local program drive the tabs, so only when asked
     public bool PipAuto { get; set; }
     public string VoicemailKeep { get; set; } = "forever";   // "heard" | "30" | "90" | "365" | "forever"
 

@@ -360,7 +360,7 @@ public partial class MainWindow : Window
         if (origin == null) return;
         JsonElement msg;
         try { msg = JsonDocument.Parse(e.WebMessageAsJson).RootElement; } catch { return; }
-        if (msg.ValueKind != JsonValueKind.Object || !msg.TryGetProperty("t", out var t)) return;
+        if (msg.ValueKind != JsonValueKind.Object || !msg.TryGetProperty("t", out var t) || t.ValueKind != JsonValueKind.String) return;
 
         if (t.ValueKind == JsonValueKind.String && t.GetString() == "pt-box") { BoxClicked(tab); return; }
 
@@ -395,8 +395,8 @@ public partial class MainWindow : Window
                 OnLoginForm(tab, origin, msg.TryGetProperty("hasNew", out var hasNew) && hasNew.ValueKind == JsonValueKind.True);
                 break;
             case "pw-submit":
-                var u = msg.TryGetProperty("u", out var un) ? un.GetString() ?? "" : "";
-                var p = msg.TryGetProperty("p", out var pw) ? pw.GetString() ?? "" : "";
+                var u = msg.TryGetProperty("u", out var un) && un.ValueKind == JsonValueKind.String ? un.GetString()! : "";
+                var p = msg.TryGetProperty("p", out var pw) && pw.ValueKind == JsonValueKind.String ? pw.GetString()! : "";
                 if (p.Length > 0 && p.Length < 500 && u.Length < 300) OnLoginSent(tab, origin, u, p);
                 break;
         }

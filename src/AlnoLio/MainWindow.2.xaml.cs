@@ -51,21 +51,25 @@ public partial class MainWindow : Window
 {
     /// <summary>Builds a split of n boxes in the given direction.</summary>
     private static LayoutNode Row(int n, string dir = "h") => LayoutNode.Split(dir, Enumerable.Range(0, n).Select(_ => LayoutNode.Box()).ToArray());
-    /// <summary>All the user's saved layouts, or none if the file can't be read.</summary>
-    private static List<SavedLayout> MyLayouts()
+    /// <summary>All the user's saved layouts (none before the first is saved), or null if the file can't be read.</summary>
+    private static List<SavedLayout>? MyLayouts()
     {
+        if (!File.Exists(MyLayoutsFile)) return new();
         try { return JsonSerializer.Deserialize<List<SavedLayout>>(File.ReadAllText(MyLayoutsFile)) ?? new(); }
-        catch { return new(); }
+        catch { return null; }
     }
-    private static void SaveMyLayouts(List<SavedLayout> list)
+    /// <summary>False if the layouts couldn't be written.</summary>
+    private static bool SaveMyLayouts(List<SavedLayout> list)
     {
         try
         {
             Directory.CreateDirectory(DataDir);
             File.WriteAllText(MyLayoutsFile, JsonSerializer.Serialize(list));
+            return true;
         }
-        catch { }
+        catch { return false; }
     }
+    const string LayoutsNotStored = "Your layouts file couldn't be read or written just now, so nothing was changed. Try again in a moment.";
 
     /// <summary>Reads a saved layout shape; null if it can't be read or its count is over 16.</summary>
     private static LayoutNode? ParseLayout(string spec)
@@ -85,6 +89,7 @@ public partial class MainWindow : Window
         if (string.IsNullOrEmpty(name)) return;
         if (name.Length > 40) name = name[..40];
         var list = MyLayouts();
+        if (list is null) { MessageBox.Show(this, LayoutsNotStored, "Save this layout"); return; }
         if (list.Any(l => string.Equals(l.Name, name, StringComparison.OrdinalIgnoreCase))
             && MessageBox.Show(this, "You already have a layout called \"" + name + "\". Replace it with this one?",
                                "Save this layout", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
@@ -131,7 +136,7 @@ public partial class MainWindow : Window
             Tabs = tabs, Full = full,
             Programs = progs, Refresh = refresh
         });
-        SaveMyLayouts(list);
+        if (!SaveMyLayouts(list)) { MessageBox.Show(this, LayoutsNotStored, "Save this layout"); return; }
         if (_active is not null)
             ShowBar(_active, "layout-saved",
                 (keepPages
@@ -216,7 +221,7 @@ public partial class MainWindow : Window
         }
         menu.Items.Add(presets);
         menu.Items.Add(new Separator());
-        var mine = MyLayouts().Where(l => ParseLayout(l.Spec) is not null).ToList(); // Hide one whose shape can't be read.
+        var mine = (MyLayouts() ?? new()).Where(l => ParseLayout(l.Spec) is not null).ToList(); // Hide one whose shape can't be read.
         var header = new MenuItem { Header = mine.Count > 0 ? $"Your layouts ({mine.Count} of {MaxSavedLayouts})" : "You haven't saved a layout yet",
             IsEnabled = false, FontSize = 12 };
         menu.Items.Add(header);
@@ -255,7 +260,7 @@ public partial class MainWindow : Window
         foreach (var l in mine.OrderBy(x => x.Name, StringComparer.OrdinalIgnoreCase))
         {
             int tabs = l.Tabs?.Sum(x => x.Count) ?? 0;
-            bool pages = tabs > 0 && S.HistoryKeep != "close";
+            bool pages = tabs > 0 && S.HistoryKeep != "close" && !IsPrivateWindow;   // as ApplySavedLayoutAsync opens them
             int progs = l.Programs?.Count(x => x is not null) ?? 0;
             var parts = new List<string>();
             if (pages) parts.Add($"{tabs} tab{(tabs == 1 ? "" : "s")}");
@@ -276,13 +281,14 @@ public partial class MainWindow : Window
         if (string.IsNullOrEmpty(newName) || newName == name) return;
         if (newName.Length > 40) newName = newName[..40];
         var list = MyLayouts();
+        if (list is null) { MessageBox.Show(this, LayoutsNotStored, "Rename layout"); return; }
         if (list.Any(x => x.Name != name && string.Equals(x.Name, newName, StringComparison.OrdinalIgnoreCase)))
         {
             MessageBox.Show(this, "You already have a layout called \"" + newName + "\". Choose another name.", "Rename layout");
             return;
         }
         foreach (var x in list.Where(x => x.Name == name)) x.Name = newName;
-        SaveMyLayouts(list);
+        if (!SaveMyLayouts(list)) MessageBox.Show(this, LayoutsNotStored, "Rename layout");
     }
 
     private void DeleteMyLayout(string name)
@@ -290,8 +296,9 @@ public partial class MainWindow : Window
         if (MessageBox.Show(this, "Delete your layout \"" + name + "\"?", "Your layouts", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
             return;
         var list = MyLayouts();
+        if (list is null) { MessageBox.Show(this, LayoutsNotStored, "Your layouts"); return; }
         list.RemoveAll(x => x.Name == name);
-        SaveMyLayouts(list);
+        if (!SaveMyLayouts(list)) MessageBox.Show(this, LayoutsNotStored, "Your layouts");
     }
     /// <summary>Draws a small picture of a layout's boxes for the layout lists.</summary>
     private static FrameworkElement Preview(LayoutNode? node, double w, double h)

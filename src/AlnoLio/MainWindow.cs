@@ -70,6 +70,7 @@ public partial class MainWindow : Window
         var su = Calc(false);
         if (ru is double r && double.IsNaN(r)) return (date, date, "dark");      // never rises today
         if (ru is double ro && double.IsPositiveInfinity(ro)) return (date, date, "light");  // never sets
+        if (su is double so && !double.IsFinite(so)) return (date, date, double.IsNaN(so) ? "dark" : "light");   // so by evening
         utcDay = new DateTime(date.Year, date.Month, date.Day, 0, 0, 0, DateTimeKind.Utc);
         return (Local(ru!.Value), Local(su!.Value), null);
     }
@@ -238,8 +239,10 @@ public partial class MainWindow : Window
             else
                 times.Text = $"Today the sun comes up at {cache.rise:h:mm tt} and goes down at {cache.set:h:mm tt}. Toast uses these too.";
         }
+        bool picking = false;   // the list's pick is being written into the box
         townBox.TextChanged += (_, _) =>
         {
+            if (picking) return;
             // New pick, new place: work out dark all over again.
             cache = default;
             List<Town> suggestions;
@@ -265,7 +268,9 @@ public partial class MainWindow : Window
             SavePickedTown(t);
             picks.Visibility = Visibility.Collapsed;
             ShowTimes();
+            picking = true;
             townBox.Text = t.Name;
+            picking = false;
             townBox.CaretIndex = townBox.Text.Length;
             _ = ReapplyDarkAsync();
         };

@@ -194,7 +194,9 @@ public partial class MainWindow : Window
             version = typeof(MainWindow).Assembly.GetName().Version?.ToString(3), annoyances = S.AdAnnoyances, allowed = AdSiteAllowed(pageUrl) });
         try
         {
-            if ((await ReportHttp.PostAsync("https://api.aihelper.example/api/browser/adblock/report", new StringContent(body, Encoding.UTF8, "application/json"))).IsSuccessStatusCode)
+            using var content = new StringContent(body, Encoding.UTF8, "application/json");
+            using var res = await ReportHttp.PostAsync("https://api.aihelper.example/api/browser/adblock/report", content);
+            if (res.IsSuccessStatusCode)
             {
                 MessageBox.Show(this, "Thank you - we'll look at it.\n\nWhile you wait, you can untick \"Block adverts on this site\" in the 🛡 panel so the page works.", "This page is broken", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
@@ -338,7 +340,8 @@ public partial class MainWindow : Window
         try
         {
             using var res = await Http.SendAsync(req);
-            var json = JsonDocument.Parse(await res.Content.ReadAsStringAsync()).RootElement.Clone();
+            using var doc = JsonDocument.Parse(await res.Content.ReadAsStringAsync());
+            var json = doc.RootElement.Clone();
             if (json.TryGetProperty("left", out var left))
                 AiStatus.Text = $"{left.GetInt32()} AI answers left today.";
             if (json.TryGetProperty("error", out var err))

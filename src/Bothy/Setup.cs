@@ -179,8 +179,8 @@ internal static class Setup
         // it once this one has let go, along with the settings folder when that was asked for.
         var kept = "\"" + Folder + "\"" + (keepData ? " \"" + DataDir + "\"" : "");
         var cmd = "/c ping -n 4 127.0.0.1 >nul & for %d in (" + kept + ") do rmdir /s /q %d";
-        Process.Start(new ProcessStartInfo("cmd.exe", cmd) { CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = Path.GetTempPath() });
         MessageBox.Show("Bothy has been removed.", "Remove Bothy", MessageBoxButton.OK, MessageBoxImage.Information);
+        Process.Start(new ProcessStartInfo("cmd.exe", cmd) { CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = Path.GetTempPath() });
     }
 
     // ---------------------------------------------------------------- updates

@@ -60,7 +60,7 @@ public partial class MainWindow : Window
         => Dispatcher.BeginInvoke(() => OnCaption(who, text, final));
     private void OnStatus(string msg) => Dispatcher.BeginInvoke(() => CallStatus.Text = msg);
 
-    internal static string JsQ(string s) => System.Security.SecurityElement.Escape(s ?? "") ?? "";
+    internal static string JsQ(string s) => JavaScriptEncoder.Default.Encode(s ?? "");
 
     internal static string WQ(string s) => System.Security.SecurityElement.Escape(s ?? "") ?? "";
 

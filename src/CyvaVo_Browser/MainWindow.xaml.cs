@@ -96,7 +96,7 @@ public partial class MainWindow : Window
     {
         string dataDir = DataDir;
         await Task.Run(() => WaitForPreviousCopy());
-        string args = await Task.Run(() => StartVpn()) + $" --remote-debugging-port={ControlPort}";   // the assistant's control port
+        string args = await Task.Run(() => StartVpn()) + (S.AssistantPort ? $" --remote-debugging-port={ControlPort}" : "");   // the assistant's control port, when allowed
         var options = new CoreWebView2EnvironmentOptions { AdditionalBrowserArguments = args.Trim() };
         return await CoreWebView2Environment.CreateAsync(null, dataDir, options);
     }
@@ -244,7 +244,7 @@ public partial class MainWindow : Window
         {
             if (tab.Win.BlockPopup(tab, e)) return;  // off: the bar asks instead, nothing opens
             var deferral = e.GetDeferral();
-            var next = await tab.Win.NewTabAsync(null, tab.IsPrivate);
+            var next = await tab.Win.NewTabAsync(tab.ContainerId != null ? "container:" + tab.ContainerId + ":" : null, tab.IsPrivate);   // in the opener's container
             next.OpenedByPage = true;   // it is a popup — it may close itself (a login popup does)
             e.NewWindow = next.View.CoreWebView2;
             e.Handled = true;

@@ -22,7 +22,8 @@ public class AdBlockTests
     public void Patterns_block_what_they_name_and_nothing_else()
     {
         var e = Engine("||doubleclick.net^", "/banner/*/ad.", @"/\/ad[0-9]+\.js/", "||img.site.com^$image", "||form.com^$method=post",
-            "/promo/banner-$image", "/adframe.$domain=news.test", "/ads/*$script,third-party");
+            "/promo/banner-$image", "/adframe.$domain=news.test", "/ads/*$script,third-party",
+            "||beacon.test^$method=~get", @"/\/track-[0-9]{10,2000}\//");
         var v = e.Match("https://ads.g.doubleclick.net/pixel", "https://news.com/", ReqType.Image);
         Assert.True(v.Block);
         Assert.Equal("||doubleclick.net^", v.Filter);
@@ -34,6 +35,9 @@ public class AdBlockTests
         Assert.False(Blocks(e, "https://img.site.com/a.js", "https://news.com/"));
         Assert.True(Blocks(e, "https://form.com/send", "https://news.com/", ReqType.Xhr, "POST"));
         Assert.False(Blocks(e, "https://form.com/send", "https://news.com/", ReqType.Xhr, "GET"));
+        Assert.True(Blocks(e, "https://beacon.test/hit", "https://news.com/", ReqType.Xhr, "POST"));
+        Assert.False(Blocks(e, "https://beacon.test/hit", "https://news.com/", ReqType.Xhr, "GET"));
+        Assert.True(Blocks(e, "https://cdn.com/track-1234567890/x.gif", "https://news.com/", ReqType.Image));
         Assert.Same(Verdict.Allow, e.Match("about:blank", "https://news.com/", ReqType.Script));
         // A rule that begins with "/" but is no whole /regex/ still takes its options.
         Assert.True(Blocks(e, "https://cdn.com/promo/banner-1.png", "https://news.com/", ReqType.Image));

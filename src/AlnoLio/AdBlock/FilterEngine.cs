@@ -185,7 +185,7 @@ public sealed partial class FilterEngine
             if (s.StartsWith("#$#")) { len = 3; kind = '$'; return Head(l, i); }
             if (s.StartsWith("#@$#")) { len = 4; ex = true; kind = '$'; return Head(l, i); }
             if (s.StartsWith("#%#") || s.StartsWith("#@%#"))
-            { len = s.StartsWith("#%#") ? 3 : 4; kind = '%'; return Head(l, i); }
+            { len = s.StartsWith("#%#") ? 3 : 4; ex = len == 4; kind = '%'; return Head(l, i); }
         }
         return -1;
     }

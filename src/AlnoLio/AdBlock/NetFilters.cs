@@ -305,7 +305,11 @@ public sealed partial class FilterEngine
             if (c == ')') { paren--; Flush(); continue; }
             if (bracket > 0 || paren > 0) continue;
             if (c is '*' or '?' || c == '{')
-            { if (cur.Length > 0) cur.Length--; Flush(); continue; } // quantified char is optional
+            {   // quantified char is optional, and a {n,m} count is no literal
+                if (cur.Length > 0) cur.Length--; Flush();
+                if (c == '{') i = Math.Max(i, src.IndexOf('}', i));
+                continue;
+            }
             if (c is '$' or '+' or '.' or '^') { Flush(); continue; }
             if (char.IsLetterOrDigit(c) || c is '!' or '"' or '#' or '%' or '&' or '\'' or ',' or '-' or '/' or ':' or ';' or '=' or '@' or '_' or '~') cur.Append(c);
             else Flush();
@@ -500,7 +504,9 @@ public sealed partial class FilterEngine
         if ((f.Types & r.Type) == 0) return false;
         if (f.Party == 1 && r.ThirdParty) return false;
         if (f.Party == 3 && !r.ThirdParty) return false;
-        if (f.Method is not null && !f.Method.Split('|').Contains(r.Method)) return false;
+        var methods = f.Method?.Split('|');   // ~name: every method but that one
+        if (methods is not null && (methods.Contains("~" + r.Method)
+            || methods.Any(m => !m.StartsWith('~')) && !methods.Contains(r.Method))) return false;
         if (f.Domains is not null && !f.Domains.Matches(r.PageHost, Psl)) return false;
         if (f.To is not null && !f.To.Matches(r.Host, Psl)) return false;
         if (f.DenyAllow is not null)

@@ -287,11 +287,11 @@ public partial class MainWindow
             // The cursor is in a box that fills itself in.
             case "af-focus":
             {
-                var card = msg.TryGetProperty("kind", out var k) && k.GetString() == "card";
+                var card = msg.TryGetProperty("kind", out var k) && k.ToString() == "card";
                 var offers = new List<object>();
 
                 // A site that will want an email sometimes gets a disposable address of its own.
-                if (msg.TryGetProperty("field", out var field) && field.GetString() == "email" && S.HiddenMailOn
+                if (msg.TryGetProperty("field", out var field) && field.ToString() == "email" && S.HiddenMailOn
                     && Uri.TryCreate(tab.View.CoreWebView2?.Source, UriKind.Absolute, out var src) && src.Scheme == "https")
                     offers.Add(new { id = "hidden", label = "🛡 Use a hidden address for " + src.Host, sub = "Keeps your real email private. Its emails arrive in ✉ Hidden mail." });
 
@@ -310,14 +310,14 @@ public partial class MainWindow
             // They chose a hidden address, a set of details or a card.
             case "af-pick":
             {
-                var id = msg.TryGetProperty("id", out var i) ? i.GetString() : null;
+                var id = msg.TryGetProperty("id", out var i) && i.ValueKind == JsonValueKind.String ? i.GetString() : null;
                 if (id == "hidden")
                 {
                     UseHiddenAddressAsync(tab);
                     return;
                 }
                 if (!S.AutofillOn) return;
-                var isCard = msg.TryGetProperty("kind", out var pk) && pk.GetString() == "card";
+                var isCard = msg.TryGetProperty("kind", out var pk) && pk.ToString() == "card";
                 if (id == null) return;
                 _ = FillAsync(tab, id, isCard);
                 break;

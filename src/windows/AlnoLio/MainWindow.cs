@@ -142,8 +142,9 @@ public partial class MainWindow : Window
             {
                 S.SearchEngine = key;
                 S.Save();
-                if (S.HomePage == DefaultHomePage)
-                    foreach (BrowserTab tab in _tabs) tab.View.Source = new Uri(DefaultHomePage);
+                if (S.HomePage == DefaultHomePage)   // start pages show the new engine; other pages stay
+                    foreach (BrowserTab tab in _tabs)
+                        if (tab.View.CoreWebView2?.Source == DefaultHomePage) tab.View.CoreWebView2.Reload();
             }
         };
         stack.Children.Add(engineBox);
@@ -199,6 +200,8 @@ public partial class MainWindow : Window
         // Saved, and a restart offered: the page engine takes its DNS only when it starts.
         dnsBox.SelectionChanged += new qm { dnsBox = dnsBox, w = w, cyn = this }.OnSecureDnsChanged;
         stack.Children.Add(dnsBox);
+        stack.Children.Add(Tick("Let an assistant program on this PC (for example Claude) see and control my tabs (after a restart)",
+            S.AssistantPort, v => S.AssistantPort = v));
         AddMessengerSettings(stack);
         stack.Children.Add(Tick("Show M-Way Radio (radio and sat nav) in the side strip",
             S.MWayIcon, v => { S.MWayIcon = v; foreach (var mw in _windows) mw.BuildSideStrip(); }));
@@ -400,8 +403,10 @@ public partial class MainWindow : Window
     {
         var dpd = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(
             UIElement.VisibilityProperty, typeof(Border));
+        EventHandler side = (_, _) => LayoutSide();
         foreach (var p in SidePanelsInOrder)
-            dpd.AddValueChanged(p, (_, _) => LayoutSide());
+            dpd.AddValueChanged(p, side);
+        Closed += (_, _) => { foreach (var p in SidePanelsInOrder) dpd.RemoveValueChanged(p, side); };   // the descriptor would keep this window
         Closing += (_, e) => { if (!e.Cancel) { if (ReferenceEquals(_phoneGrid?.Parent, PhoneHost)) ParkPhone(); } };
         LayoutSide();
     }
