@@ -165,7 +165,9 @@ public partial class MainWindow
             "Import passwords");
         var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "Passwords file (*.csv)|*.csv" };
         if (dlg.ShowDialog(owner) != true) return;
-        string[] lines = System.IO.File.ReadAllLines(dlg.FileName);
+        string[] lines;
+        try { lines = System.IO.File.ReadAllLines(dlg.FileName); }
+        catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException) { MessageBox.Show(owner, "That file can't be read just now. If it's open in another program, close it there and try again.", "Import passwords"); return; }
         if (lines.Length < 2) return;
         var header = SplitCsv(lines[0]).Select(h => h.Trim().ToLowerInvariant()).ToList();
         int ui = header.IndexOf("url"), un = header.IndexOf("username"), up = header.IndexOf("password");
@@ -286,9 +288,9 @@ public partial class MainWindow
                 if (s.PermissionState != want)
                     await SafeSetState(profile, s.PermissionKind, s.PermissionOrigin, want);
             }
-            // Then write every stored choice to the engine.
-            foreach (var (origin, d) in S.SitePermissions)
-                foreach (var (key, value) in d)
+            // Then write every stored choice to the engine (copies: a choice made meanwhile changes them).
+            foreach (var (origin, d) in S.SitePermissions.ToList())
+                foreach (var (key, value) in d.ToList())
                 {
                     var kind = PermKinds.FirstOrDefault(p => p.key == key);
                     if (kind.key == null) continue;

@@ -98,9 +98,10 @@ internal static class SyncCore
         using var req = new HttpRequestMessage(HttpMethod.Get, api);
         req.Headers.Authorization = new("Bearer", token);
         using var res = await Http.SendAsync(req);
-        var j = JsonDocument.Parse(await res.Content.ReadAsStringAsync()).RootElement;
-        if (!res.IsSuccessStatusCode)
-            throw new InvalidOperationException(j.TryGetProperty("error", out var e) ? e.GetString() : $"Sync error {(int)res.StatusCode}");
+        var body = await res.Content.ReadAsStringAsync();
+        if (!res.IsSuccessStatusCode) throw new InvalidOperationException(ErrorOf(body, res));
+        using var doc = JsonDocument.Parse(body);
+        var j = doc.RootElement;
         var ver = j.GetProperty("version").GetInt32();
         var blob = j.TryGetProperty("blob", out var b) && b.ValueKind == JsonValueKind.String
             ? JsonSerializer.Deserialize<SyncBlob>(b.GetString()!) : null;
@@ -117,10 +118,22 @@ internal static class SyncCore
         req.Headers.Authorization = new("Bearer", token);
         using var res = await Http.SendAsync(req);
         if (res.StatusCode == System.Net.HttpStatusCode.Conflict) return null;
-        var j = JsonDocument.Parse(await res.Content.ReadAsStringAsync()).RootElement;
-        if (!res.IsSuccessStatusCode)
-            throw new InvalidOperationException(j.TryGetProperty("error", out var e) ? e.GetString() : $"Sync error {(int)res.StatusCode}");
-        return j.GetProperty("version").GetInt32();
+        var body = await res.Content.ReadAsStringAsync();
+        if (!res.IsSuccessStatusCode) throw new InvalidOperationException(ErrorOf(body, res));
+        using var doc = JsonDocument.Parse(body);
+        return doc.RootElement.GetProperty("version").GetInt32();
+    }
+
+    // The server's own "error", else the status: an error page need not be JSON.
+    static string ErrorOf(string body, HttpResponseMessage res)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(body);
+            if (doc.RootElement.TryGetProperty("error", out var e) && e.GetString() is { } said) return said;
+        }
+        catch (Exception) { }
+        return $"Sync error {(int)res.StatusCode}";
     }
 
     // POST .../delete -> wipes the stored vault

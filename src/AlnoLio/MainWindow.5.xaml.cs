@@ -207,7 +207,7 @@ public partial class MainWindow
 
         internal bool IsRemoved(GroupMember o)
         {
-            return o.State == "member" && !now.Any(x => x.Pid == o.Pid);
+            return o.State == "member" && !now.Any(x => x.Pid == o.Pid && x.State == "member");
         }
     }
 

@@ -398,6 +398,7 @@ public partial class MainWindow : Window
                 Text = "Your calendar comes with your CyvaVo account (free).\n\nTo use it: ⚙ menu → Sign in to CyvaVo.",
                 TextWrapping = TextWrapping.Wrap, Margin = new Thickness(4, 10, 4, 0), FontSize = 14,
             });
+            _calView?.Dispose();   // signed out: its page and engine go with it
             _calView = null;
             return;
         }

@@ -276,14 +276,16 @@ public partial class MainWindow
     // ---------------------------------------------------------------------
     // Voice and video messages, and the key that opens them
 
-    private static List<VoiceMessage> LoadMessages()
+    // toSave: an index that is there but can't be read throws, so it is never written over with less.
+    private static List<VoiceMessage> LoadMessages(bool toSave = false)
     {
         try
         {
             return System.Text.Json.JsonSerializer
-                .Deserialize<List<VoiceMessage>>(Protected.Read(VoicemailIndex) ?? "[]") ?? new();
+                .Deserialize<List<VoiceMessage>>(Protected.Read(VoicemailIndex)
+                    ?? (toSave && File.Exists(VoicemailIndex) ? throw new IOException("the message index can't be read") : "[]")) ?? new();
         }
-        catch { return new(); }
+        catch when (!toSave) { return new(); }
     }
 
     private static void SaveMessages(List<VoiceMessage> list) =>
@@ -363,7 +365,7 @@ public partial class MainWindow
         {
             var list = await CallsCall("/vm/list");
             using var rsa = CallKey();
-            var saved = LoadMessages();
+            var saved = LoadMessages(toSave: true);
             var fresh = new List<VoiceMessage>();
             foreach (var m in list.GetProperty("messages").EnumerateArray())
             {
@@ -413,7 +415,7 @@ public partial class MainWindow
     {
         try
         {
-            var list = LoadMessages();
+            var list = LoadMessages(toSave: true);
             var keep = S.VoicemailKeep;
             var gone = list.Where(m => keep switch
             {

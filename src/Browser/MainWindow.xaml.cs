@@ -96,10 +96,13 @@ public partial class MainWindow : Window
 
     async Task EnsureChatsViewAsync()
     {
+        if (_chatsLoaded != null) { await _chatsLoaded.Task; return; }   // made or being made: wait until its page listens
         if (_chatsView != null || _phoneGrid == null || _phoneView == null) return;
+        var loaded = _chatsLoaded = new TaskCompletionSource();
         var w = new Microsoft.Web.WebView2.Wpf.WebView2 { Visibility = Visibility.Collapsed };
         _phoneGrid.Children.Add(w);
-        await w.EnsureCoreWebView2Async(await GetEnvironmentAsync());
+        try { await w.EnsureCoreWebView2Async(await GetEnvironmentAsync()); }
+        catch { _chatsLoaded = null; loaded.TrySetCanceled(); throw; }   // made afresh next time
         var core = w.CoreWebView2;
         core.Settings.AreDevToolsEnabled = false;
         core.Settings.IsStatusBarEnabled = false;
@@ -138,7 +141,6 @@ public partial class MainWindow : Window
                 _ = (Host ?? this).OnChatsMessageAsync(e.TryGetWebMessageAsString());
         };
         // The page has to be listening before ShowChatsAsync posts the chat to open.
-        var loaded = new TaskCompletionSource();
         core.NavigationCompleted += (_, _) => loaded.TrySetResult();
         core.Navigate(MainWindow.StartUrl + "chats.html");
         _chatsView = w;

@@ -13,6 +13,7 @@ public partial class MainWindow
 {
     static ChatStore? _chats;
     static WebView2? _chatsView;        // the chats page, beside the phone page in _phoneGrid
+    static TaskCompletionSource? _chatsLoaded;   // done once the chats page listens
     static bool _chatsShown;
     static string? _openConv, _myPid;
     static DispatcherTimer? _chatTimer, _claudeTimer;

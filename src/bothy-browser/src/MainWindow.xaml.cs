@@ -120,7 +120,8 @@ public partial class MainWindow : Window
                     WpfMessageBox.Show(this, "That answer doesn't open your synced copy.", "Sync");
                     continue;
                 }
-                WpfMessageBox.Show(this, "That recovery code doesn't open your synced copy.", "Sync");
+                if (code is not null) WpfMessageBox.Show(this, "That recovery code doesn't open your synced copy.", "Sync");
+                else tries--;   // nothing was typed, so no try is used up
             }
         }
         return null;
@@ -284,7 +285,7 @@ public partial class MainWindow : Window
             {
                 row.Children.Add(Btn("Sync now", async (_, _) => await SyncNowAsync(true)));
                 row.Children.Add(Btn("Turn off sync", (_, _) => { TurnOffSync(); Rebuild(); }));
-                row.Children.Add(Btn("Delete synced copy…", async (_, _) => await DeleteSyncedCopyAsync(w)));
+                row.Children.Add(Btn("Delete synced copy…", async (_, _) => { await DeleteSyncedCopyAsync(w); Rebuild(); }));
             }
             else
             {

@@ -435,7 +435,7 @@ public partial class MainWindow
             IsChecked = S.AutofillOn,
             Margin = new Thickness(0, 4, 0, 4),
         };
-        on.Checked += (_, _) => { S.AutofillOn = true; S.Save(); };
+        on.Checked += (_, _) => { S.AutofillOn = true; S.Save(); foreach (var w in _windows) w.UpdateFillButton(); };
         on.Unchecked += (_, _) => { S.AutofillOn = false; S.Save(); foreach (var w in _windows) w.UpdateFillButton(); };
         sp.Children.Add(on);
 

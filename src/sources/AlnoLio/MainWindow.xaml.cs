@@ -255,7 +255,7 @@ namespace AlnoLio
                         JsonElement payload = default;
                         try { payload = JsonDocument.Parse(text).RootElement.Clone(); } catch { }
                         bool isObj = payload.ValueKind == JsonValueKind.Object;
-                        if (isObj && Str(payload, "x") == "nocap") continue;
+                        if (isObj && Str(payload, "x") == "nocap") { c.NoCapture = Flag(payload, "on"); continue; }   // the chat's screenshots switch
                         if (isObj && Str(payload, "x") == "del")
                         {
                             var gone = c.Msgs.FirstOrDefault(x => x.Id == Str(payload, "id")
