@@ -70,7 +70,7 @@ public partial class MainWindow : Window
         var su = Calc(false);
         if (ru is double r && double.IsNaN(r)) return (date, date, "dark");      // never rises today
         if (ru is double ro && double.IsPositiveInfinity(ro)) return (date, date, "light");  // never sets
-        if (su is double so && !double.IsFinite(so)) return (date, date, double.IsNaN(so) ? "dark" : "light");   // so by evening
+        if (su is double so && !double.IsFinite(so)) return (date, date, double.IsNaN(so) ? "dark" : "light");   // by evening it has never risen, or never sets
         utcDay = new DateTime(date.Year, date.Month, date.Day, 0, 0, 0, DateTimeKind.Utc);
         return (Local(ru!.Value), Local(su!.Value), null);
     }
