@@ -5,7 +5,7 @@ using System.Windows.Controls;
 namespace AlnoLio;
 
 // The bookmarks themselves: kept in the data folder, shared by every window and synced.
-// The star popup, the bar, the manager and the imports are in AlnoLio/MainWindow.StarBar.cs.
+// The star popup, the bar, the manager and the imports are in MainWindow.StarBar.cs.
 public partial class MainWindow
 {
     static string BookmarksFile => Path.Combine(Profile.DataDir, "bookmarks.json");

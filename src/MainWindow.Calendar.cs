@@ -4,7 +4,7 @@ using Windows.UI.Notifications;
 
 namespace AlnoLio;
 
-// The calendar panel's page and its reminders; the panel itself is in AlnoLio/MainWindow.StarBar.cs.
+// The calendar panel's page and its reminders; the panel itself is in MainWindow.StarBar.cs.
 public partial class MainWindow
 {
     // The calendar page in this window's side panel, made when the panel first opens signed in.

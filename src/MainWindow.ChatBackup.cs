@@ -1,6 +1,6 @@
 namespace AlnoLio;
 
-// State of the chats' tidying and backup (MainWindow.xaml.cs in src/main); chats are app-wide.
+// State of the chats' tidying and backup (MainWindow.CallsAndBackup.cs); chats are app-wide.
 public partial class MainWindow
 {
     static DateTime _lastPrune;   // the last tidy, so it runs at most hourly

@@ -6,7 +6,7 @@ using Windows.Devices.Geolocation;
 namespace AlnoLio;
 
 // State for the phone-screen helper, meeting pages, M-Way Radio and web notifications;
-// the jobs themselves are in AlnoLio/MainWindow.2.cs.
+// the jobs themselves are in MainWindow.MeetMirror.cs.
 public partial class MainWindow
 {
     // The CyvaVoMirror helper (one for the app), the secret it was handed on stdin, and what it last said.

@@ -102,7 +102,7 @@ public partial class MainWindow : Window
         ("ai", "AI helper: summarise, explain and ask about pages, fill forms, call captions. £4.99 a month."),
     };
 
-    // The other half of the plan picker (its Go_Click is in AlnoLio/MainWindow.4.xaml.cs).
+    // The other half of the plan picker (its Go_Click is in MainWindow.BookmarksAndAccount.cs).
     private sealed partial class PlanPicker
     {
         public MainWindow main = null!;

@@ -6,7 +6,7 @@ using System.Windows.Threading;
 namespace AlnoLio;
 
 // The saved-passwords window's dialogs, the login page script, leak-check state and watched e-mails.
-// Saving, filling and the window itself are in MainWindow.Identity.cs; the leak checks in AlnoLio/MainWindow.StarBar.cs.
+// Saving, filling and the window itself are in MainWindow.Identity.cs; the leak checks in MainWindow.StarBar.cs.
 public partial class MainWindow
 {
     /// <summary>Finds login forms and posts pw-form / pw-submit, offers new passwords on sign-up

@@ -5,7 +5,7 @@ using System.Windows.Controls;
 
 namespace AlnoLio;
 
-// The AI helper's and autofill's own state and scripts; the jobs themselves are in Program.cs.
+// The AI helper's and autofill's own state and scripts; the jobs themselves are in MainWindow.AiAndAutofill.cs.
 public partial class MainWindow
 {
     /// <summary>The page the chat memory belongs to; a different page starts a new chat.</summary>

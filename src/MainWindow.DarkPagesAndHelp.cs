@@ -1,4 +1,3 @@
-// AlnoLio/MainWindow.cs
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Globalization;
