@@ -348,7 +348,7 @@ public partial class MainWindow : Window
 
     private async void OpenAgain(LayoutBox box, HeldProgram old)
     {
-        var before = OpenPrograms().Select(x => x.hwnd).ToHashSet();
+        var before = OpenPrograms().Select(x => x.Hwnd).ToHashSet();
         try { Process.Start(new ProcessStartInfo(old.ExePath!) { UseShellExecute = true }); }
         catch (Exception e) { MessageBox.Show(this, $"Couldn't open {old.Title} again: {e.Message}", "Open it again"); return; }
         if (box.Program?.Hole is Grid g) { g.Children.Clear(); g.Children.Add(new TextBlock { Text = $"Opening {old.Title}…", Foreground = Navy, FontSize = 14, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }); }
@@ -359,11 +359,11 @@ public partial class MainWindow : Window
             await Task.Delay(500);
             if (!ReferenceEquals(box.Program, old) || !_boxes.Contains(box))
                 return;
-            var pick = OpenPrograms().FirstOrDefault(x => !before.Contains(x.hwnd) && string.Equals(ExeOf(x.hwnd), old.ExePath!, StringComparison.OrdinalIgnoreCase));
-            if (pick.hwnd != 0)
+            var pick = OpenPrograms().FirstOrDefault(x => !before.Contains(x.Hwnd) && string.Equals(ExeOf(x.Hwnd), old.ExePath!, StringComparison.OrdinalIgnoreCase));
+            if (pick.Hwnd != 0)
             {
                 box.Program = null;
-                HoldProgram(box, pick.hwnd);
+                HoldProgram(box, pick.Hwnd);
                 return;
             }
         }
@@ -436,12 +436,12 @@ public partial class MainWindow : Window
             if (exeName is not null)
             {
                 // A program that is already open is taken into the box rather than started again.
-                var matches = OpenPrograms().Where(x => string.Equals(Path.GetFileName(ExeOf(x.hwnd) ?? ""), exeName, StringComparison.OrdinalIgnoreCase)
-                    && (!IsFrameHost(exeName) || x.title == sp.Title)).ToList();
+                var matches = OpenPrograms().Where(x => string.Equals(Path.GetFileName(ExeOf(x.Hwnd) ?? ""), exeName, StringComparison.OrdinalIgnoreCase)
+                    && (!IsFrameHost(exeName) || x.Title == sp.Title)).ToList();
                 if (matches.Count > 0)
                 {
-                    var m = matches.FirstOrDefault(x => x.title == sp.Title);
-                    HoldProgram(b, m.hwnd != 0 ? m.hwnd : matches[0].hwnd);
+                    var m = matches.FirstOrDefault(x => x.Title == sp.Title);
+                    HoldProgram(b, m.Hwnd != 0 ? m.Hwnd : matches[0].Hwnd);
                     continue;
                 }
             }

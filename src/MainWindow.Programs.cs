@@ -94,7 +94,7 @@ public partial class MainWindow
     {
         var menu = new ContextMenu { PlacementTarget = anchor, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
         var held = _windows.SelectMany(w => w._boxes).Select(b => b.Program?.Hwnd ?? 0).ToHashSet();
-        foreach (var (h, title) in OpenPrograms().Where(x => !held.Contains(x.hwnd)).OrderBy(x => x.title, StringComparer.CurrentCultureIgnoreCase))
+        foreach (var (h, title) in OpenPrograms().Where(x => !held.Contains(x.Hwnd)).OrderBy(x => x.Title, StringComparer.CurrentCultureIgnoreCase))
         {
             var item = new MenuItem { Header = title.Length > 60 ? title[..60] + "…" : title };
             if (WindowIcon(h) is { } icon) item.Icon = new Image { Source = icon, Width = 16, Height = 16 };
