@@ -288,7 +288,7 @@ public partial class MainWindow
         void Done(object? _, CoreWebView2NavigationCompletedEventArgs __)
         {
             core.NavigationCompleted -= Done;   // print once, not at every later page in this tab
-            try { core.ExecuteScriptAsync("window.print()"); LogNeat("PDF: opened for printing."); }
+            try { core.ExecuteScriptAsync("window.print()"); LogEvent("PDF: opened for printing."); }
             catch (Exception ex) { LogError("PDF: " + ex.Message); }
         }
         core.NavigationCompleted += Done;

@@ -55,7 +55,7 @@ public partial class MainWindow
     }
 
     /// <summary>A log of ordinary events, beside the error log, kept as short.</summary>
-    internal static void LogNeat(string text)
+    internal static void LogEvent(string text)
     {
         try
         {
