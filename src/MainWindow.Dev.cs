@@ -255,7 +255,7 @@ public partial class MainWindow
             if (_signFiles.TryGetValue(Str(msg, "file"), out var f) && f.Tab != null && TabAlive(f.Tab))
             {
                 FocusTab(f.Tab!);
-                try { if (f.Tab!.View.CoreWebView2.CanGoBack && WasPdf(f.Tab)) f.Tab.View.CoreWebView2.GoBack(); } catch { }
+                try { if (f.Tab!.View.CoreWebView2.CanGoBack && ShowsPdf(f.Tab)) f.Tab.View.CoreWebView2.GoBack(); } catch { }
             }
             return;
         }
@@ -277,7 +277,7 @@ public partial class MainWindow
     }
 
     /// <summary>Whether the tab is showing a PDF of its own.</summary>
-    static bool WasPdf(BrowserTab t) => _showingPdf.Contains(t);
+    static bool ShowsPdf(BrowserTab t) => _showingPdf.Contains(t);
 
     /// <summary>Opens the saved PDF in a background tab of our own and prints it
     /// from there once it has loaded.</summary>
