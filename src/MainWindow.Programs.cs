@@ -82,7 +82,7 @@ public partial class MainWindow
 
     /// <summary>The window brought to the front belongs to the program we started: the same exe (and, for a Store app
     /// in ApplicationFrameHost, the same title). Started from the Start menu there is no exe to check, so it counts.</summary>
-    private static bool Picked(string? exeName, string? title, nint h)
+    private static bool BelongsToStarted(string? exeName, string? title, nint h)
     {
         if (exeName is null) return true;
         if (!string.Equals(Path.GetFileName(ExeOf(h) ?? ""), exeName, StringComparison.OrdinalIgnoreCase)) return false;

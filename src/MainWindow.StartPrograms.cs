@@ -156,7 +156,7 @@ namespace AlnoLio
                 if (fresh.Hwnd == IntPtr.Zero && t >= 3) // single-instance apps hand their window to the app already running: pick up a program window that's been brought to the front
                 {
                     nint front = GetForegroundWindow();
-                    if (front != frontBefore && front != MyHwnd && now.Any(x => x.Hwnd == front) && Picked(exeName, title, front))
+                    if (front != frontBefore && front != MyHwnd && now.Any(x => x.Hwnd == front) && BelongsToStarted(exeName, title, front))
                         fresh = now.First(x => x.Hwnd == front);
                 }
                 if (fresh.Hwnd != IntPtr.Zero)
