@@ -81,21 +81,21 @@ namespace AlnoLio
         private async void ShowStartProgram(LayoutBox box) // Launch a real Windows program into a box.
         {
             var w = new Window { Title = $"Start a program in box {box.Number}", Owner = this, Width = 440, Height = 560, MinWidth = 320, MinHeight = 300, WindowStartupLocation = WindowStartupLocation.CenterOwner, ShowInTaskbar = false, Background = Brushes.White };
-            var grid = new DockPanel { Margin = new Thickness(12) };
-            grid.Children.Add(new TextBlock { Text = "Which program should open in this box?", FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = Navy, Margin = new Thickness(0, 0, 0, 8), TextWrapping = TextWrapping.Wrap });
-            DockPanel.SetDock((UIElement)grid.Children[0], Dock.Top);
+            var dock = new DockPanel { Margin = new Thickness(12) };
+            dock.Children.Add(new TextBlock { Text = "Which program should open in this box?", FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = Navy, Margin = new Thickness(0, 0, 0, 8), TextWrapping = TextWrapping.Wrap });
+            DockPanel.SetDock(dock.Children[0], Dock.Top);
             var search = new TextBox { FontSize = 15, Padding = new Thickness(6, 4, 6, 4), Margin = new Thickness(0, 0, 0, 4), ToolTip = "Type part of a program's name" };
             DockPanel.SetDock(search, Dock.Top);
-            grid.Children.Add(search);
+            dock.Children.Add(search);
             var hint = new TextBlock { Text = "Type to search, then press Enter or click a program.", Foreground = Brushes.Gray, FontSize = 12, Margin = new Thickness(0, 0, 0, 8) };
             DockPanel.SetDock(hint, Dock.Top);
-            grid.Children.Add(hint);
+            dock.Children.Add(hint);
             var status = new TextBlock { Text = "Finding your programs…", Foreground = Brushes.Gray, Margin = new Thickness(0, 6, 0, 0) };
             DockPanel.SetDock(status, Dock.Bottom);
-            grid.Children.Add(status);
+            dock.Children.Add(status);
             var list = new ListBox { BorderThickness = new Thickness(1), FontSize = 14 };
-            grid.Children.Add(list);
-            w.Content = grid;
+            dock.Children.Add(list);
+            w.Content = dock;
 
             var apps = _startApps ?? new List<StartApp>(); // show the cached list now; replace it with the full list once loaded
             void Refresh()
