@@ -186,7 +186,7 @@ public partial class MainWindow
         int added = parts == 4 ? 3 : parts - 1;
         if (_boxes.Count + added > 16)
         {
-            MessageBox.Show(this, $"A window can have up to {16} boxes (any more and they'd be too small to read, and slow the computer down).", "Screen layout");
+            MessageBox.Show(this, "A window can have up to 16 boxes (any more and they'd be too small to read, and slow the computer down).", "Screen layout");
             return;
         }
         var byNode = TabsByNode();

@@ -210,7 +210,7 @@ public partial class MainWindow : Window
             menu.Items.Add(one);
         }
         var presets = new MenuItem { Header = _layout is not null ? "Change the boxes" : "Show tabs in boxes", FontSize = 14,
-            Padding = new Thickness(4, 6, 4, 6), Icon = Preview(ReadyLayouts[1].Item2(), 34, 22) };
+            Padding = new Thickness(4, 6, 4, 6), Icon = Preview(ReadyLayouts[1].Make(), 34, 22) };
         foreach (var (name, make) in ReadyLayouts)
         {
             var n = make();
