@@ -173,7 +173,7 @@ public partial class MainWindow
             }
             return true;
         }
-        // The handler-page panel "Your details". Like the signatures: on this computer,
+        // The sign page's panel "Your details". Like the signatures: on this computer,
         // or nowhere, so an answer is typed once.
         if (name == "sign-details" || name == "sign-details-save")
         {

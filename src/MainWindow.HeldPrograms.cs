@@ -193,7 +193,7 @@ public partial class MainWindow : Window
             }
             else
             {
-                // The student minimised this one (its own button or the Win+Down key):
+                // The user minimised this one (its own button or the Win+Down key):
                 // that choice is respected - the box comes back when pulled back again.
                 if (!p.UserMinimised) { p.UserMinimised = true; DrawAway(box); }
                 return;
