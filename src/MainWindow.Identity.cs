@@ -114,7 +114,6 @@ public partial class MainWindow
             {
                 if (q.Length > 0 && !(site.Logins.FirstOrDefault()?.Host.Contains(q, StringComparison.OrdinalIgnoreCase) ?? false)
                     && !site.Logins.Any(l => l.Username.Contains(q, StringComparison.OrdinalIgnoreCase))) continue;
-                var site2 = site;
                 rows.Children.Add(Ui.Heading("\uE909  " + (site.Logins.FirstOrDefault()!.Host) + "  (" + site.Logins.Count + ")"));
                 foreach (var l in site.Logins)
                 {
@@ -123,9 +122,9 @@ public partial class MainWindow
                     var panel = Ui.Row(
                         Ui.Btn("Show", () => { shown[l] = DateTime.UtcNow.AddSeconds(S.PasswordAutohideSeconds); Reload(); }),
                         Ui.Btn("Copy", () => { ClipboardIo.SetSecret(l.Password); status.Text = $"Copied - will clear from your clipboard in {S.ClipboardClearSeconds} s"; }),
-                        Ui.Btn("Edit", () => { OpenEditLogin(w, site2.Origin, l, status); Reload(); }, Ui.Accent),
+                        Ui.Btn("Edit", () => { OpenEditLogin(w, site.Origin, l, status); Reload(); }, Ui.Accent),
                         Ui.Btn("Delete", () => { if (MessageBox.Show(w, "Delete the login for " + l.Host + (l.Username.Length > 0 ? " (" + l.Username + ")" : "") + "?",
-                            "Passwords", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return; Vault.Remove(site2.Origin, l); Reload(); }, Ui.Warn));
+                            "Passwords", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return; Vault.Remove(site.Origin, l); Reload(); }, Ui.Warn));
                     rows.Children.Add(Ui.Entry(l.Username.Length > 0 ? l.Username : l.Host, panel, pw));
                 }
             }
@@ -346,7 +345,7 @@ public partial class MainWindow
             deferral.Complete();
         }
         string site = AdSiteKey(e.Uri);
-        ShowBar(tab, new BarMessage("perm", site + " wants to " + kind.Item4 + ".", new[]
+        ShowBar(tab, new BarMessage("perm", site + " wants to " + kind.ask + ".", new[]
         {
             new BarButton("Allow", () => Answer("allow")),
             new BarButton("Block", () => Answer("block")),
