@@ -151,7 +151,7 @@ public partial class MainWindow : Window
         {
             var before = SyncCore.Fingerprint(LocalPayload());
             var (result, newKey, wraps) = await SyncCore.RoundAsync(
-                tok!, LocalPayload(), Vault.DataKey, Vault.CurrentWraps,
+                tok, LocalPayload(), Vault.DataKey, Vault.CurrentWraps,
                 w => interactive ? AskForSyncKey(w) : null,
                 SyncCore.Api);
 
@@ -215,7 +215,7 @@ public partial class MainWindow : Window
         if (tok is null) return;
 
         SyncCore.Remote remote;
-        try { remote = await SyncCore.GetAsync(tok!, SyncCore.Api); }
+        try { remote = await SyncCore.GetAsync(tok, SyncCore.Api); }
         catch (Exception ex)
         {
             WpfMessageBox.Show(owner, "Couldn't reach CyvaVo: " + ex.Message, "Sync");
@@ -531,7 +531,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            await MoveToNewWindowAsync(tab, new WpfPoint(drop.X, drop.Y));
+            await MoveToNewWindowAsync(tab, drop);
         }
     }
 
