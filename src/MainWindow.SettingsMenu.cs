@@ -331,7 +331,7 @@ public partial class MainWindow : Window
                 if (AccountToken() != null)
                 {
                     var more = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
-                    more.Children.Add(Ui.Note(Vault.HasAnswers
+                    more.Children.Add(Ui.Note(Vault.HasSecretQuestion
                         ? "You have an answer to a secret question on your account. Anything saved around that time " +
                           "is readable with it on a new computer, no passphrase needed - if you stay signed in."
                         : "You haven't added a way in that doesn't need your phone or your recovery code. Answering a " +
@@ -339,14 +339,14 @@ public partial class MainWindow : Window
                           "readable once you're signed in, which is sensible if you always are. Don't use your mother's " +
                           "maiden name - it's somewhere on the internet already."));
                     var qRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
-                    qRow.Children.Add(Ui.Btn(Vault.HasAnswers ? "Change my secret question" : "Add a secret question",
+                    qRow.Children.Add(Ui.Btn(Vault.HasSecretQuestion ? "Change my secret question" : "Add a secret question",
                         () => SetUpSecretQuestion(w, RefreshVault)));
-                    if (Vault.HasAnswers)
+                    if (Vault.HasSecretQuestion)
                         qRow.Children.Add(Ui.Btn("Remove it", () =>
                         {
                             if (MessageBox.Show(w, "Remove your secret question? On a new computer you'll need the passphrase (or your phone) again.",
                                     "Secret question", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
-                            Vault.SetAnswers(null);
+                            Vault.SetSecretQuestion(null);
                             RefreshVault();
                         }));
                     more.Children.Add(qRow);
@@ -388,7 +388,7 @@ public partial class MainWindow : Window
         if (passphrase == null) return;
         string? recovery;
         if (current == null) recovery = Vault.TurnOnVault(passphrase);
-        else if (!Vault.ChangeVault(current, passphrase, out recovery))
+        else if (!Vault.ChangePassphrase(current, passphrase, out recovery))
         {
             MessageBox.Show(owner, "That isn't the right current passphrase, so nothing has changed.", "Vault passphrase");
             return;

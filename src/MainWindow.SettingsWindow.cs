@@ -179,7 +179,7 @@ public partial class MainWindow
         if (string.IsNullOrEmpty(question)) return;
         var answer = Ui.Ask(owner, "Secret question", question, "", true)?.Trim();
         if (string.IsNullOrEmpty(answer)) return;
-        Vault.SetAnswers(question, answer);
+        Vault.SetSecretQuestion(question, answer);
         done();
     }
 

@@ -26,7 +26,7 @@ public static class Vault
     public static bool HasVaultPassword => CurrentWraps is not null;
     public static bool On => HasVaultPassword;
     public static bool Locked => HasVaultPassword && DataKey is null;
-    public static bool HasAnswers => CurrentWraps?.ans is not null;
+    public static bool HasSecretQuestion => CurrentWraps?.ans is not null;
     public static event Action? Changed;
     /// <summary>Raised when an unlock opens the sealed data.</summary>
     public static event Action? Opened;
@@ -95,7 +95,7 @@ public static class Vault
     }
 
     /// <summary>Re-wraps under the new passphrase only: the recovery code stays the same.</summary>
-    public static bool ChangeVault(string current, string newPass, out string? recovery)
+    public static bool ChangePassphrase(string current, string newPass, out string? recovery)
     {
         recovery = null;
         if (!Unlock(current)) return false;
@@ -125,7 +125,7 @@ public static class Vault
 
     /// <summary>A wrap of the key under the secret question and its answer, kept with the other
     /// wraps so sync takes it to the account; a null question removes it.</summary>
-    public static void SetAnswers(string? question, string? answer = null)
+    public static void SetSecretQuestion(string? question, string? answer = null)
     {
         CurrentWraps!.q = question;
         CurrentWraps.ans = question is null ? null : WrapKey(DataKey!, AnswerSecret(question, answer!));

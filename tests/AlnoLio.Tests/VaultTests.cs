@@ -55,8 +55,8 @@ public class VaultTests : FreshVault
     {
         Vault.TurnOnVault(Pass);
         var key = Vault.DataKey;
-        Vault.SetAnswers("First pet?", "  Blue   Cat ");
-        Assert.True(Vault.ChangeVault(Pass, "a whole new passphrase", out _));
+        Vault.SetSecretQuestion("First pet?", "  Blue   Cat ");
+        Assert.True(Vault.ChangePassphrase(Pass, "a whole new passphrase", out _));
         Vault.Load();
         Assert.Null(Vault.UnwrapWithAnswer(Vault.CurrentWraps!, "blue dog"));
         Assert.Equal(key, Vault.UnwrapWithAnswer(Vault.CurrentWraps!, "BLUE cat"));
@@ -83,8 +83,8 @@ public class VaultTests : FreshVault
     public void Changing_the_passphrase_keeps_the_recovery_code()
     {
         var code = Vault.TurnOnVault(Pass);
-        Assert.False(Vault.ChangeVault("wrong", "second passphrase", out _));
-        Assert.True(Vault.ChangeVault(Pass, "second passphrase", out var recovery));
+        Assert.False(Vault.ChangePassphrase("wrong", "second passphrase", out _));
+        Assert.True(Vault.ChangePassphrase(Pass, "second passphrase", out var recovery));
         Assert.Null(recovery);
 
         Vault.Load();
