@@ -10,7 +10,7 @@ namespace AlnoLio;
 
 public partial class MainWindow
 {
-    private async void Fill(BrowserTab tab, Login l)
+    private async void FillLogin(BrowserTab tab, Login l)
     {
         if (OriginOf(tab.View.CoreWebView2?.Source) != l.Origin) return;
         await tab.View.CoreWebView2.ExecuteScriptAsync(

@@ -414,9 +414,9 @@ public partial class MainWindow : Window
         }
         WarnIfLeaked(tab, origin);
         var logins = Vault.For(origin);
-        if (logins.Count == 1 && !hasNew) { Fill(tab, logins[0]); return; }
+        if (logins.Count == 1 && !hasNew) { FillLogin(tab, logins[0]); return; }
         if (logins.Count > 1 && !hasNew)
             ShowBar(tab, "pw", "Which account do you want to sign in with?",
-                logins.Take(4).Select(l => new BarButton(l.Username.Length > 0 ? l.Username : "(no username)", () => Fill(tab, l))).ToArray());
+                logins.Take(4).Select(l => new BarButton(l.Username.Length > 0 ? l.Username : "(no username)", () => FillLogin(tab, l))).ToArray());
     }
 }
