@@ -74,7 +74,7 @@ public partial class MainWindow
 
     /// <summary>A link handed over from another start: it opens in a new tab of a normal window, which
     /// comes to the front so the person sees it (the callers always ask for a fresh tab).</summary>
-    async Task LoadOnNextSight(string url, bool fresh) => (await NewNormalTabAsync(url)).Win.BringForward();
+    async Task OpenHandedOverLink(string url, bool fresh) => (await NewNormalTabAsync(url)).Win.BringForward();
 
     /// <summary>Links from the pipe (the older listener): as the newer one does, each in a fresh tab,
     /// and none just brings the browser forward.</summary>
@@ -82,7 +82,7 @@ public partial class MainWindow
     {
         if (Host is not { } w) return;
         if (links.Count == 0) { w.BringForward(); return; }
-        foreach (var u in links) _ = w.LoadOnNextSight(u, true);
+        foreach (var u in links) _ = w.OpenHandedOverLink(u, true);
     }
 
     /// <summary>The start page's tiles are the bookmarks: bring in the synced ones when a window opens.</summary>

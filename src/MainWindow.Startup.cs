@@ -81,7 +81,7 @@ public partial class MainWindow
                     if (win == null) return;
                     if (list is { Count: > 0 })
                     {
-                        foreach (var u in list) _ = win.LoadOnNextSight(u, true);    // fresh tabs - what click and search do with the new-tab setting
+                        foreach (var u in list) _ = win.OpenHandedOverLink(u, true);    // fresh tabs - what click and search do with the new-tab setting
                         return;
                     }
                     // No address - just bring the running copy to the front (e.g. relaunching it straight away).
