@@ -39,7 +39,7 @@ internal static class Setup
     private static string ShortcutName => "Bothy" + Profile.Suffix + ".lnk";
     private static string OldShortcutName => "CyvaVo Browser" + Profile.Suffix + ".lnk";
     private static string DemoArg => Profile.Demo ? "--demo" : "";
-    private static System.Version Current => typeof(Setup).Assembly.GetName().Version ?? new Version(0, 0);
+    private static Version Current => typeof(Setup).Assembly.GetName().Version ?? new Version(0, 0);
     private static string Me => Environment.ProcessPath!;
 
     /// <summary>True when this copy is the one that's installed (runs it, updates it, can update from it).</summary>
@@ -258,15 +258,14 @@ internal static class Setup
             var latest = await LatestAsync();
             if (latest is null) return;
             try { await GetVpnAsync(latest); } catch (Exception ex) { Log("Update (VPN part): " + ex.Message); }
-            if (!System.Version.TryParse(latest.version, out var v) || v <= Current) return;
+            if (!Version.TryParse(latest.version, out var v) || v <= Current) return;
             var skip = ""; try { skip = File.ReadAllText(SkipFile).Trim(); } catch { }
             if (skip == latest.version) return;
 
             if (File.Exists(NewExe) && Sha(NewExe).Equals(latest.exe.sha256, StringComparison.OrdinalIgnoreCase)) return;
             await DownloadAsync(latest.exe, NewExe);
 
-            var version = latest.version;
-            Application.Current?.Dispatcher.BeginInvoke(new Action(() => MainWindow.OnUpdateReady(version)));
+            Application.Current?.Dispatcher.BeginInvoke(() => MainWindow.OnUpdateReady(latest.version));
         }
         catch (Exception ex) { Log("Update check: " + ex.Message); }
         finally { Interlocked.Exchange(ref _checking, 0); }
