@@ -5,7 +5,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Web.WebView2.Wpf;
-using UiaElement = System.Windows.Automation.AutomationElement;
 
 namespace AlnoLio;
 

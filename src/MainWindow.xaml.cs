@@ -94,11 +94,10 @@ public partial class MainWindow : Window
 
     private static async Task<CoreWebView2Environment> CreateEnvironmentAsync()
     {
-        string dataDir = DataDir;
         await Task.Run(() => WaitForPreviousCopy());
         string args = await Task.Run(() => StartVpn()) + (S.AssistantPort ? $" --remote-debugging-port={ControlPort}" : "");   // the assistant's control port, when allowed
         var options = new CoreWebView2EnvironmentOptions { AdditionalBrowserArguments = args.Trim() };
-        return await CoreWebView2Environment.CreateAsync(null, dataDir, options);
+        return await CoreWebView2Environment.CreateAsync(null, DataDir, options);
     }
 
     internal async Task<BrowserTab> NewTabAsync(string? url, bool isPrivate = false, bool makeActive = true,
