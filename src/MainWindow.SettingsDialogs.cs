@@ -31,7 +31,7 @@ namespace AlnoLio
     public partial class MainWindow : Window
     {
       // Handlers behind the privacy and vault settings.
-      private sealed partial class qm
+      private sealed partial class PrivacySettings
       {
         internal void OnSecureDnsChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -41,7 +41,7 @@ namespace AlnoLio
           S.SecureDns = tag;
           S.Save();
           if (_vpn == null && MessageBox.Show(w, "The browser needs to restart for this (your tabs will reopen). Restart now?", "Secure DNS", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
-            cyn.RestartBrowser();
+            main.RestartBrowser();
         }
 
         internal async void OnCameraChanged(object sender, SelectionChangedEventArgs e)
@@ -51,7 +51,7 @@ namespace AlnoLio
           if (tag == null || tag == S.Camera) return;
           S.Camera = tag;
           S.Save();
-          await cyn.ReapplyPrivacyAsync();
+          await main.ReapplyPrivacyAsync();
         }
 
         internal async void OnMicrophoneChanged(object sender, SelectionChangedEventArgs e)
@@ -61,12 +61,12 @@ namespace AlnoLio
           if (tag == null || tag == S.Microphone) return;
           S.Microphone = tag;
           S.Save();
-          await cyn.ReapplyPrivacyAsync();
+          await main.ReapplyPrivacyAsync();
         }
 
         internal void DeleteEverything()
         {
-          cyn.DeleteEverythingNowAsync();
+          main.DeleteEverythingNowAsync();
         }
 
         internal void ShowVaultState()
@@ -113,12 +113,12 @@ namespace AlnoLio
               ShowVaultState();
             }, null));
           }
-          vaultRow.Children.Add(Ui.Btn("Saved passwords", cyn.ShowPasswords, null));
+          vaultRow.Children.Add(Ui.Btn("Saved passwords", main.ShowPasswords, null));
         }
 
         internal void TurnOnVault()
         {
-          cyn.SetVaultPassword(w, null);
+          main.SetVaultPassword(w, null);
           ShowVaultState();
         }
 
@@ -127,7 +127,7 @@ namespace AlnoLio
           string current = Ui.Ask(w, "Change passphrase", "Your current passphrase:", "", true);
           if (current != null)
           {
-            cyn.SetVaultPassword(w, current);
+            main.SetVaultPassword(w, current);
             ShowVaultState();
           }
         }
@@ -138,7 +138,7 @@ namespace AlnoLio
       {
         public ComboBox Box;
         public Action<string> Apply;
-        public qm Owner;
+        public PrivacySettings Owner;
 
         internal async void OnChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -146,7 +146,7 @@ namespace AlnoLio
           if (!(item.Tag is string tag)) return;
           Apply(tag);
           S.Save();
-          await Owner.cyn.ReapplyPrivacyAsync();
+          await Owner.main.ReapplyPrivacyAsync();
         }
       }
 
@@ -266,45 +266,45 @@ namespace AlnoLio
             list.Children.Add(Ui.Note("None yet. Add one below."));
           foreach (MessengerInfo messenger in S.Messengers.ToList())
           {
-            ra entry = new ra();
+            MessengerRow entry = new MessengerRow();
             entry.editor = this;
             entry.m = messenger;
-            rb item = new rb();
-            item.dar = entry;
+            MessengerRowPlace item = new MessengerRowPlace();
+            item.row = entry;
             Border card = new Border { BorderBrush = new SolidColorBrush(Color.FromRgb(213, 218, 229)), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(10), Margin = new Thickness(0, 0, 0, 8) };
             StackPanel body = new StackPanel();
             DockPanel head = new DockPanel();
             StackPanel buttons = new StackPanel { Orientation = Orientation.Horizontal };
             DockPanel.SetDock(buttons, Dock.Right);
-            item.i = S.Messengers.IndexOf(item.dar.m);
-            buttons.Children.Add(IconBtn("↑", "Move up", item.das));
-            buttons.Children.Add(IconBtn("↓", "Move down", item.dat));
-            buttons.Children.Add(IconBtn("Remove", "Take it off the side bar", item.dar.dal));
+            item.i = S.Messengers.IndexOf(item.row.m);
+            buttons.Children.Add(IconBtn("↑", "Move up", item.MoveUp));
+            buttons.Children.Add(IconBtn("↓", "Move down", item.MoveDown));
+            buttons.Children.Add(IconBtn("Remove", "Take it off the side bar", item.row.Remove));
             head.Children.Add(buttons);
-            head.Children.Add(new TextBlock { Text = IconFor(item.dar.m) + "  " + item.dar.m.Name, FontSize = 15, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center });
+            head.Children.Add(new TextBlock { Text = IconFor(item.row.m) + "  " + item.row.m.Name, FontSize = 15, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center });
             body.Children.Add(head);
-            if (item.dar.m.Kind != "cyvavo")
+            if (item.row.m.Kind != "cyvavo")
             {
-              re container = new re();
-              container.dav = item;
+              ContainerPicker container = new ContainerPicker();
+              container.place = item;
               StackPanel containerRow = new StackPanel { Orientation = Orientation.Horizontal };
               containerRow.Margin = new Thickness(0, 6, 0, 0);
               containerRow.Children.Add(new TextBlock { Text = "Container: ", VerticalAlignment = VerticalAlignment.Center });
               container.cBox = new ComboBox { MinWidth = 150 };
-              container.cBox.Items.Add(new ComboBoxItem { Content = "(none - normal browser)", Tag = "", IsSelected = container.dav.dar.m.ContainerId == null });
+              container.cBox.Items.Add(new ComboBoxItem { Content = "(none - normal browser)", Tag = "", IsSelected = container.place.row.m.ContainerId == null });
               foreach (ContainerInfo c in S.Containers)
-                container.cBox.Items.Add(new ComboBoxItem { Content = c.Name, Tag = c.Id, IsSelected = c.Id == container.dav.dar.m.ContainerId });
-              container.cBox.SelectionChanged += container.daw;
+                container.cBox.Items.Add(new ComboBoxItem { Content = c.Name, Tag = c.Id, IsSelected = c.Id == container.place.row.m.ContainerId });
+              container.cBox.SelectionChanged += container.OnPicked;
               containerRow.Children.Add(container.cBox);
               body.Children.Add(containerRow);
               WrapPanel alerts = new WrapPanel();
               alerts.Margin = new Thickness(0, 6, 0, 0);
               alerts.Children.Add(new TextBlock { Text = "New messages: ", VerticalAlignment = VerticalAlignment.Center });
-              alerts.Children.Add(Check("red number", container.dav.dar.m.AlertBadge, container.dav.dar.dam));
-              alerts.Children.Add(Check("Windows pop-up", container.dav.dar.m.AlertPopup, container.dav.dar.dan));
-              alerts.Children.Add(Check("icon flashes", container.dav.dar.m.AlertFlash, container.dav.dar.dao));
-              alerts.Children.Add(Check("sound", container.dav.dar.m.AlertSound, container.dav.dar.dap));
-              alerts.Children.Add(Check("taskbar flashes", container.dav.dar.m.AlertTaskbar, container.dav.dar.daq));
+              alerts.Children.Add(Check("red number", container.place.row.m.AlertBadge, container.place.row.SetAlertBadge));
+              alerts.Children.Add(Check("Windows pop-up", container.place.row.m.AlertPopup, container.place.row.SetAlertPopup));
+              alerts.Children.Add(Check("icon flashes", container.place.row.m.AlertFlash, container.place.row.SetAlertFlash));
+              alerts.Children.Add(Check("sound", container.place.row.m.AlertSound, container.place.row.SetAlertSound));
+              alerts.Children.Add(Check("taskbar flashes", container.place.row.m.AlertTaskbar, container.place.row.SetAlertTaskbar));
               body.Children.Add(alerts);
             }
             card.Child = body;
@@ -339,7 +339,7 @@ namespace AlnoLio
       }
 
       // One messenger row in the editor.
-      private sealed partial class ra
+      private sealed partial class MessengerRow
       {
         public MessengerInfo m;
         public MessengerEditor editor;

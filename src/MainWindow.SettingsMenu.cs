@@ -198,7 +198,7 @@ public partial class MainWindow : Window
         })
             dnsBox.Items.Add(new ComboBoxItem { Content = label, Tag = key, IsSelected = key == S.SecureDns });
         // Saved, and a restart offered: the page engine takes its DNS only when it starts.
-        dnsBox.SelectionChanged += new qm { dnsBox = dnsBox, w = w, cyn = this }.OnSecureDnsChanged;
+        dnsBox.SelectionChanged += new PrivacySettings { dnsBox = dnsBox, w = w, main = this }.OnSecureDnsChanged;
         stack.Children.Add(dnsBox);
         stack.Children.Add(Tick("Let an assistant program on this PC (for example Claude) see and control my tabs (after a restart)",
             S.AssistantPort, v => S.AssistantPort = v));
