@@ -2,23 +2,23 @@ using System.Windows.Controls;
 
 namespace AlnoLio;
 
-// The rest of the messenger editor's row handlers (the decompiled closures of MessengerEditor.Rebuild).
+// The rest of the messenger editor's row handlers, hooked to each row's buttons and boxes by MessengerEditor.Rebuild.
 public partial class MainWindow
 {
-    private sealed partial class ra
+    private sealed partial class MessengerRow
     {
-        internal void dal()
+        internal void Remove()
         {
             S.Messengers.Remove(m);
             DropSidePage(m.Id);
             editor.SaveAndRefresh();
         }
 
-        internal void dam(bool on) { m.AlertBadge = on; Saved(); }
-        internal void dan(bool on) { m.AlertPopup = on; Saved(); }
-        internal void dao(bool on) { m.AlertFlash = on; Saved(); }
-        internal void dap(bool on) { m.AlertSound = on; Saved(); }
-        internal void daq(bool on) { m.AlertTaskbar = on; Saved(); }
+        internal void SetAlertBadge(bool on) { m.AlertBadge = on; Saved(); }
+        internal void SetAlertPopup(bool on) { m.AlertPopup = on; Saved(); }
+        internal void SetAlertFlash(bool on) { m.AlertFlash = on; Saved(); }
+        internal void SetAlertSound(bool on) { m.AlertSound = on; Saved(); }
+        internal void SetAlertTaskbar(bool on) { m.AlertTaskbar = on; Saved(); }
 
         // Alerts need the page loaded in the background; the red number shows or goes at once.
         void Saved() { S.Save(); UpdateStripBadges(m.Id); Host?.StartSidePages(); }
@@ -34,35 +34,35 @@ public partial class MainWindow
     }
 
     // One row's place in the list, for moving it up and down.
-    private sealed class rb
+    private sealed class MessengerRowPlace
     {
-        public ra dar = null!;
+        public MessengerRow row = null!;
         public int i;
 
-        internal void das() => Swap(i - 1);
-        internal void dat() => Swap(i + 1);
+        internal void MoveUp() => Swap(i - 1);
+        internal void MoveDown() => Swap(i + 1);
 
         void Swap(int other)
         {
             if (other < 0 || other >= S.Messengers.Count) return;
             (S.Messengers[i], S.Messengers[other]) = (S.Messengers[other], S.Messengers[i]);
-            dar.editor.SaveAndRefresh();
+            row.editor.SaveAndRefresh();
         }
     }
 
     // The row's container picker.
-    private sealed class re
+    private sealed class ContainerPicker
     {
-        public rb dav = null!;
+        public MessengerRowPlace place = null!;
         public ComboBox cBox = null!;
 
-        internal void daw(object sender, SelectionChangedEventArgs e)
+        internal void OnPicked(object sender, SelectionChangedEventArgs e)
         {
             if (cBox.SelectedItem is not ComboBoxItem { Tag: string id }) return;
-            dav.dar.m.ContainerId = id.Length == 0 ? null : id;
-            DropSidePage(dav.dar.m.Id);   // the open page is still signed in as the old container
+            place.row.m.ContainerId = id.Length == 0 ? null : id;
+            DropSidePage(place.row.m.Id);   // the open page is still signed in as the old container
             Host?.StartSidePages();
-            dav.dar.editor.SaveAndRefresh();
+            place.row.editor.SaveAndRefresh();
         }
     }
 }
