@@ -314,8 +314,8 @@ public partial class MainWindow : Window
             var info = new MONITORINFO { cbSize = Marshal.SizeOf<MONITORINFO>() };
             GetMonitorInfo(monitor, ref info);
             var d = (PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice ?? Matrix.Identity);
-            var a = d.Transform(new Point(info.rcMonitor.L, info.rcMonitor.T));
-            var z = d.Transform(new Point(info.rcMonitor.R, info.rcMonitor.B));
+            var a = d.Transform(new Point(info.rcMonitor.Left, info.rcMonitor.Top));
+            var z = d.Transform(new Point(info.rcMonitor.Right, info.rcMonitor.Bottom));
             _fsState = WindowState;
             _fsTopmost = Topmost;
             _fsBounds = WindowState == WindowState.Normal ? new Rect(Left, Top, Width, Height) : RestoreBounds;

@@ -208,7 +208,7 @@ public partial class MainWindow : Window
         // GetWindowRect includes an invisible border; the visible frame comes from DWM,
         // and the difference is added so that the visible frame fills the hole.
         int cl = 0, ct = 0, cr = 0, cb = 0;
-        if (DwmGetWindowAttribute(h, 9, out var fb, Marshal.SizeOf<NRECT>()) == 0)
+        if (DwmGetWindowAttribute(h, 9, out var fb, Marshal.SizeOf<RECT>()) == 0)
         {
             cl = fb.Left - wb.Left; ct = fb.Top - wb.Top;
             cr = wb.Right - fb.Right; cb = wb.Bottom - fb.Bottom;

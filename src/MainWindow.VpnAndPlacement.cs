@@ -393,7 +393,7 @@ namespace AlnoLio
 				var mi = new MONITORINFO { cbSize = Marshal.SizeOf<MONITORINFO>() };
 				if (!GetMonitorInfo(mon, ref mi)) return;
 				Matrix m = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice ?? Matrix.Identity;
-				var work = new Rect(m.Transform(new Point(mi.rcWork.L, mi.rcWork.T)), m.Transform(new Point(mi.rcWork.R, mi.rcWork.B)));
+				var work = new Rect(m.Transform(new Point(mi.rcWork.Left, mi.rcWork.Top)), m.Transform(new Point(mi.rcWork.Right, mi.rcWork.Bottom)));
 				if (work.Width < 200 || work.Height < 150) return;
 				double w = Math.Min(Width, work.Width), ht = Math.Min(Height, work.Height);
 				double l = Math.Max(work.Left, Math.Min(Left, work.Right - w));

@@ -9,13 +9,13 @@ namespace AlnoLio;
 [StructLayout(LayoutKind.Sequential)]
 public sealed class MonitorRect
 {
-    public int L;
-    public int T;
-    public int R;
-    public int B;
+    public int Left;
+    public int Top;
+    public int Right;
+    public int Bottom;
 
-    public int X => L;
-    public int Y => T;
-    public int Width => R - L;
-    public int Height => B - T;
+    public int X => Left;
+    public int Y => Top;
+    public int Width => Right - Left;
+    public int Height => Bottom - Top;
 }

@@ -2,12 +2,13 @@ using System.Runtime.InteropServices;
 
 namespace AlnoLio;
 
-/// <summary>Win32 RECT inside MONITORINFO; the monitor code reads it with the short names.</summary>
+/// <summary>Win32 RECT, in screen pixels: a window's as GetWindowRect, DwmGetWindowAttribute and WINDOWPLACEMENT
+/// give it, or a monitor's inside MONITORINFO.</summary>
 [StructLayout(LayoutKind.Sequential)]
 public struct RECT
 {
-    public int L;
-    public int T;
-    public int R;
-    public int B;
+    public int Left;
+    public int Top;
+    public int Right;
+    public int Bottom;
 }

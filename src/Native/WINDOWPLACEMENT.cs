@@ -11,5 +11,5 @@ public struct WINDOWPLACEMENT
     public int showCmd;
     public POINT ptMinPosition;
     public POINT ptMaxPosition;
-    public NRECT rcNormalPosition;
+    public RECT rcNormalPosition;
 }
