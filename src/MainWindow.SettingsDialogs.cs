@@ -329,9 +329,9 @@ namespace AlnoLio
           else
           {
             if (kind == "cyvavo" && S.Messengers.Any(x => x.Kind == "cyvavo")) return;
-            (string, string, string, string) known = KnownMessengers.First(x => x.Item1 == kind);
-            added.Name = known.Item2;
-            added.Url = known.Item4;
+            var known = KnownMessengers.First(x => x.kind == kind);
+            added.Name = known.name;
+            added.Url = known.url;
           }
           S.Messengers.Add(added);
           SaveAndRefresh();

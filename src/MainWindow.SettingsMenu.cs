@@ -132,7 +132,7 @@ public partial class MainWindow : Window
             {
                 Content = label + " - " + privacyLine,
                 Tag = key,
-                IsSelected = key == Engine().Item1,
+                IsSelected = key == Engine().Key,
             };
             engineBox.Items.Add(item);
         }
