@@ -173,12 +173,11 @@ sealed class Spotlight {
       MaxWidth = 340 });
     buttons = new WrapPanel();
     panel.Children.Add(buttons);
-    var box = new Border { Background = Brushes.White, CornerRadius = new CornerRadius(12),
+    return new Border { Background = Brushes.White, CornerRadius = new CornerRadius(12),
       Padding = new Thickness(18, 14, 18, 14), MaxWidth = 380, BorderBrush = new SolidColorBrush(Color.FromRgb(0xFF, 0xC1, 0x07)),
       BorderThickness = new Thickness(2),
       Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 16, ShadowDepth = 3, Opacity = 0.35 },
       Child = panel };
-    return box;
   }
 
   internal static Button CardButton(string text, bool main) => new() {

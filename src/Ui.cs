@@ -28,11 +28,10 @@ static partial class Ui {
   }
 
   public static Window MakeWindow(Window owner, string title, double w, double h) {
-    var win = new Window {
+    return new Window {
       Title = title, Width = w, Height = h, Owner = owner, WindowStartupLocation = WindowStartupLocation.CenterOwner,
       Background = Brushes.White, Icon = owner.Icon, FontSize = 14
     };
-    return win;
   }
 
   public static string? Ask(Window owner, string title, string question, string start = "", bool secret = false) {
