@@ -152,7 +152,7 @@ namespace AlnoLio
 				case "quad9": u = "https://dns.quad9.net/dns-query"; break;
 				case "off":   u = null; break;
 				default:      u = "https://cloudflare-dns.com/dns-query"; break;
-			};
+			}
 			if (u == null) return "";
 			int port = SecureDnsRelay.Start(S.SecureDns);
 			return $"--proxy-server=socks5://127.0.0.1:{port}";
@@ -195,8 +195,8 @@ namespace AlnoLio
 			var available = AvailableCountries().ToList(); // bottled countries, to everyone
 			if (_account?.vpn == true)
 				foreach (var ci in _account.countries.Where(ci => ci.ready))
-					if (Countries.FirstOrDefault(c => c.Code == ci.code) is { } clist && !available.Contains(clist))
-						available.Add(clist);
+					if (Countries.FirstOrDefault(c => c.Code == ci.code) is { } country && !available.Contains(country))
+						available.Add(country);
 			VpnButton.Opacity = 1;
 			if (available.Count == 0) { VpnButton.Content = VpnIcon(null); VpnButton.ToolTip = "VPN: browse as if you were in the USA or UK - £3.99 a month, first month free when Bothy is your default browser. Click to find out more."; VpnButton.Foreground = Brushes.White; VpnButton.ContextMenu = null; return; }
 			bool chosen = _vpn != null;
@@ -212,7 +212,7 @@ namespace AlnoLio
 				var item = new MenuItem { Header = text, IsChecked = current };
 				item.Click += (_, _) => SwitchVpn(code);
 				menu.Items.Add(item); return item;
-			};
+			}
 			Add("Off", "off", !chosen);
 			foreach (var c in available) Add(c.Name, c.Code, _vpn?.Code == c.Code);
 			VpnButton.ContextMenu = menu;
