@@ -474,8 +474,8 @@ public partial class MainWindow
         public TextBlock times;
         public TextBox townBox;
         public ListBox picks;
-        public ComboBox box;
-        public StackPanel sun;
-        public ListBox light;
+        public ComboBox modeBox;
+        public StackPanel sunsetPanel;
+        public ListBox lightSites;
     }
 }

@@ -53,8 +53,7 @@ public partial class MainWindow : Window
             double cd = Math.Cos(Math.Asin(sd));
             double h = (Math.Cos(Rad(90.833)) - sd * Math.Sin(Rad(lat))) / (cd * Math.Cos(Rad(lat)));
             if (h is > 1 or < -1) return h > 1 ? double.NaN : double.PositiveInfinity;
-            double u = Norm(((rising ? 360 - Deg(Math.Acos(h)) : Deg(Math.Acos(h))) / 15) + ra - 0.06571 * t - 6.622 - hr, 24);
-            return u;
+            return Norm(((rising ? 360 - Deg(Math.Acos(h)) : Deg(Math.Acos(h))) / 15) + ra - 0.06571 * t - 6.622 - hr, 24);
         }
         // A time on that day UTC, as this computer's local time. The sun can cross midnight local
         // time, so a sunset that happens tomorrow is tomorrow's date, not tonight's.
@@ -198,7 +197,7 @@ public partial class MainWindow : Window
         var picks = new ListBox { MaxHeight = 170, Width = 300, HorizontalAlignment = HorizontalAlignment.Left, Visibility = Visibility.Collapsed };
         var times = Ui.Note("");
         // Work out today's times once a day and place, not every keypress.
-        (DateTime day, double hr, double lon, DateTime rise, DateTime set, string? always) cache = default;
+        (DateTime day, double lat, double lon, DateTime rise, DateTime set, string? always) cache = default;
         void ShowTimes()
         {
             if (S.DarkPages != "sunset")
@@ -212,7 +211,7 @@ public partial class MainWindow : Window
                 return;
             }
             var now = DateTime.Now;
-            if (cache.day.Date != now.Date || cache.hr != la || cache.lon != lo)
+            if (cache.day.Date != now.Date || cache.lat != la || cache.lon != lo)
             {
                 var tz = TimeZoneInfo.Local;
                 DateTime sunrise = now.Date, sunset = now.Date;
@@ -232,7 +231,7 @@ public partial class MainWindow : Window
                 catch { }
                 cache = (now.Date, la, lo, sunrise, sunset, always);
             }
-            bool dark = DarkSunParts(now, cache.rise, cache.set, cache.always);
+            bool dark = DarkBySun(now, cache.rise, cache.set, cache.always);
             if (cache.always != null)
                 times.Text = dark ? "The sun never comes up today, so this is your dark time." : "The sun never goes down today, so this is your light time.";
             else

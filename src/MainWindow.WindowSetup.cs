@@ -33,7 +33,7 @@ public partial class MainWindow
             {
                 "dark" => "No sunrise there today: pages stay dark.",
                 "light" => "The sun doesn't set there today: pages stay light.",
-                _ => $"Today in {S.DarkTown}: dark from {sunset:HH:mm} (sunset) until {SunTimes(DateTime.Today.AddDays(1), lat, lon).Item1:HH:mm} tomorrow (sunrise).",
+                _ => $"Today in {S.DarkTown}: dark from {sunset:HH:mm} (sunset) until {SunTimes(DateTime.Today.AddDays(1), lat, lon).rise:HH:mm} tomorrow (sunrise).",
             };
         }
 
@@ -63,25 +63,25 @@ public partial class MainWindow
 
         internal void OnModeChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (box.SelectedItem is not ComboBoxItem item || item.Tag is not string mode) { return; }
+            if (modeBox.SelectedItem is not ComboBoxItem item || item.Tag is not string mode) { return; }
             S.DarkPages = mode;
             S.Save();
-            sun.Visibility = mode == "sunset" ? Visibility.Visible : Visibility.Collapsed;
+            sunsetPanel.Visibility = mode == "sunset" ? Visibility.Visible : Visibility.Collapsed;
             ReapplyDarkAsync();
         }
 
         internal void FillLightSites()
         {
-            light.Items.Clear();
+            lightSites.Items.Clear();
             foreach (string site in S.DarkLightSites)
             {
-                light.Items.Add(site);
+                lightSites.Items.Add(site);
             }
         }
 
         internal void RemoveLightSite()
         {
-            if (light.SelectedItem is string site)
+            if (lightSites.SelectedItem is string site)
             {
                 S.DarkLightSites.Remove(site);
                 S.Save();
