@@ -282,13 +282,13 @@ public partial class MainWindow : Window
             {
                 var id = msg.GetProperty("id").GetInt32();
                 var from = msg.GetProperty("from").GetString();
-                var xto = msg.GetProperty("to").GetString();
+                var to = msg.GetProperty("to").GetString();
                 var items = msg.GetProperty("items").EnumerateArray().Select(x => x.GetString() ?? "").ToArray();
-                var outX = await TranslateAsync(from, xto, items);
+                var translated = await TranslateAsync(from, to, items);
                 var core = tab.View.CoreWebView2; if (core == null) return;
-                await core.ExecuteScriptAsync(outX == null
+                await core.ExecuteScriptAsync(translated == null
                     ? $"window.__ptTrFailed && window.__ptTrFailed({id})"
-                    : $"window.__ptTrApply && window.__ptTrApply({id}, {JsonSerializer.Serialize(outX)})");
+                    : $"window.__ptTrApply && window.__ptTrApply({id}, {JsonSerializer.Serialize(translated)})");
             }
         }
         catch (Exception ex) { LogError("translate: " + ex.Message); }
@@ -296,15 +296,15 @@ public partial class MainWindow : Window
 
     void OfferTranslate(BrowserTab tab, string lang, string to)
     {
-        var from = TrName(lang);
-        string tol = TrName(to), src = tab.View.CoreWebView2?.Source ?? "";
+        var fromName = TrName(lang);
+        string toName = TrName(to), src = tab.View.CoreWebView2?.Source ?? "";
         // Pairs we already have (including via English) can be translated right away.
         if (CanTranslate(lang, to))
         {
-            ShowBar(tab, "tr", $"This page is in {from}. Translate it into {tol}?",
+            ShowBar(tab, "tr", $"This page is in {fromName}. Translate it into {toName}?",
                 new BarButton("Translate", () => StartTranslateAsync(tab, lang, to)),
-                new BarButton("Always translate " + from, () => { S.TranslateAlways.Add(lang); S.TranslateNever.Remove(lang); S.Save(); StartTranslateAsync(tab, lang, to); }),
-                new BarButton("Never translate " + from, () => { S.TranslateNever.Add(lang); S.TranslateAlways.Remove(lang); S.TranslateNeverLang[lang] = DateTime.Now.ToString("o"); S.Save(); ClearBar(tab, "tr"); }),
+                new BarButton("Always translate " + fromName, () => { S.TranslateAlways.Add(lang); S.TranslateNever.Remove(lang); S.Save(); StartTranslateAsync(tab, lang, to); }),
+                new BarButton("Never translate " + fromName, () => { S.TranslateNever.Add(lang); S.TranslateAlways.Remove(lang); S.TranslateNeverLang[lang] = DateTime.Now.ToString("o"); S.Save(); ClearBar(tab, "tr"); }),
                 new BarButton("Never for this site", () => { var h = AdSiteKey(src); if (!string.IsNullOrEmpty(h)) { S.TranslateNeverSites.Add(h); S.Save(); } ClearBar(tab, "tr"); }));
         }
         else
@@ -312,7 +312,7 @@ public partial class MainWindow : Window
             var need = new[] { lang, to }.Where(x => x != "en" && !LangInstalled(x)).ToList();
             long mb = need.Sum(LangSize) / 1_000_000; // decimal megabytes, rounded down
             string what = string.Join(" and ", need.Select(TrName));
-            ShowBar(tab, "tr", $"This page is in {from}. Download {what} (about {mb} MB, once) and translate it into {tol}?",
+            ShowBar(tab, "tr", $"This page is in {fromName}. Download {what} (about {mb} MB, once) and translate it into {toName}?",
                 new BarButton("Download and translate", async () => {
                     ClearBar(tab, "tr"); ShowBar(tab, "tr", "Downloading the languages…");
                     var ok = true;
@@ -320,7 +320,7 @@ public partial class MainWindow : Window
                     if (!ok) { ShowBar(tab, "tr", "The download didn't finish. Check your connection and try again."); return; }
                     await StartTranslateAsync(tab, lang, to);
                 }),
-                new BarButton("Never translate " + from, () => { S.TranslateNever.Add(lang); S.TranslateAlways.Remove(lang); S.TranslateNeverLang[lang] = DateTime.Now.ToString("o"); S.Save(); ClearBar(tab, "tr"); }),
+                new BarButton("Never translate " + fromName, () => { S.TranslateNever.Add(lang); S.TranslateAlways.Remove(lang); S.TranslateNeverLang[lang] = DateTime.Now.ToString("o"); S.Save(); ClearBar(tab, "tr"); }),
                 new BarButton("Never for this site", () => { var h = AdSiteKey(src); if (!string.IsNullOrEmpty(h)) { S.TranslateNeverSites.Add(h); S.Save(); } ClearBar(tab, "tr"); }));
         }
     }
@@ -378,9 +378,8 @@ public partial class MainWindow : Window
         var other = new MenuItem { Header = "The page is really in…" };
         foreach (var lang in InstalledLangs().Where(l => l != to).OrderBy(TrName))
         {
-            var l = lang;
-            var item = new MenuItem { Header = TrName(l) };
-            item.Click += (_, _) => { if (CanTranslate(l, to)) StartTranslateAsync(tab, l, to); };
+            var item = new MenuItem { Header = TrName(lang) };
+            item.Click += (_, _) => { if (CanTranslate(lang, to)) StartTranslateAsync(tab, lang, to); };
             other.Items.Add(item);
         }
         if (other.Items.Count > 0) menu.Items.Add(other);
