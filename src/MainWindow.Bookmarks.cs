@@ -107,7 +107,7 @@ public partial class MainWindow
     }
 
     /// <summary>Says how an import went (-1: nothing to import from) and refreshes the list.</summary>
-    void ShowResult(int n, Window owner, Action refill)
+    void ShowImportResult(int n, Window owner, Action refill)
     {
         Ui.Info(owner, "Import", n < 0 ? "There are no bookmarks of that browser on this computer."
             : n == 0 ? "Nothing new: you have all of those bookmarks already." : $"Added {n} bookmark(s).");

@@ -52,7 +52,7 @@ public partial class MainWindow : Window
 
     // The bar under the address box: the bookmark bar, plus folders and
     // bookmarks that didn't fit at the right.
-    Button BarButton(Bookmark b)
+    Button BookmarkButton(Bookmark b)
     {
         var btn = new Button
         {

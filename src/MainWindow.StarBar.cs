@@ -34,7 +34,6 @@ public partial class MainWindow : Window
         var folder = new ComboBox { IsEditable = true, Width = 280, Text = bm.Folder, ToolTip = "Leave empty to put it straight on the bookmarks bar" };
         foreach (var f in Folders()) folder.Items.Add(f);
         var popup = new Popup { PlacementTarget = StarButton, Placement = PlacementMode.Bottom, StaysOpen = false, AllowsTransparency = true };
-        var target = bm;
         var panel = new StackPanel { Margin = new Thickness(14) };
         panel.Children.Add(new TextBlock { Text = "Bookmark saved", FontWeight = FontWeights.SemiBold, FontSize = 15, Margin = new Thickness(0, 0, 0, 8) });
         panel.Children.Add(new TextBlock { Text = "Name" });
@@ -45,9 +44,9 @@ public partial class MainWindow : Window
         done.IsDefault = true;
         var buttons = Ui.Row(done, Ui.Btn("Remove", () =>
         {
-            _bookmarks.Remove(target!);
-            target!.Deleted = DateTime.Now;
-            _bookmarksGone.Add(new Gone { Key = target.Url, At = DateTime.Now });
+            _bookmarks.Remove(bm);
+            bm.Deleted = DateTime.Now;
+            _bookmarksGone.Add(new Gone { Key = bm.Url, At = DateTime.Now });
             SaveBookmarks();
             popup!.IsOpen = false;
         }));
@@ -55,7 +54,7 @@ public partial class MainWindow : Window
         panel.Children.Add(buttons);
         popup.Child = new Border { Child = panel, Background = Brushes.White, BorderBrush = Brushes.Gray, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6) };
         name.KeyDown += (_, e) => { if (e.Key == Key.Enter) done.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); };
-        popup.Closed += (_, _) => { var title = name.Text.Trim().Length == 0 ? target.Url : name.Text.Trim(); if (title != target.Title || folder.Text.Trim() != target.Folder) target.Updated = DateTime.Now; target!.Title = title; target.Folder = folder.Text.Trim(); SaveBookmarks(); DrawBookmarksBarHere(); UpdateStarHere(); };
+        popup.Closed += (_, _) => { var title = name.Text.Trim().Length == 0 ? bm.Url : name.Text.Trim(); if (title != bm.Title || folder.Text.Trim() != bm.Folder) bm.Updated = DateTime.Now; bm.Title = title; bm.Folder = folder.Text.Trim(); SaveBookmarks(); DrawBookmarksBarHere(); UpdateStarHere(); };
         popup.IsOpen = true;
         name.Focus();
         name.SelectAll();
@@ -67,7 +66,7 @@ public partial class MainWindow : Window
         BookmarksBarPanel.Children.Clear();
         BookmarksBarHost.Visibility = S.BookmarksBar && _bookmarks.Count > 0 && !_fullScreen ? Visibility.Visible : Visibility.Collapsed;
         foreach (var b in _bookmarks.Where(b => b.Folder.Length == 0))
-            BookmarksBarPanel.Children.Add(BarButton(b));
+            BookmarksBarPanel.Children.Add(BookmarkButton(b));
 
         foreach (var f in Folders())
         {
@@ -204,12 +203,12 @@ public partial class MainWindow : Window
             Ui.Btn("Move down", () => { if (list.SelectedItem is ListBoxItem { Tag: Bookmark b } && BookmarkMove(b, +1)) Refill(); }),
             Ui.Btn("Delete", () => { if (list.SelectedItem is ListBoxItem { Tag: Bookmark b }) { _bookmarks.Remove(b); b.Deleted = DateTime.Now; _bookmarksGone.Add(new Gone { Key = b.Url, At = DateTime.Now }); SaveBookmarks(); Refill(); } }));
         var row2 = Ui.Row(
-            Ui.Btn("Import from Chrome", () => ShowResult(ImportChromium("Chrome"), w, Refill)),
-            Ui.Btn("Import from Edge", () => ShowResult(ImportChromium("Edge"), w, Refill)),
+            Ui.Btn("Import from Chrome", () => ShowImportResult(ImportChromium("Chrome"), w, Refill)),
+            Ui.Btn("Import from Edge", () => ShowImportResult(ImportChromium("Edge"), w, Refill)),
             Ui.Btn("Import a bookmarks file…", () =>
             {
                 if (!Ui.FilePick(w, "Import bookmarks", "Bookmarks (*.html)|*.html", out var p) || p == null) return;
-                try { ShowResult(ImportHtml(p), w, Refill); } catch (Exception ex) { Ui.Info(w, "Import failed", ex.Message); }
+                try { ShowImportResult(ImportHtml(p), w, Refill); } catch (Exception ex) { Ui.Info(w, "Import failed", ex.Message); }
             }),
             Ui.Btn("Export…", () =>
             {
