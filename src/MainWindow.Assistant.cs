@@ -161,8 +161,8 @@ namespace AlnoLio
                 StopReading();
                 return;
             }
-            string text = _chat.Count > 0 && AnswerBox.Text.EndsWith(_chat[_chat.Count - 1].Item2)
-                        ? _chat[_chat.Count - 1].Item2
+            string text = _chat.Count > 0 && AnswerBox.Text.EndsWith(_chat[_chat.Count - 1].a)
+                        ? _chat[_chat.Count - 1].a
                         : AnswerBox.Text;
             if (text.StartsWith("Pick a job above") || text.Length == 0)
             {

@@ -61,11 +61,10 @@ public partial class MainWindow
             panel.Children.Add(Ui.Note("In a private tab, sites are never given these."));
         foreach (var p in PermKinds)
         {
-            var key = p.key;
             var box = new ComboBox { Width = 100 };
             foreach (var (value, text) in new[] { ("ask", "Ask"), ("allow", "Allow"), ("block", "Block") })
-                box.Items.Add(new ComboBoxItem { Content = text, Tag = value, IsSelected = PermFor(origin, key) == value });
-            box.SelectionChanged += (_, _) => { if (box.SelectedItem is ComboBoxItem { Tag: string v }) SetPerm(origin, key, v); };
+                box.Items.Add(new ComboBoxItem { Content = text, Tag = value, IsSelected = PermFor(origin, p.key) == value });
+            box.SelectionChanged += (_, _) => { if (box.SelectedItem is ComboBoxItem { Tag: string v }) SetPerm(origin, p.key, v); };
             var row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
             DockPanel.SetDock(box, Dock.Right);
             row.Children.Add(box);

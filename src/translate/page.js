@@ -73,8 +73,8 @@
       observer = new MutationObserver(list => {
         if (!on) return;
         for (const m of list) for (const n of m.addedNodes) {
-          if (n.nodeType === 3) { if (wanted(n)) { original.set(n, n.nodeValue); queue.push(n); } }
-          else if (n.nodeType === 1) collect(n);
+          if (n.nodeType === Node.TEXT_NODE) { if (wanted(n)) { original.set(n, n.nodeValue); queue.push(n); } }
+          else if (n.nodeType === Node.ELEMENT_NODE) collect(n);
         }
         pump();
       });
