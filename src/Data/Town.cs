@@ -1,6 +1,6 @@
 namespace AlnoLio;
 
-/// <summary>A town from the GeoNames list, for working out sunset and sunrise.</summary>
+/// <summary>A town from the built-in town list (TownList), for working out sunset and sunrise.</summary>
 public class Town
 {
     public string Name { get; set; } = "";
