@@ -17,7 +17,7 @@ public partial class MainWindow
     static string HistoryFile => Path.Combine(DataDir, "history.json");
 
     /// <summary>Every visit, oldest first; read from the data folder on first use.</summary>
-    static List<Visit> _history => _historyList ??= ReadHistory();
+    static List<Visit> Visits => _historyList ??= ReadHistory();
 
     static List<Visit> ReadHistory()
     {
@@ -56,10 +56,10 @@ public partial class MainWindow
     {
         var core = tab.View.CoreWebView2;
         if (tab.IsPrivate || IsPrivateWindow || core == null || !Recordable(core.Source)) return;
-        var last = _history.Count > 0 ? _history[^1] : null;
+        var last = Visits.Count > 0 ? Visits[^1] : null;
         // A reload of the page just recorded moves its time on rather than listing it twice.
         if (last != null && last.Url == core.Source) last.At = DateTime.Now;
-        else _history.Add(new Visit { At = DateTime.Now, Url = core.Source, Title = core.DocumentTitle ?? "" });
+        else Visits.Add(new Visit { At = DateTime.Now, Url = core.Source, Title = core.DocumentTitle ?? "" });
         SaveHistorySoon();
     }
 
@@ -68,7 +68,7 @@ public partial class MainWindow
     {
         var core = tab.View.CoreWebView2;
         if (tab.IsPrivate || IsPrivateWindow || core == null) return;
-        var visit = _history.LastOrDefault(v => v.Url == core.Source);
+        var visit = Visits.LastOrDefault(v => v.Url == core.Source);
         if (visit == null || visit.Title == core.DocumentTitle) return;
         visit.Title = core.DocumentTitle ?? "";
         SaveHistorySoon();
@@ -86,7 +86,7 @@ public partial class MainWindow
     {
         if (S.HistoryKeep == "forever") return;
         DateTime before = int.TryParse(S.HistoryKeep, out int days) ? DateTime.Now.AddDays(-days) : _startedAt;
-        if (_history.RemoveAll(v => v.At < before) > 0 || S.HistoryKeep == "close") SaveHistoryNow();   // "close" leaves no file
+        if (Visits.RemoveAll(v => v.At < before) > 0 || S.HistoryKeep == "close") SaveHistoryNow();   // "close" leaves no file
         try
         {
             if (_normalProfile != null)
@@ -102,7 +102,7 @@ public partial class MainWindow
                       (S.SignOutWhenDeleting ? ", and sign out of every site" : "") + "?";
         if (MessageBox.Show(this, what, "Delete everything", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
             return;
-        _history.Clear();
+        Visits.Clear();
         SaveHistoryNow();
         try
         {

@@ -118,7 +118,7 @@ public partial class MainWindow
         {
             string q = search.Text.Trim();
             list.Items.Clear();
-            foreach (Visit visit in _history.AsEnumerable().Reverse()
+            foreach (Visit visit in Visits.AsEnumerable().Reverse()
                          .Where(v => q.Length == 0 || v.Title.Contains(q, StringComparison.OrdinalIgnoreCase) || v.Url.Contains(q, StringComparison.OrdinalIgnoreCase))
                          .Take(1000))
             {
@@ -154,7 +154,7 @@ public partial class MainWindow
         {
             if ((list.SelectedItem as ListBoxItem)?.Tag is Visit visit)
             {
-                _history.Remove(visit);
+                Visits.Remove(visit);
                 SaveHistoryNow();
                 Fill();
             }
