@@ -32,15 +32,15 @@ public partial class MainWindow : Window
     internal static UIElement SavedRow(string title, string summary, Action edit, Action delete)
     {
         var row = new DockPanel { Margin = new Thickness(0, 3, 0, 3) };
-        var bts = new StackPanel { Orientation = Orientation.Horizontal };
-        DockPanel.SetDock(bts, Dock.Right);
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal };
+        DockPanel.SetDock(buttons, Dock.Right);
         var editB = new Button { Content = "Edit", Padding = new Thickness(6, 1, 6, 1), Margin = new Thickness(4, 0, 0, 0) };
         editB.Click += (_, _) => edit();
         var delB = new Button { Content = "Delete", Padding = new Thickness(6, 1, 6, 1), Margin = new Thickness(4, 0, 0, 0) };
         delB.Click += (_, _) => delete();
-        bts.Children.Add(editB);
-        bts.Children.Add(delB);
-        row.Children.Add(bts);
+        buttons.Children.Add(editB);
+        buttons.Children.Add(delB);
+        row.Children.Add(buttons);
         var text = new StackPanel();
         text.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.SemiBold });
         text.Children.Add(new TextBlock { Text = summary, Foreground = Ui.Muted, TextTrimming = TextTrimming.CharacterEllipsis });

@@ -40,7 +40,7 @@ public partial class MainWindow : Window
         panel.Children.Add(name);
         panel.Children.Add(new TextBlock { Text = "Folder (optional)", Margin = new Thickness(0, 8, 0, 0) });
         panel.Children.Add(folder);
-        var done = Ui.Btn("Done", () => popup!.IsOpen = false);
+        var done = Ui.Btn("Done", () => popup.IsOpen = false);
         done.IsDefault = true;
         var buttons = Ui.Row(done, Ui.Btn("Remove", () =>
         {
@@ -48,7 +48,7 @@ public partial class MainWindow : Window
             bm.Deleted = DateTime.Now;
             _bookmarksGone.Add(new Gone { Key = bm.Url, At = DateTime.Now });
             SaveBookmarks();
-            popup!.IsOpen = false;
+            popup.IsOpen = false;
         }));
         buttons.Margin = new Thickness(0, 12, 0, 0);
         panel.Children.Add(buttons);
