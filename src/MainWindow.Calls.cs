@@ -100,18 +100,18 @@ public partial class MainWindow
         else try { me = await CallsCall("/me"); } catch (Exception ex) { problem = ex.Message; }
 
         var menu = new ContextMenu { PlacementTarget = CallsButton, Placement = PlacementMode.Bottom };
-        var s = new jb { cgo = this, me = me, code = Str(me, "code"), dnd = Flag(me, "dnd") };
-        var m = new AccountMenu { menu = menu, main = this, me = me, code = s.code, dnd = s.dnd };
+        var actions = new CallsMenuActions { owner = this, me = me, code = Str(me, "code"), dnd = Flag(me, "dnd") };
+        var m = new AccountMenu { menu = menu, main = this, me = me, code = actions.code, dnd = actions.dnd };
         bool known = problem == null;
         if (!known) menu.Items.Add(new MenuItem { Header = problem, IsEnabled = false });
-        m.Add(s.code.Length > 0 ? $"\U0001F4CB Copy my call code ({s.code})" : "\U0001F4CB Copy my call code",
-            s.CopyCallCode, s.code.Length > 0, "People ring you on this code");
-        m.Add("\U0001F4DE Call someone…", s.CallSomeone);
-        m.Add("\U0001F517 Make a call link…", s.MakeLink, AccountToken() != null, "For someone who doesn't use Bothy");
+        m.Add(actions.code.Length > 0 ? $"\U0001F4CB Copy my call code ({actions.code})" : "\U0001F4CB Copy my call code",
+            actions.CopyCallCode, actions.code.Length > 0, "People ring you on this code");
+        m.Add("\U0001F4DE Call someone…", actions.CallSomeone);
+        m.Add("\U0001F517 Make a call link…", actions.MakeLink, AccountToken() != null, "For someone who doesn't use Bothy");
         menu.Items.Add(new Separator());
         int unheard = UnheardCount();
-        m.Add(unheard > 0 ? $"✉ Messages ({unheard} new)" : "✉ Messages", s.OpenMessages);
-        m.Add("\U0001F4F1 My phone", s.OpenPhone);
+        m.Add(unheard > 0 ? $"✉ Messages ({unheard} new)" : "✉ Messages", actions.OpenMessages);
+        m.Add("\U0001F4F1 My phone", actions.OpenPhone);
         m.Add("\U0001F4AC Chats", async () => { if (await ChatsReadyAsync()) await ShowChatsAsync(); });
         m.Add("\U0001F642 My chat profile", async () => { if (await ChatsReadyAsync()) await ShowMyProfileAsync(); });
         m.Add("Chat with a code…", async () =>
@@ -120,13 +120,13 @@ public partial class MainWindow
             if (!string.IsNullOrEmpty(code) && await ChatsReadyAsync()) await ChatWithCodeAsync(code);
         });
         string number = Str(me, "number");
-        if (number.Length > 0) m.Add("☎ My phone number: " + number, s.OpenPhoneNumberPageAgain);
-        else m.Add("☎ Get a phone number…", s.OpenPhoneNumberPage);
+        if (number.Length > 0) m.Add("☎ My phone number: " + number, actions.OpenPhoneNumberPageAgain);
+        else m.Add("☎ Get a phone number…", actions.OpenPhoneNumberPage);
         menu.Items.Add(new Separator());
-        m.Add(s.dnd ? "\U0001F515 Do Not Disturb is on: turn it off" : "\U0001F514 Do Not Disturb: turn it on",
-            s.ToggleDoNotDisturb, known);
-        m.Add("\U0001F464 My name for calls…", s.SetCallName, known);
-        m.Add("\U0001F504 New call code…", s.NewCallCode, known);
+        m.Add(actions.dnd ? "\U0001F515 Do Not Disturb is on: turn it off" : "\U0001F514 Do Not Disturb: turn it on",
+            actions.ToggleDoNotDisturb, known);
+        m.Add("\U0001F464 My name for calls…", actions.SetCallName, known);
+        m.Add("\U0001F504 New call code…", actions.NewCallCode, known);
         menu.IsOpen = true;
     }
 

@@ -15,42 +15,42 @@ namespace AlnoLio;
 
 public partial class MainWindow
 {
-    private sealed partial class jb
+    private sealed partial class CallsMenuActions
     {
         internal void CopyCallCode()
         {
             Clipboard.SetText(code);
-            cgo.ShowBar(cgo._active, "call", "Your call code " + code + " is copied. Send it to people you want to be able to ring you.");
+            owner.ShowBar(owner._active, "call", "Your call code " + code + " is copied. Send it to people you want to be able to ring you.");
         }
 
         internal void CallSomeone()
         {
-            cgo.CallSomeoneAsync();
+            owner.CallSomeoneAsync();
         }
 
         internal void OpenMessages()
         {
-            cgo.OpenMessagesAsync();
+            owner.OpenMessagesAsync();
         }
 
         internal void OpenPhone()
         {
-            cgo.OpenPhoneAsync(null);
+            owner.OpenPhoneAsync(null);
         }
 
         internal void OpenPhoneNumberPage()
         {
-            cgo.OpenPhoneNumberPageAsync();
+            owner.OpenPhoneNumberPageAsync();
         }
 
         internal void OpenPhoneNumberPageAgain()
         {
-            cgo.OpenPhoneNumberPageAsync();
+            owner.OpenPhoneNumberPageAsync();
         }
 
         internal void MakeLink()
         {
-            cgo.MakeLinkAsync();
+            owner.MakeLinkAsync();
         }
 
         internal async void ToggleDoNotDisturb()
@@ -58,17 +58,17 @@ public partial class MainWindow
             try
             {
                 await CallsCall("/me", new { dnd = !dnd }, false);
-                cgo.ShowBar(cgo._active, "call", dnd ? "Do Not Disturb is off: calls will ring." : "Do Not Disturb is on: callers will see \"not available\".");
+                owner.ShowBar(owner._active, "call", dnd ? "Do Not Disturb is off: calls will ring." : "Do Not Disturb is on: callers will see \"not available\".");
             }
             catch (Exception ex)
             {
-                MessageBox.Show(cgo, ex.Message, "Calls");
+                MessageBox.Show(owner, ex.Message, "Calls");
             }
         }
 
         internal async void SetCallName()
         {
-            string name = Ui.Ask(cgo, "Your name for calls", "The name people see when you call them:", Str(me, "name"), false);
+            string name = Ui.Ask(owner, "Your name for calls", "The name people see when you call them:", Str(me, "name"), false);
             if (string.IsNullOrWhiteSpace(name))
             {
                 return;
@@ -79,13 +79,13 @@ public partial class MainWindow
             }
             catch (Exception ex)
             {
-                MessageBox.Show(cgo, ex.Message, "Calls");
+                MessageBox.Show(owner, ex.Message, "Calls");
             }
         }
 
         internal async void NewCallCode()
         {
-            if (MessageBox.Show(cgo, "Make a new call code? Your old code will stop working straight away, so people will need the new one.", "New call code", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            if (MessageBox.Show(owner, "Make a new call code? Your old code will stop working straight away, so people will need the new one.", "New call code", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             {
                 return;
             }
@@ -93,11 +93,11 @@ public partial class MainWindow
             {
                 string newCode = Str(await CallsCall("/newcode", null, true), "code");
                 Clipboard.SetText(newCode);
-                cgo.ShowBar(cgo._active, "call", "Your new call code is " + newCode + " (copied).");
+                owner.ShowBar(owner._active, "call", "Your new call code is " + newCode + " (copied).");
             }
             catch (Exception ex)
             {
-                MessageBox.Show(cgo, ex.Message, "Calls");
+                MessageBox.Show(owner, ex.Message, "Calls");
             }
         }
     }

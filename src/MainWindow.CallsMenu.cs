@@ -4,11 +4,11 @@ namespace AlnoLio;
 
 public partial class MainWindow
 {
-    // The Calls menu's state, the other half of jb: the window it was opened
-    // from, my call code, whether Do Not Disturb is on, and the /me reply.
-    private sealed partial class jb
+    // What the Calls menu's items act on (the actions are in MainWindow.CallsChatsContainers.cs):
+    // the window it was opened from, my call code, whether Do Not Disturb is on, and the /me reply.
+    private sealed partial class CallsMenuActions
     {
-        public MainWindow cgo = null!;
+        public MainWindow owner = null!;
         public string code = "";
         public bool dnd;
         public JsonElement me;
