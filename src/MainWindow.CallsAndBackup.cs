@@ -286,15 +286,15 @@ public partial class MainWindow
         if (line.text.TrimEnd().EndsWith('?')) ScanForQuestionsAsync();
         else
         {
-            _qSoon ??= new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
-            _qSoon.Tick -= QSoon_Tick;
-            _qSoon.Tick += QSoon_Tick;
-            _qSoon.Stop();
-            _qSoon.Start();
+            _scanSoon ??= new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
+            _scanSoon.Tick -= ScanSoon_Tick;
+            _scanSoon.Tick += ScanSoon_Tick;
+            _scanSoon.Stop();
+            _scanSoon.Start();
         }
     }
 
-    private async void QSoon_Tick(object? sender, EventArgs e) { _qSoon?.Stop(); await ScanForQuestionsAsync(); }
+    private async void ScanSoon_Tick(object? sender, EventArgs e) { _scanSoon?.Stop(); await ScanForQuestionsAsync(); }
 
     // ============================================================
     //  Sharing captions (server side)

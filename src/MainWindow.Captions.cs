@@ -20,7 +20,7 @@ public partial class MainWindow
     static CallListener? _listener;
     static MainWindow? _listenWindow;
     private DateTime _listenStarted, _listenEnded;   // UTC
-    private DispatcherTimer? _qSoon;
+    private DispatcherTimer? _scanSoon;
     private ShareInfo? _share;
     private Channel<object>? _shareQueue;
 
@@ -81,7 +81,7 @@ public partial class MainWindow
         _listener = null;
         _listenWindow = null;
         Closed -= ListenWindowClosed;
-        _qSoon?.Stop();
+        _scanSoon?.Stop();
         ListenBtn.Content = "\U0001F3A7 Listen to a call";
         if (listener != null)
             try { await listener.StopAsync(); }
