@@ -39,7 +39,7 @@ public partial class MainWindow
                     + $"<text>📅 {XmlEscape(title)}</text><text>{XmlEscape(when)}</text>"
                     + "</binding></visual></toast>");
                 var toast = new ToastNotification(xml);
-                toast.Activated += (_, _) => UiThread.BeginInvoke(new Action(() => { BringForward(); _ = OpenFullCalendarAsync(); }));
+                toast.Activated += (_, _) => UiThread.BeginInvoke(() => { BringForward(); _ = OpenFullCalendarAsync(); });
                 notifier.Show(toast);
             }
             catch (Exception ex) { LogError("Calendar reminder: " + ex.Message); }

@@ -27,10 +27,9 @@ public partial class MainWindow
             return;
         }
         JsonElement r;
-        string state;
         try { r = await CallsCall("/ring", new { code }); }
         catch (Exception ex) { MessageBox.Show(this, ex.Message, "Calls"); return; }
-        state = Str(r, "state");
+        var state = Str(r, "state");
         var name = Str(r, "name");
         if (state is "unavailable" or "busy")
         {
@@ -75,7 +74,6 @@ public partial class MainWindow
             var tab = await NewNormalTabAsync(Str(r, "hostLink"));   // the waiting room, now you have one too
             ShowBar(tab, "call", $"Your call link is copied: {link} - send it to the person by WhatsApp, text or email. Click \"Let in\" when they arrive.");
         }
-        catch (InvalidOperationException ex) { MessageBox.Show(this, ex.Message, "Calls"); }
         catch (Exception ex) { MessageBox.Show(this, ex.Message, "Calls"); }
     }
 

@@ -126,8 +126,8 @@ public partial class MainWindow : Window
         Closed -= ListenWindowClosed;
         Closed += ListenWindowClosed;
         _listener = new CallListener(key,
-            (who, text, final) => Dispatcher.BeginInvoke(new Action(() => OnCaption(who, text, final))),
-            msg => Dispatcher.BeginInvoke(new Func<string>(() => CallStatus.Text = msg)));
+            (who, text, final) => Dispatcher.BeginInvoke(() => OnCaption(who, text, final)),
+            msg => Dispatcher.BeginInvoke(() => CallStatus.Text = msg));
         FillTheirLanguages();
         _listener.TheirLanguage = _theirLang;
         try
