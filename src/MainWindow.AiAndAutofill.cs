@@ -3,20 +3,10 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Windows;
-using Point = System.Windows.Point;
-using ContextMenu = System.Windows.Controls.ContextMenu;
-using MenuItem = System.Windows.Controls.MenuItem;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using CheckBox = System.Windows.Controls.CheckBox;
-using Clipboard = System.Windows.Clipboard;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Application = System.Windows.Application;
-using MessageBox = System.Windows.MessageBox;
-using SplashScreen = System.Windows.SplashScreen;
-using UserControl = System.Windows.Controls.UserControl;
-using Wpf = System.Windows.Controls;
 using System.Collections.Generic;
 using System.Speech.Synthesis;
 
@@ -440,10 +430,10 @@ public partial class MainWindow
         sp.Children.Add(on);
 
         sp.Children.Add(Ui.Note("Before a saved card fills in, check it's me with:"));
-        var check = new System.Windows.Controls.ComboBox { Width = 380, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+        var check = new ComboBox { Width = 380, HorizontalAlignment = HorizontalAlignment.Left };
         foreach (var (v, l) in new[] { ("hello", "Windows Hello (PIN, fingerprint or face)"), ("passphrase", "My vault passphrase") })
-            check.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = l, Tag = v, IsSelected = v == S.CardCheck });
-        check.SelectionChanged += (_, _) => { if (check.SelectedItem is System.Windows.Controls.ComboBoxItem { Tag: string v }) { S.CardCheck = v; S.Save(); } };
+            check.Items.Add(new ComboBoxItem { Content = l, Tag = v, IsSelected = v == S.CardCheck });
+        check.SelectionChanged += (_, _) => { if (check.SelectedItem is ComboBoxItem { Tag: string v }) { S.CardCheck = v; S.Save(); } };
         sp.Children.Add(check);
         sp.Children.Add(Ui.Row(Ui.Btn("Your details and cards…", ShowDetailsWindow)));
         sp.Children.Add(Ui.Note("Kept locked in your password vault. A card's 3-digit security code is never saved."));
@@ -498,10 +488,10 @@ public partial class MainWindow
         w.ShowDialog();
     }
 
-    private static (StackPanel sp, System.Func<string, string, TextBox> field) FormPanel()
+    private static (StackPanel sp, Func<string, string, TextBox> field) FormPanel()
     {
         var sp = new StackPanel { Margin = new Thickness(18) };
-        System.Func<string, string, TextBox> f = (label, value) =>
+        Func<string, string, TextBox> f = (label, value) =>
         {
             sp.Children.Add(new TextBlock { Text = label, Margin = new Thickness(0, 6, 0, 2) });
             var box = new TextBox { Text = value, Padding = new Thickness(4) };
@@ -511,7 +501,7 @@ public partial class MainWindow
         return (sp, f);
     }
 
-    private void EditProfile(Window owner, FillProfile? p, System.Action done)
+    private void EditProfile(Window owner, FillProfile? p, Action done)
     {
         var w = Ui.MakeWindow(owner, p == null ? "Add a set of details" : "Edit your details", 460, 720);
         var (sp, f) = FormPanel();

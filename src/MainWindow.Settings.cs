@@ -161,7 +161,7 @@ public partial class MainWindow
         var cancel = Ui.Btn("Cancel", w.Close);
         cancel.IsCancel = true;
         var bar = Ui.Row(ok, cancel);
-        bar.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+        bar.HorizontalAlignment = HorizontalAlignment.Right;
         bar.Margin = new Thickness(0, 12, 0, 0);
         sp.Children.Add(bar);
         w.Content = sp;
@@ -199,8 +199,8 @@ public partial class MainWindow
                 BorderThickness = new Thickness(0),
                 Background = Brushes.Transparent,
                 FontSize = 24,
-                FontFamily = new System.Windows.Media.FontFamily("Consolas"),
-                HorizontalContentAlignment = System.Windows.HorizontalAlignment.Center,
+                FontFamily = new FontFamily("Consolas"),
+                HorizontalContentAlignment = HorizontalAlignment.Center,
             },
         });
         sp.Children.Add(new TextBlock
@@ -220,8 +220,8 @@ public partial class MainWindow
         tick.Checked += (_, _) => close.IsEnabled = true;
         tick.Unchecked += (_, _) => close.IsEnabled = false;
         sp.Children.Add(tick);
-        var bar = Ui.Row(Ui.Btn("Copy", () => System.Windows.Clipboard.SetText(code)), close);
-        bar.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+        var bar = Ui.Row(Ui.Btn("Copy", () => Clipboard.SetText(code)), close);
+        bar.HorizontalAlignment = HorizontalAlignment.Right;
         bar.Margin = new Thickness(0, 12, 0, 0);
         sp.Children.Add(bar);
         w.Content = sp;
@@ -234,7 +234,7 @@ public partial class MainWindow
             }
         };
         w.ShowDialog();
-        System.Windows.Clipboard.Clear();
+        Clipboard.Clear();
     }
 
     private static bool RecoverWithCode(Window owner)
@@ -281,7 +281,7 @@ public partial class MainWindow
     {
         try
         {
-            return System.Text.Json.JsonSerializer
+            return JsonSerializer
                 .Deserialize<List<VoiceMessage>>(Protected.Read(VoicemailIndex)
                     ?? (toSave && File.Exists(VoicemailIndex) ? throw new IOException("the message index can't be read") : "[]")) ?? new();
         }
@@ -289,7 +289,7 @@ public partial class MainWindow
     }
 
     private static void SaveMessages(List<VoiceMessage> list) =>
-        Protected.Write(VoicemailIndex, System.Text.Json.JsonSerializer.Serialize(list));
+        Protected.Write(VoicemailIndex, JsonSerializer.Serialize(list));
 
     private static string MessageFile(string id) => Path.Combine(VoicemailDir, id + ".msg");
 
