@@ -7,19 +7,19 @@ public partial class MainWindow
     internal static class Bergamot
     {
         // Pairs the model server has checked
-        public static List<Translation.Pair> Pairs =>
+        public static List<TranslateHub.Pair> Pairs =>
             (TrManifestNow()?.pairs.Values ?? Enumerable.Empty<TrPair>()).Where(p => p.@checked != null)
-                .Select(p => new Translation.Pair(p.from, p.to)).ToList();
+                .Select(p => new TranslateHub.Pair(p.from, p.to)).ToList();
 
         // Everything that can be translated through English: a leg into English, then a leg out of it
-        public static List<Translation.Pair> PivotablePairs
+        public static List<TranslateHub.Pair> PivotablePairs
         {
             get
             {
                 var ps = Pairs;
                 var into = ps.Where(p => p.To == "en").Select(p => p.From).Append("en").Distinct().ToList();
                 var outOf = ps.Where(p => p.From == "en").Select(p => p.To).Append("en").Distinct().ToList();
-                return into.SelectMany(a => outOf.Where(b => b != a).Select(b => new Translation.Pair(a, b))).ToList();
+                return into.SelectMany(a => outOf.Where(b => b != a).Select(b => new TranslateHub.Pair(a, b))).ToList();
             }
         }
 

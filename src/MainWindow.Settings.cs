@@ -57,7 +57,7 @@ public partial class MainWindow
             var targets = Bergamot.Pairs.Select(p => p.To).Distinct()
                 .OrderBy(c => TrName(c), StringComparer.CurrentCulture).ToList();
             var pivots = Bergamot.PivotablePairs
-                .Concat(details?.PivotPairs ?? new List<Translation.Pair>())
+                .Concat(details?.PivotPairs ?? new List<TranslateHub.Pair>())
                 .GroupBy(p => (p.From, p.To)).Select(g => g.First()).ToList();
             foreach (var to in targets)
             {

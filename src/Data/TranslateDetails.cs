@@ -3,5 +3,5 @@ namespace AlnoLio;
 /// <summary>What translation has learnt beyond the model list: pairs reached through English.</summary>
 public class TranslateDetails
 {
-    public List<Translation.Pair> PivotPairs { get; set; } = new();
+    public List<TranslateHub.Pair> PivotPairs { get; set; } = new();
 }

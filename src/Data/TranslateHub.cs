@@ -1,7 +1,7 @@
 namespace AlnoLio;
 
 /// <summary>The language pairs page translation works with.</summary>
-public static class Translation
+public static class TranslateHub
 {
     public record Pair(string From, string To);
 }
