@@ -66,7 +66,7 @@ namespace AlnoLio
                 if (cap.Length > 2000) cap = cap[..2000];
                 for (int i = 0; i < toks.Count; i++)
                     if (_staged.Remove(toks[i], out var one))
-                        await SendFileAsync(conv, one.Item1, one.Item2, "file", "", 0, i == 0 ? cap : "");
+                        await SendFileAsync(conv, one.Name, one.Bytes, "file", "", 0, i == 0 ? cap : "");
             }
             else if (t == "cancel-staged")
             {

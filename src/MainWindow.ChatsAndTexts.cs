@@ -197,7 +197,7 @@ public partial class MainWindow : Window
                 id = open.Id, pid = open.Pid, name = open.Name, phone = open.Phone.Length > 0, nphone = NiceNumber(open.Phone), request = open.Request,
                 group = open.Gid.Length > 0, invited = open.Invited, left = open.Left, myRole = open.MyRole,
                 link = open.Link, members = open.Members, pic = open.PictureMsg, noCapture = open.NoCapture, autoSave = !Chats().AutoSave.OffChats.Contains(open.Id),
-                messages = open.Msgs.TakeLast(CaptionLines).Select(m => new { id = m.Id, mine = m.Mine, text = m.Text, at = m.At, tick = m.Tick, name = m.FromName, note = m.Note, deleted = m.Deleted, from = m.From, fw = m.Fw, deletable = m.Mine && !m.Deleted && m.Id.StartsWith("M") && DateTime.Now - m.At < TimeSpan.FromHours(48),
+                messages = open.Msgs.TakeLast(200).Select(m => new { id = m.Id, mine = m.Mine, text = m.Text, at = m.At, tick = m.Tick, name = m.FromName, note = m.Note, deleted = m.Deleted, from = m.From, fw = m.Fw, deletable = m.Mine && !m.Deleted && m.Id.StartsWith("M") && DateTime.Now - m.At < TimeSpan.FromHours(48),
                     media = m.Media is null ? null : new { kind = m.Media.Kind, name = m.Media.Name, size = m.Media.Size, words = m.Media.Words, seconds = m.Media.Seconds, missing = m.Media.Missing, mime = m.Media.Mime, cap = m.Media.Caption }
                 })
             }
