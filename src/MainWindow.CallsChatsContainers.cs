@@ -387,7 +387,7 @@ public partial class MainWindow
                 return;
             }
             HashSet<string> used = S.Containers.Select(c => c.Colour).ToHashSet();
-            string colour = ContainerColours.FirstOrDefault(c => !used.Contains(c.Item2)).Item2 ?? ContainerColours[0].Item2;
+            string colour = ContainerColours.FirstOrDefault(c => !used.Contains(c.hex)).hex ?? ContainerColours[0].hex;
             S.Containers.Add(new ContainerInfo { Id = Guid.NewGuid().ToString("N").Substring(0, 8), Name = name.Substring(0, Math.Min(30, name.Length)), Colour = colour });
             S.Save();
             Refresh();

@@ -282,11 +282,11 @@ public partial class MainWindow : Window
 
     /// Files picked or dropped, shown back so one can be taken out before
     /// sending.
-    private void Stage(System.Collections.Generic.List<(string Name, byte[] Bytes)> files)
+    private void Stage(List<(string Name, byte[] Bytes)> files)
     {
         if (files.Count == 0) return;
-        var list = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(files, f =>
-        { var id = Guid.NewGuid().ToString("N"); _staged[id] = (f.Name, f.Bytes); return new { id, name = f.Name, size = f.Bytes.Length, photo = IsPhoto(MimeFor(f.Name)) }; }));
+        var list = files.Select(f =>
+        { var id = Guid.NewGuid().ToString("N"); _staged[id] = (f.Name, f.Bytes); return new { id, name = f.Name, size = f.Bytes.Length, photo = IsPhoto(MimeFor(f.Name)) }; }).ToList();
         _chatsView?.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "staged", files = list }));
     }
 
@@ -303,7 +303,7 @@ public partial class MainWindow : Window
             engine.LoadGrammar(new System.Speech.Recognition.DictationGrammar());
             using var audio = new MemoryStream(wav);
             engine.SetInputToWaveStream(audio);
-            var said = new System.Collections.Generic.List<string>();
+            var said = new List<string>();
             while (engine.Recognize(TimeSpan.FromSeconds(2)) is { } r)
                 if (!string.IsNullOrWhiteSpace(r.Text)) said.Add(r.Text);
             return string.Join(" ", said).Trim();

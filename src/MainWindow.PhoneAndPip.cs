@@ -359,7 +359,7 @@ public partial class MainWindow : Window
             _ = win.TuckIntoSideBarAsync(tab);
     }
 
-    private static Nullable<System.Windows.Rect> FindPipWindow(uint browserPid)
+    private static System.Windows.Rect? FindPipWindow(uint browserPid)
     {
         System.Windows.Rect? found = null;
         EnumWindows((h, _) =>
