@@ -189,7 +189,7 @@ public partial class MainWindow
     {
         public HashSet<string> seen;
 
-        internal bool IsNewGroup(ChatConv c)
+        internal bool IsNoLongerListed(ChatConv c)
         {
             return c.Gid.Length > 0 && !seen.Contains(c.Gid) && !c.Left;
         }

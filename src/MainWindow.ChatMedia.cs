@@ -169,9 +169,9 @@ public partial class MainWindow : Window
     {
         Directory.CreateDirectory(ChatMediaDir);
         var key = Convert.FromBase64String(m.Key); var iv = Convert.FromBase64String(m.Iv);
-        var out2 = new byte[plain.Length + 16];
-        using (var gcm = new AesGcm(key, 16)) gcm.Encrypt(iv, plain, out2.AsSpan(0, plain.Length), out2.AsSpan(plain.Length));
-        File.WriteAllBytes(MediaPath(msgId), out2);
+        var locked = new byte[plain.Length + 16];
+        using (var gcm = new AesGcm(key, 16)) gcm.Encrypt(iv, plain, locked.AsSpan(0, plain.Length), locked.AsSpan(plain.Length));
+        File.WriteAllBytes(MediaPath(msgId), locked);
     }
 
     /// Where a message's file is kept, named by the message's id.

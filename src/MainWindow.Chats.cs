@@ -221,7 +221,7 @@ namespace AlnoLio
                 await SendDeviceKeyAsync();
                 if (_myPid == null) _myPid = Str(await ChatsCall("/me"), "pid");
                 var inbox = await ChatsCall("/inbox");
-                if (inbox.TryGetProperty("gv", out var gv) && gv.ValueKind == JsonValueKind.Number && gv.GetInt64() != _gv)
+                if (inbox.TryGetProperty("gv", out var gv) && gv.ValueKind == JsonValueKind.Number && gv.GetInt64() != _groupsVersion)
                     await RefreshGroupsAsync(gv.GetInt64());
                 var got = new List<string>();
                 var fresh = new List<(ChatConv Conv, ChatMsg Msg)>();
@@ -301,7 +301,7 @@ namespace AlnoLio
                     if (alerted) System.Media.SystemSounds.Asterisk.Play();
                     PushChats();
                 }
-                if (++_chatTicksEvery % 10 == 0) await UpdateTicksAsync();
+                if (++_chatTickCount % 10 == 0) await UpdateTicksAsync();
                 await ChatHousekeepingAsync();
                 await TextTickAsync();
             }

@@ -165,7 +165,7 @@ public partial class MainWindow
                 var i = upto.Length > 0 ? all.FindIndex(x => x.Id == upto) : all.Count - 1;
                 if (i < 0) i = all.Count - 1;
                 var list = all.Take(i + 1).TakeLast(20)
-                    .Select(x => new { pid = x.Mine ? Pid() : x.From, at = new DateTimeOffset(x.At).ToUnixTimeMilliseconds(), text = x.Text, w = x.Media?.Words, sha = x.Media?.Sha })
+                    .Select(x => new { pid = x.Mine ? MyPid() : x.From, at = new DateTimeOffset(x.At).ToUnixTimeMilliseconds(), text = x.Text, w = x.Media?.Words, sha = x.Media?.Sha })
                     .ToList();
                 var target = Str(m, "pid").Length > 0 ? Str(m, "pid") : conv.Gid.Length == 0 ? conv.Pid : "";
                 try
@@ -187,8 +187,8 @@ public partial class MainWindow
 
             case "forward" when conv != null && conv.Msgs.FirstOrDefault(x => x.Id == Str(m, "msg")) is { } fwd && !fwd.Deleted:
             {
-	                var chosen = m.TryGetProperty("convs", out var cv2) ? cv2.EnumerateArray().Select(x => x.GetString() ?? "").Take(5).ToList() : new List<string>();
-	                var tag = fwd.Fw + 1;   // a forward of a forward gets a larger count
+	                var chosen = m.TryGetProperty("convs", out var convIds) ? convIds.EnumerateArray().Select(x => x.GetString() ?? "").Take(5).ToList() : new List<string>();
+	                var forwards = fwd.Fw + 1;   // a forward of a forward gets a larger count
 	                int sent = 0;
 	                foreach (var tid in chosen)
 	                {
@@ -197,14 +197,14 @@ public partial class MainWindow
 	                    if (fwd.Media is { } am)
 	                    {
 	                        var mbytes = OpenMedia(fwd);
-	                        if (mbytes is not null) { await SendFileAsync(to, am.Name, mbytes, am.Kind, am.Words, am.Seconds, am.Caption, tag); sent++; }
+	                        if (mbytes is not null) { await SendFileAsync(to, am.Name, mbytes, am.Kind, am.Words, am.Seconds, am.Caption, forwards); sent++; }
 	                        continue;
 	                    }
-	                    var loc = new ChatMsg { Id = "local-" + Guid.NewGuid().ToString("N"), Mine = true, Text = fwd.Text, At = DateTime.Now, Tick = "sending", Fw = tag };
+	                    var loc = new ChatMsg { Id = "local-" + Guid.NewGuid().ToString("N"), Mine = true, Text = fwd.Text, At = DateTime.Now, Tick = "sending", Fw = forwards };
 	                    to.Msgs.Add(loc);
 	                    SaveChats();
 	                    PushChats();
-	                    await SendPayloadAsync(to, loc, JsonSerializer.Serialize(new { t = fwd.Text, fw = tag }), "text");
+	                    await SendPayloadAsync(to, loc, JsonSerializer.Serialize(new { t = fwd.Text, fw = forwards }), "text");
 	                    sent++;
 	                }
 	                PushChatsNote($"Forwarded to {sent} chat{(sent == 1 ? "" : "s")}.");

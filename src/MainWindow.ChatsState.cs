@@ -18,8 +18,8 @@ public partial class MainWindow
     static string? _openConv, _myPid;
     static DispatcherTimer? _chatTimer, _claudeTimer;
     static bool _chatBusy;
-    static int _chatTicksEvery;
-    static long _gv = -1;               // the group list's version; -1 so the first inbox reads it
+    static int _chatTickCount;
+    static long _groupsVersion = -1;    // the group list's version; -1 so the first inbox reads it
     static nint _captureHwnd;           // the window kept out of screenshots, if any
 
     // Files picked or pasted, waiting to be sent, by token.
@@ -45,7 +45,7 @@ public partial class MainWindow
     static readonly HttpClient BlobHttp = new() { Timeout = TimeSpan.FromMinutes(30) };
 
     /// <summary>My own chats id ("" until the server has said).</summary>
-    static string Pid() => _myPid ?? "";
+    static string MyPid() => _myPid ?? "";
 
     /// <summary>Reads my groups again (GET /groups): names, links, roles, members; notes who came and went.
     /// <paramref name="gv"/> is the version the inbox gave, or -2 to read them whatever it is.</summary>
@@ -76,12 +76,12 @@ public partial class MainWindow
             c.Members = now;
         }
         // Groups I still have here that the server no longer lists: I was taken out.
-        foreach (var c in Chats().Convs.Where(filter.IsNewGroup).ToList())
+        foreach (var c in Chats().Convs.Where(filter.IsNoLongerListed).ToList())
         {
             c.Left = true;
             AddNote(c, "You're no longer in this group");
         }
-        _gv = r.TryGetProperty("gv", out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt64() : gv;
+        _groupsVersion = r.TryGetProperty("gv", out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt64() : gv;
         SaveChats();
         PushChats();
     }
