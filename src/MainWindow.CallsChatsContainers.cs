@@ -295,7 +295,7 @@ public partial class MainWindow
 
     private sealed class ContactColumns
     {
-        public List<string> h;
+        public List<string> headers;
         public int name;
         public int first;
         public int last;
@@ -305,7 +305,7 @@ public partial class MainWindow
 
         internal int Find(params string[] names)
         {
-            return h.FindIndex(x => names.Any(n => x == n || x.StartsWith(n)));
+            return headers.FindIndex(x => names.Any(n => x == n || x.StartsWith(n)));
         }
 
         internal Contact ToContact(List<string> r)

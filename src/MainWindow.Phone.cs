@@ -183,7 +183,7 @@ public partial class MainWindow
     {
         var lines = text.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Trim().Length > 0).ToList();
         if (lines.Count < 2) return new();
-        var cols = new ContactColumns { h = SplitCsv(lines[0]).Select(x => x.Trim().ToLowerInvariant()).ToList() };
+        var cols = new ContactColumns { headers = SplitCsv(lines[0]).Select(x => x.Trim().ToLowerInvariant()).ToList() };
         cols.name = cols.Find("name", "full name", "display name");
         cols.first = cols.Find("first name", "given name");
         cols.last = cols.Find("last name", "family name", "surname");

@@ -62,8 +62,8 @@ public partial class MainWindow : Window
         // Links that lead away from the phone page open in a browser tab instead.
         core.NavigationStarting += (_, e) =>
         {
-            bool ours = Uri.TryCreate(e.Uri, UriKind.Absolute, out var u) && u.Host != "api.phoneservice.example";
-            if (ours && u.Scheme is "http" or "https")
+            bool away = Uri.TryCreate(e.Uri, UriKind.Absolute, out var u) && u.Host != "api.phoneservice.example";
+            if (away && u.Scheme is "http" or "https")
             {
                 e.Cancel = true;
                 _ = Host?.NewTabAsync(e.Uri);
