@@ -189,7 +189,7 @@ public partial class MainWindow
     {
         public HashSet<string> seen;
 
-        internal bool IsNewGroup(ChatConv c)
+        internal bool IsNoLongerListed(ChatConv c)
         {
             return c.Gid.Length > 0 && !seen.Contains(c.Gid) && !c.Left;
         }
@@ -295,7 +295,7 @@ public partial class MainWindow
 
     private sealed class ContactColumns
     {
-        public List<string> h;
+        public List<string> headers;
         public int name;
         public int first;
         public int last;
@@ -305,7 +305,7 @@ public partial class MainWindow
 
         internal int Find(params string[] names)
         {
-            return h.FindIndex(x => names.Any(n => x == n || x.StartsWith(n)));
+            return headers.FindIndex(x => names.Any(n => x == n || x.StartsWith(n)));
         }
 
         internal Contact ToContact(List<string> r)
@@ -387,7 +387,7 @@ public partial class MainWindow
                 return;
             }
             HashSet<string> used = S.Containers.Select(c => c.Colour).ToHashSet();
-            string colour = ContainerColours.FirstOrDefault(c => !used.Contains(c.Item2)).Item2 ?? ContainerColours[0].Item2;
+            string colour = ContainerColours.FirstOrDefault(c => !used.Contains(c.hex)).hex ?? ContainerColours[0].hex;
             S.Containers.Add(new ContainerInfo { Id = Guid.NewGuid().ToString("N").Substring(0, 8), Name = name.Substring(0, Math.Min(30, name.Length)), Colour = colour });
             S.Save();
             Refresh();

@@ -169,9 +169,9 @@ public partial class MainWindow : Window
     {
         Directory.CreateDirectory(ChatMediaDir);
         var key = Convert.FromBase64String(m.Key); var iv = Convert.FromBase64String(m.Iv);
-        var out2 = new byte[plain.Length + 16];
-        using (var gcm = new AesGcm(key, 16)) gcm.Encrypt(iv, plain, out2.AsSpan(0, plain.Length), out2.AsSpan(plain.Length));
-        File.WriteAllBytes(MediaPath(msgId), out2);
+        var locked = new byte[plain.Length + 16];
+        using (var gcm = new AesGcm(key, 16)) gcm.Encrypt(iv, plain, locked.AsSpan(0, plain.Length), locked.AsSpan(plain.Length));
+        File.WriteAllBytes(MediaPath(msgId), locked);
     }
 
     /// Where a message's file is kept, named by the message's id.
@@ -282,11 +282,11 @@ public partial class MainWindow : Window
 
     /// Files picked or dropped, shown back so one can be taken out before
     /// sending.
-    private void Stage(System.Collections.Generic.List<(string Name, byte[] Bytes)> files)
+    private void Stage(List<(string Name, byte[] Bytes)> files)
     {
         if (files.Count == 0) return;
-        var list = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(files, f =>
-        { var id = Guid.NewGuid().ToString("N"); _staged[id] = (f.Name, f.Bytes); return new { id, name = f.Name, size = f.Bytes.Length, photo = IsPhoto(MimeFor(f.Name)) }; }));
+        var list = files.Select(f =>
+        { var id = Guid.NewGuid().ToString("N"); _staged[id] = (f.Name, f.Bytes); return new { id, name = f.Name, size = f.Bytes.Length, photo = IsPhoto(MimeFor(f.Name)) }; }).ToList();
         _chatsView?.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "staged", files = list }));
     }
 
@@ -303,7 +303,7 @@ public partial class MainWindow : Window
             engine.LoadGrammar(new System.Speech.Recognition.DictationGrammar());
             using var audio = new MemoryStream(wav);
             engine.SetInputToWaveStream(audio);
-            var said = new System.Collections.Generic.List<string>();
+            var said = new List<string>();
             while (engine.Recognize(TimeSpan.FromSeconds(2)) is { } r)
                 if (!string.IsNullOrWhiteSpace(r.Text)) said.Add(r.Text);
             return string.Join(" ", said).Trim();
