@@ -42,9 +42,9 @@ public partial class MainWindow
         {
             if (home.Items.Count == 0)
             {
-                var current = NamesFor(DisplayLanguage.Current.Language).ContainsKey(TrTarget()) ? TrTarget() : "en";   // a Windows language with no model: English, not the first in the list
+                var current = NamesFor(PhoneSettings.Current.Language).ContainsKey(TrTarget()) ? TrTarget() : "en";   // a Windows language with no model: English, not the first in the list
                 ComboBoxItem? pick = null;
-                foreach (var kv in NamesFor(DisplayLanguage.Current.Language).OrderBy(kv => kv.Value))
+                foreach (var kv in NamesFor(PhoneSettings.Current.Language).OrderBy(kv => kv.Value))
                 {
                     var item = new ComboBoxItem { Content = kv.Value, Tag = kv.Key };
                     home.Items.Add(item);

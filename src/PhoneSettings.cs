@@ -4,8 +4,8 @@ namespace AlnoLio;
 
 /// <summary>The language the browser's own words are shown in: Windows' display language.
 /// Language names in Settings follow it.</summary>
-internal sealed class DisplayLanguage
+internal sealed class PhoneSettings
 {
-    public static DisplayLanguage Current { get; } = new();
+    public static PhoneSettings Current { get; } = new();
     public string Language => CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
 }
