@@ -79,7 +79,7 @@ public sealed partial class FilterEngine
     static bool Env(string token) => token
         is "env_chromium" or "ext_ublock" or "cap_user_stylesheet" or "env_edge";
 
-    static readonly System.Text.RegularExpressions.Regex OptionsShape =
+    static readonly Regex OptionsShape =
         new(@"^~?[A-Za-z0-9_\-]+(=|,|$)", RegexOptions.CultureInvariant);
 
     public void AddList(string text, bool trusted = true, bool cosmetic = true)
@@ -99,7 +99,7 @@ public sealed partial class FilterEngine
                 continue;
             }
             if (line.StartsWith("!#else")) { skip = (pre.Count > 0 && pre.Peek()) || !skip; continue; }
-            if (line.StartsWith("!#endif")) { skip = pre.Count > 0 ? pre.Pop() : false; continue; }
+            if (line.StartsWith("!#endif")) { skip = pre.Count > 0 && pre.Pop(); continue; }
             if (skip) continue;
             if (line[0] == '!' || line[0] == '[' || line.StartsWith("# ") || line == "#")
                 continue;
@@ -116,8 +116,8 @@ public sealed partial class FilterEngine
         int i = 0;
         try { return ParseOr(); } catch { return false; }
 
-        bool ParseOr() { var v = ParseAnd(); while (Skip() && At("||")) { i += 2; var r = ParseAnd(); v |= r; } return v; }
-        bool ParseAnd() { var v = ParseNot(); while (Skip() && At("&&")) { i += 2; var r = ParseNot(); v &= r; } return v; }
+        bool ParseOr() { var v = ParseAnd(); while (Skip() && At("||")) { i += 2; v |= ParseAnd(); } return v; }
+        bool ParseAnd() { var v = ParseNot(); while (Skip() && At("&&")) { i += 2; v &= ParseNot(); } return v; }
         bool ParseNot()
         {
             Skip();
@@ -144,7 +144,7 @@ public sealed partial class FilterEngine
             .Append(_anyBlock).Append(_anyAllow).Append(_pageAllow))
             foreach (var f in bucket)
                 if (_badFilters.Contains(f.Text)) f.Bad = true;
-        foreach (var f in _redirects)
+        foreach (var f in AllRedirects)
             if (_badFilters.Contains(f.Text)) f.Bad = true;
     }
 
