@@ -332,13 +332,13 @@ public sealed partial class FilterEngine
         string? best = null; int score = -1;
         int i = 0;
         // A leading | anchor counts as a boundary.
-        bool leadStar = p.StartsWith('|');
+        bool leadAnchor = p.StartsWith('|');
         while (i < p.Length)
         {
             if (!IsTokChar(p[i])) { i++; continue; }
             int s = i;
             while (i < p.Length && IsTokChar(p[i])) i++;
-            char lb = s == 0 ? (leadStar ? '|' : '\0') : p[s - 1];
+            char lb = s == 0 ? (leadAnchor ? '|' : '\0') : p[s - 1];
             char rb = i >= p.Length ? (p.EndsWith('|') ? '|' : '\0') : p[i];
             // A token with an open end or a * beside it may be cut short,
             // so it is no good for indexing.
@@ -735,7 +735,7 @@ public sealed partial class FilterEngine
     }
 
     public int GenericKeyCount => _genericByKey.Count;
-    public string Sizes => $"hostBlock {_hostBlock.Count}, hostAllow {_hostAllow.Count}, tokBlock {_tokBlock.Count} ({_tokBlock.Values.Sum(l => l.Count)}), tokAllow {_tokAllow.Count}, anyBlock {_anyBlock.Count}, anyAllow {_anyAllow.Count}, redirects {_redirects.Count()} (any {_rdAny.Count}), siteBlock {_siteBlock.Count}, pageAllow {_pageAllow.Count}, biggest token buckets: " + string.Join(", ", _tokBlock.OrderByDescending(kv => kv.Value.Count).Take(8).Select(kv => $"{kv.Key}={kv.Value.Count}"));
+    public string Sizes => $"hostBlock {_hostBlock.Count}, hostAllow {_hostAllow.Count}, tokBlock {_tokBlock.Count} ({_tokBlock.Values.Sum(l => l.Count)}), tokAllow {_tokAllow.Count}, anyBlock {_anyBlock.Count}, anyAllow {_anyAllow.Count}, redirects {AllRedirects.Count()} (any {_rdAny.Count}), siteBlock {_siteBlock.Count}, pageAllow {_pageAllow.Count}, biggest token buckets: " + string.Join(", ", _tokBlock.OrderByDescending(kv => kv.Value.Count).Take(8).Select(kv => $"{kv.Key}={kv.Value.Count}"));
     public string Why(string url, string page, ReqType t)
     {
         var r = new Req { UrlRaw = url, Url = url.ToLowerInvariant(), Host = HostOf(url), PageHost = HostOf(page), Type = t };

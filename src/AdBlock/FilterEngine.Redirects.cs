@@ -22,6 +22,6 @@ public sealed partial class FilterEngine
             if (map.TryGetValue(k, out var l)) foreach (var f in l) yield return f;
     }
 
-    IEnumerable<NetFilter> _redirects =>
+    IEnumerable<NetFilter> AllRedirects =>
         _rdHost.Values.SelectMany(x => x).Concat(_rdTok.Values.SelectMany(x => x)).Concat(_rdAny).Concat(_rdSite.Values.SelectMany(x => x));
 }

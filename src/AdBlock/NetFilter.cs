@@ -13,7 +13,7 @@ namespace AlnoLio.AdBlock
         public bool Exception;          // @@ prefix
         public bool Important;          // $important
         public bool MatchCase;          // $match-case / $matchCase
-        public sbyte Party = 0;         // 0 any, 1 third-party($third-party/$3p), -1 first-party($first-party/$1p)
+        public sbyte Party = 0;         // 0 any, 1 first-party only ($first-party/$1p), 3 third-party only ($third-party/$3p)
 
         public ReqType Types = ReqType.AllNormal;
         public DomainList? Domains;     // $domain / $from / $from=  (initiator domains)
