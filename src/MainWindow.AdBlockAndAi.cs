@@ -145,7 +145,7 @@ public partial class MainWindow : Window
         }
         settings.Inlines.Add(b);
         sp.Children.Add(settings);
-        popup = new Popup { PlacementTarget = AdButton, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom, StaysOpen = false, AllowsTransparency = true };
+        popup = new Popup { PlacementTarget = AdButton, Placement = PlacementMode.Bottom, StaysOpen = false, AllowsTransparency = true };
         popup.Child = new Border
         {
             Background = Brushes.White,
@@ -156,8 +156,8 @@ public partial class MainWindow : Window
             Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 12, ShadowDepth = 2, Opacity = 0.25 },
             Child = sp,
         };
-        ((FrameworkElement)popup.Child).SetValue(TextElement.FontFamilyProperty, new FontFamily("Segoe UI"));
-        ((FrameworkElement)popup.Child).SetValue(TextElement.FontSizeProperty, 14.0);
+        popup.Child.SetValue(TextElement.FontFamilyProperty, new FontFamily("Segoe UI"));
+        popup.Child.SetValue(TextElement.FontSizeProperty, 14.0);
         popup.IsOpen = true;
     }
     internal void AddAdSiteSwitch(StackPanel sp, BrowserTab tab)
@@ -185,7 +185,7 @@ public partial class MainWindow : Window
     private async Task ReportBrokenPageAsync(string pageUrl)
     {
         string page;
-        try { var u = new Uri(pageUrl); page = u.GetLeftPart(UriPartial.Path); } catch { return; }
+        try { page = new Uri(pageUrl).GetLeftPart(UriPartial.Path); } catch { return; }
         string? what = Ui.Ask(this, "This page is broken",
             "CyvaVo will be sent this page's address so we can fix it:\n" + page +
             "\n\nNothing else is sent. If you like, say what's wrong (optional):", "", false);
@@ -210,9 +210,8 @@ public partial class MainWindow : Window
         foreach (var t in AllTabs)
         {
             if (!(t.View.CoreWebView2?.Source ?? "").StartsWith("http")) continue;
-            var tab = t;
             t.Win.ShowBar(t, "adb-reload", "The ad blocker is on. Reload this page so it can block everything here.",
-                new BarButton("Reload", () => tab.View.CoreWebView2?.Reload()));
+                new BarButton("Reload", () => t.View.CoreWebView2?.Reload()));
         }
     }
     private void AddAdBlockSettings(StackPanel sp)
@@ -246,7 +245,7 @@ public partial class MainWindow : Window
         more.Children.Add(lb);
         more.Children.Add(Ui.Row(Ui.Btn("Remove selected site", () =>
         {
-            if ((lb.SelectedItem as string) is string s) { S.AdAllowedSites.Remove(s); S.Save(); FillAllowed(); }
+            if (lb.SelectedItem is string s) { S.AdAllowedSites.Remove(s); S.Save(); FillAllowed(); }
         })));
         var lastU = AdListsUpdated();
         var status = Ui.Note(lastU.HasValue ? $"Advert lists last checked: {lastU:d MMM yyyy, HH:mm}." : "Advert lists: not downloaded yet.");
@@ -307,9 +306,8 @@ public partial class MainWindow : Window
     private void SetBusy(bool busy, string? message = null)
     {
         _busy = busy;
-        bool on = !busy;
         AskBtn.IsEnabled = NewChatBtn.IsEnabled = FillBtn.IsEnabled =
-            ExplainBtn.IsEnabled = SummariseBtn.IsEnabled = on;
+            ExplainBtn.IsEnabled = SummariseBtn.IsEnabled = !busy;
         if (message != null) AnswerBox.Text = message;
         Cursor = busy ? Cursors.AppStarting : null;
     }
