@@ -10,7 +10,7 @@ namespace AlnoLio;
 // The ad blocker joined to the browser: lists fetched and compiled, each tab wired, counts kept.
 public partial class MainWindow
 {
-    static FilterEngine? _ad;                  // swapped whole on each rebuild
+    static FilterEngine? _adEngine;                  // swapped whole on each rebuild
     static bool _adHasCosmetic;
     static string _adBuiltWith = "";           // which lists the engine holds
     static readonly Dictionary<string, string> _adPageCache = new();
@@ -102,7 +102,7 @@ public partial class MainWindow
             var meta = ReadJsonFile<Dictionary<string, AdMeta>>(AdMetaFile) ?? new();
             var wanted = AdListsWanted().ToList();
             string key = string.Join("|", wanted.Select(l => l.Url));
-            if (_ad == null || _adBuiltWith != key) BuildAdEngine(wanted, key);   // what's on disk first, so blocking starts at once
+            if (_adEngine == null || _adBuiltWith != key) BuildAdEngine(wanted, key);   // what's on disk first, so blocking starts at once
             var started = DateTime.UtcNow;
             var fetch = new AdListFetch { meta = meta, force = force };
             bool changed = false;
@@ -111,7 +111,7 @@ public partial class MainWindow
             File.WriteAllText(AdMetaFile, JsonSerializer.Serialize(meta));
             if (changed) BuildAdEngine(wanted, key);
             bool reached = wanted.All(l => meta.TryGetValue(l.Url, out var m) && m.Checked >= started);
-            return force && !reached ? 0 : (_ad == null ? 0 : _ad.NetworkCount + _ad.CosmeticCount);
+            return force && !reached ? 0 : (_adEngine == null ? 0 : _adEngine.NetworkCount + _adEngine.CosmeticCount);
         }
         catch (Exception ex)
         {
@@ -133,7 +133,7 @@ public partial class MainWindow
             lists++;
         }
         e.Finish();
-        _ad = e;
+        _adEngine = e;
         _adHasCosmetic = e.CosmeticCount > 0;
         _adBuiltWith = lists == 0 ? "" : key;   // nothing downloaded yet: rebuild as soon as a list is on disk
         lock (_adPageCache) _adPageCache.Clear();
@@ -166,7 +166,7 @@ public partial class MainWindow
         core.NavigationStarting += (_, e) =>
         {
             tab.AdPageUrl = e.Uri;
-            tab.AdPageOff = _ad?.PageIsOff(e.Uri) ?? false;
+            tab.AdPageOff = _adEngine?.PageIsOff(e.Uri) ?? false;
             if (!e.IsRedirected) tab.AdPageCount = 0;
             if (tab == tab.Win._active) tab.Win.UpdateAdButtonSoon();
         };

@@ -46,7 +46,7 @@ public partial class MainWindow : Window
     };
     private void OnAdRequest(BrowserTab tab, CoreWebView2 core, CoreWebView2WebResourceRequestedEventArgs e)
     {
-        var ad = _ad;
+        var ad = _adEngine;
         if (ad == null) return;
         string url;
         try { url = e.Request.Uri; } catch { return; }

@@ -228,7 +228,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                FilterEngine? e = _ad;
+                FilterEngine? e = _adEngine;
                 if (!S.AdBlock || e == null || !_adHasCosmetic || url.StartsWith(MainWindow.StartUrl)
                     || !url.StartsWith("http"))
                     return "{\"off\":true}";
@@ -264,7 +264,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                FilterEngine? e = _ad;
+                FilterEngine? e = _adEngine;
                 if (e == null || !S.AdBlock) return "";
                 string[] keys = JsonSerializer.Deserialize<string[]>(keysJson) ?? [];
                 return e.GenericFor(url, keys);
