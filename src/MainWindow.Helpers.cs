@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         }
     }
 
-    internal static string QA(string? s) => System.Security.SecurityElement.Escape(s ?? "") ?? "";
+    internal static string EscapeText(string? s) => System.Security.SecurityElement.Escape(s ?? "") ?? "";
 
     // Always the UI thread, so event handlers can touch the window
     private void OnUiAsync(string who, string text, bool final)
@@ -61,8 +61,6 @@ public partial class MainWindow : Window
     private void OnStatus(string msg) => Dispatcher.BeginInvoke(() => CallStatus.Text = msg);
 
     internal static string JsQ(string s) => JavaScriptEncoder.Default.Encode(s ?? "");
-
-    internal static string WQ(string s) => System.Security.SecurityElement.Escape(s ?? "") ?? "";
 
     // Trimmed line i, or empty when i is out of range
     internal static string LineAt(List<string> r, int i)
@@ -127,8 +125,6 @@ public partial class MainWindow : Window
             ["error"] = error
         });
 
-    internal static string EscapeText(string s) => System.Security.SecurityElement.Escape(s ?? "") ?? "";
-
     private static TextBlock Cell(string s, int col, [Optional, DefaultParameterValue(false)] bool mono, Grid g)
     {
         TextBlock t = new()
@@ -171,8 +167,6 @@ public partial class MainWindow : Window
         }
         catch { return null; }
     }
-
-    internal static string AttrQ(string s) => System.Security.SecurityElement.Escape(s ?? "") ?? "";
 
     // A small inline button with a tooltip
     internal static Button IconBtn(string t, string tip, Action a)
