@@ -241,18 +241,18 @@ public partial class MainWindow
     private void AddBoxMenuItems(ItemCollection items, LayoutBox box)
     {
         int room = 16 - _boxes.Count;
-        items.Add(Mi("Split into 2, side by side", () => SplitBox(box, "h", 2), room >= 1));
-        items.Add(Mi("Split into 2, one above the other", () => SplitBox(box, "v", 2), room >= 1));
-        items.Add(Mi("Split into 3, side by side", () => SplitBox(box, "h", 3), room >= 2));
-        items.Add(Mi("Split into 3, one above the other", () => SplitBox(box, "v", 3), room >= 2));
-        items.Add(Mi("Split into 4", () => SplitBox(box, "v", 4), room >= 3));
+        items.Add(MenuEntry("Split into 2, side by side", () => SplitBox(box, "h", 2), room >= 1));
+        items.Add(MenuEntry("Split into 2, one above the other", () => SplitBox(box, "v", 2), room >= 1));
+        items.Add(MenuEntry("Split into 3, side by side", () => SplitBox(box, "h", 3), room >= 2));
+        items.Add(MenuEntry("Split into 3, one above the other", () => SplitBox(box, "v", 3), room >= 2));
+        items.Add(MenuEntry("Split into 4", () => SplitBox(box, "v", 4), room >= 3));
         items.Add(new Separator());
         var held = box.Program;
         if (held != null)
-            items.Add(Mi($"Take \"{(held.Title.Length > 40 ? held.Title[..40] + "…" : held.Title)}\" out of this box",
+            items.Add(MenuEntry($"Take \"{(held.Title.Length > 40 ? held.Title[..40] + "…" : held.Title)}\" out of this box",
                 () => LetGo(box, true, true), true));
-        items.Add(Mi("Remove this box (its tabs stay open)", () => RemoveBox(box), true));
-        items.Add(Mi("Save this layout…", SaveThisLayout, true));
+        items.Add(MenuEntry("Remove this box (its tabs stay open)", () => RemoveBox(box), true));
+        items.Add(MenuEntry("Save this layout…", SaveThisLayout, true));
     }
 
     private void BoxWpfMenu(LayoutBox box)

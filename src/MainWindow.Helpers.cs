@@ -108,7 +108,7 @@ public partial class MainWindow : Window
     }
 
     // One menu entry
-    internal static MenuItem Mi(string label, Action a, bool enabled = true)
+    internal static MenuItem MenuEntry(string label, Action a, bool enabled = true)
     {
         MenuItem x = new() { Header = label, IsEnabled = enabled };
         x.Click += (_, __) => a();
@@ -183,14 +183,6 @@ public partial class MainWindow : Window
         c.Checked += (_, __) => { set(true); S.Save(); };
         c.Unchecked += (_, __) => { set(false); S.Save(); };
         return c;
-    }
-
-    // One menu entry
-    internal static MenuItem MenuEntry(string label, Action a, bool enabled = true)
-    {
-        MenuItem x = new() { Header = label, IsEnabled = enabled };
-        x.Click += (_, __) => a();
-        return x;
     }
 
     private record AdList(string Name, string Url, bool Annoyance);

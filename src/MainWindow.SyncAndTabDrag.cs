@@ -411,13 +411,13 @@ public partial class MainWindow : Window
     {
         if (!ReferenceEquals(tab.Win, this) || tab.Header is null) return;
         var menu = new ContextMenu { PlacementTarget = tab.Header, Placement = System.Windows.Controls.Primitives.PlacementMode.MousePoint };
-        menu.Items.Add(Mi("Move to new window", () => _ = MoveToNewWindowAsync(tab), _tabs.Count > 1));
+        menu.Items.Add(MenuEntry("Move to new window", () => _ = MoveToNewWindowAsync(tab), _tabs.Count > 1));
         var others = _windows.Where(w => !ReferenceEquals(w, this) && w.IsOpen && w.IsPrivateWindow == tab.IsPrivate).ToList();
         if (others.Count > 0)
         {
             var move = new MenuItem { Header = "Move to window" };
             foreach (var w in others)
-                move.Items.Add(Mi(w.WindowName(), () => MoveTab(tab, w), true));
+                move.Items.Add(MenuEntry(w.WindowName(), () => MoveTab(tab, w), true));
             menu.Items.Add(move);
         }
         if (S.Containers.Count > 0 && !tab.IsPrivate)   // containers live in the disk profile
@@ -427,8 +427,8 @@ public partial class MainWindow : Window
             foreach (var c in S.Containers)
             {
                 var one = new MenuItem { Header = c.Name };
-                one.Items.Add(Mi("Open this page in it", () => _ = NewTabAsync($"container:{c.Id}:{url}"), url.StartsWith("http")));
-                one.Items.Add(Mi($"Always open {(site.Length > 0 ? site : "this site")} in it", () => { S.ContainerSites[site] = c.Id; S.Save(); }, site.Length > 0));
+                one.Items.Add(MenuEntry("Open this page in it", () => _ = NewTabAsync($"container:{c.Id}:{url}"), url.StartsWith("http")));
+                one.Items.Add(MenuEntry($"Always open {(site.Length > 0 ? site : "this site")} in it", () => { S.ContainerSites[site] = c.Id; S.Save(); }, site.Length > 0));
                 inContainer.Items.Add(one);
             }
             menu.Items.Add(inContainer);
@@ -436,8 +436,8 @@ public partial class MainWindow : Window
         menu.Items.Add(new Separator());
         menu.Items.Add(RefreshMenu(tab));
         menu.Items.Add(new Separator());
-        menu.Items.Add(Mi("New tab   (Ctrl+T)", () => NewTabAsync(StartUrl), true));
-        menu.Items.Add(Mi("Close tab   (Ctrl+W)", () => CloseTab(tab), true));
+        menu.Items.Add(MenuEntry("New tab   (Ctrl+T)", () => NewTabAsync(StartUrl), true));
+        menu.Items.Add(MenuEntry("Close tab   (Ctrl+W)", () => CloseTab(tab), true));
         menu.IsOpen = true;
     }
 

@@ -246,8 +246,8 @@ public partial class MainWindow
     void OfferFilePick(PhonePick pick)
     {
         var menu = new ContextMenu { Placement = System.Windows.Controls.Primitives.PlacementMode.MousePoint };
-        menu.Items.Add(Mi(pick.Multiple ? "Choose files on this computer…" : "Choose a file on this computer…", () => PickOnComputer(pick)));
-        menu.Items.Add(Mi("Send from my phone…", () => _ = SendFromPhoneAsync(pick)));
+        menu.Items.Add(MenuEntry(pick.Multiple ? "Choose files on this computer…" : "Choose a file on this computer…", () => PickOnComputer(pick)));
+        menu.Items.Add(MenuEntry("Send from my phone…", () => _ = SendFromPhoneAsync(pick)));
         menu.IsOpen = true;
     }
 
