@@ -342,13 +342,13 @@ public sealed partial class FilterEngine
             char rb = i >= p.Length ? (p.EndsWith('|') ? '|' : '\0') : p[i];
             // A token with an open end or a * beside it may be cut short,
             // so it is no good for indexing.
-            bool bound = lb != '\0' && lb != '*';
-            bool bound2 = rb != '\0' && rb != '*';
-            if (!bound || !bound2) continue;
+            bool leftBound = lb != '\0' && lb != '*';
+            bool rightBound = rb != '\0' && rb != '*';
+            if (!leftBound || !rightBound) continue;
             var t = p[s..i];
             if (t.Length < 2) continue;
-            int ps = t.Length + (CommonTokens.Contains(t) ? -50 : 0);
-            if (ps > score) { score = ps; best = t; }
+            int tokenScore = t.Length + (CommonTokens.Contains(t) ? -50 : 0);
+            if (tokenScore > score) { score = tokenScore; best = t; }
         }
         return best;
     }
@@ -515,8 +515,7 @@ public sealed partial class FilterEngine
         // ||host hostname shape: filter host itself or any subdomain of it.
         if (f.HostOnly is not null)
         {
-            var h2 = r.Host;
-            if (h2 != f.HostOnly && !(h2.EndsWith(f.HostOnly) && h2[h2.Length - f.HostOnly.Length - 1] == '.')) return false;
+            if (r.Host != f.HostOnly && !(r.Host.EndsWith(f.HostOnly) && r.Host[r.Host.Length - f.HostOnly.Length - 1] == '.')) return false;
         }
         return true;
     }

@@ -8,7 +8,7 @@ namespace AlnoLio.AdBlock
 
     internal sealed class NetFilter
     {
-        /// <summary>The rule as kept in Settings, the original raw line.</summary>
+        /// <summary>The rule's raw line, as its list gives it.</summary>
         public string Text = "";
         public bool Exception;          // @@ prefix
         public bool Important;          // $important
