@@ -69,7 +69,7 @@ public partial class MainWindow : Window
         try { e.Response = AdResources.Response(core.Environment, v.Redirect, type); }
         catch {  }
     }
-    internal static string AdSiteKey(string url)
+    internal static string SiteKey(string url)
     {
         string host = FilterEngine.HostOf(url);
         return host.StartsWith("www.") ? host.Substring(4) : host;
@@ -164,7 +164,7 @@ public partial class MainWindow : Window
     {
         string? src = tab.View.CoreWebView2?.Source;
         if (!S.AdBlock || !(src ?? "").StartsWith("http")) return;
-        string site = AdSiteKey(src!);
+        string site = SiteKey(src!);
         string? entry = S.AdAllowedSites.FirstOrDefault(s => site == s || site.EndsWith("." + s));
         var cb = new CheckBox
         {

@@ -146,7 +146,7 @@ public partial class MainWindow : Window
     {
         string src = tab.View.CoreWebView2?.Source ?? "";
         if (S.DarkPages == "off" || !src.StartsWith("http")) return;
-        string site = AdSiteKey(src);
+        string site = SiteKey(src);
         var chk = new CheckBox
         {
             Content = new TextBlock { Text = $"Keep this site light ({site})", TextWrapping = TextWrapping.Wrap },

@@ -345,7 +345,7 @@ public partial class MainWindow
             if (value != "ask") SetPerm(origin, kind.key, value, false);
             deferral.Complete();
         }
-        string site = AdSiteKey(e.Uri);
+        string site = SiteKey(e.Uri);
         ShowBar(tab, new BarMessage("perm", site + " wants to " + kind.Item4 + ".", new[]
         {
             new BarButton("Allow", () => Answer("allow")),

@@ -315,7 +315,7 @@ public partial class MainWindow : Window
         e.Handled = true;
         try
         {
-            var site = AdSiteKey(e.SenderOrigin);
+            var site = SiteKey(e.SenderOrigin);
             var xml = new Windows.Data.Xml.Dom.XmlDocument();
             xml.LoadXml($"<toast><visual><binding template=\"ToastGeneric\">"
                 + $"<text>{XmlEscape(n.Title)}</text><text>{XmlEscape(n.Body)}</text>"

@@ -56,7 +56,7 @@ public partial class MainWindow
         string origin = PermOrigin(_active?.View.CoreWebView2?.Source ?? "");
         if (origin.Length == 0) return;
         var panel = new StackPanel { Margin = new Thickness(14), Width = 320 };
-        panel.Children.Add(new TextBlock { Text = AdSiteKey(origin), FontWeight = FontWeights.SemiBold, FontSize = 15 });
+        panel.Children.Add(new TextBlock { Text = SiteKey(origin), FontWeight = FontWeights.SemiBold, FontSize = 15 });
         if (_active!.IsPrivate)
             panel.Children.Add(Ui.Note("In a private tab, sites are never given these."));
         foreach (var p in PermKinds)

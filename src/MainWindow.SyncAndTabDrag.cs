@@ -422,7 +422,7 @@ public partial class MainWindow : Window
         }
         if (S.Containers.Count > 0 && !tab.IsPrivate)   // containers live in the disk profile
         {
-            string url = tab.View.CoreWebView2?.Source ?? "", site = AdSiteKey(url);
+            string url = tab.View.CoreWebView2?.Source ?? "", site = SiteKey(url);
             var inContainer = new MenuItem { Header = "Container" };
             foreach (var c in S.Containers)
             {

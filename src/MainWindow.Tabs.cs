@@ -31,7 +31,7 @@ public partial class MainWindow
                 return ContainerById(id) != null ? (id, page, false) : (null, page, false);
             }
         }
-        return SiteContainer(AdSiteKey(url)) is { } rule ? (rule, url, true) : (null, url, false);
+        return SiteContainer(SiteKey(url)) is { } rule ? (rule, url, true) : (null, url, false);
     }
 
     /// <summary>The container a site (or the site it is part of) always opens in, if it still exists.</summary>
@@ -63,7 +63,7 @@ public partial class MainWindow
         {
             if (tab.ContainerId != null && tab.ContainerOnceSite == null) return;   // put in a container on purpose: it stays
             if (!e.Uri.StartsWith("http://") && !e.Uri.StartsWith("https://")) return;
-            string site = AdSiteKey(e.Uri);
+            string site = SiteKey(e.Uri);
             if (site == tab.ContainerOnceSite) return;
             if (SiteContainer(site) == tab.ContainerId) return;
             e.Cancel = true;
@@ -85,7 +85,7 @@ public partial class MainWindow
     /// the bar offers it instead. True when it was stopped.</summary>
     bool BlockPopup(BrowserTab tab, CoreWebView2NewWindowRequestedEventArgs e)
     {
-        string url = e.Uri, site = AdSiteKey(tab.View.CoreWebView2?.Source ?? "");
+        string url = e.Uri, site = SiteKey(tab.View.CoreWebView2?.Source ?? "");
         if (!S.BlockPopups || e.IsUserInitiated || S.PopupAllowed.Contains(site)) return false;
         e.Handled = true;   // handled with no new window: nothing opens
         var buttons = new List<BarButton> { new("Open it", () => _ = tab.Win.NewTabAsync(url, tab.IsPrivate)) };
@@ -230,7 +230,7 @@ public partial class MainWindow
             var pick = new PhonePick
             {
                 Id = Guid.NewGuid().ToString("N"), Tab = tab, NodeId = node.GetInt32(),
-                Multiple = Str(r, "mode") == "selectMultiple", Site = AdSiteKey(core.Source ?? ""),
+                Multiple = Str(r, "mode") == "selectMultiple", Site = SiteKey(core.Source ?? ""),
             };
             tab.Win.OfferFilePick(pick);
         };

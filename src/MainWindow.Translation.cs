@@ -272,7 +272,7 @@ public partial class MainWindow : Window
                 var man = await TrManifestAsync();
                 if (man == null || !man.languages.ContainsKey(lang)) return; // no model for this language
                 var host = tab.View.CoreWebView2?.Source ?? "";
-                if (S.TranslateNever.Contains(lang) || S.TranslateNeverSites.Contains(AdSiteKey(host))) return;
+                if (S.TranslateNever.Contains(lang) || S.TranslateNeverSites.Contains(SiteKey(host))) return;
                 if (S.TranslateAlways.Contains(lang) && CanTranslate(lang, to))
                     await StartTranslateAsync(tab, lang, to);
                 else if (_trAskedLangs.Add(lang))
@@ -305,7 +305,7 @@ public partial class MainWindow : Window
                 new BarButton("Translate", () => StartTranslateAsync(tab, lang, to)),
                 new BarButton("Always translate " + from, () => { S.TranslateAlways.Add(lang); S.TranslateNever.Remove(lang); S.Save(); StartTranslateAsync(tab, lang, to); }),
                 new BarButton("Never translate " + from, () => { S.TranslateNever.Add(lang); S.TranslateAlways.Remove(lang); S.TranslateNeverLang[lang] = DateTime.Now.ToString("o"); S.Save(); ClearBar(tab, "tr"); }),
-                new BarButton("Never for this site", () => { var h = AdSiteKey(src); if (!string.IsNullOrEmpty(h)) { S.TranslateNeverSites.Add(h); S.Save(); } ClearBar(tab, "tr"); }));
+                new BarButton("Never for this site", () => { var h = SiteKey(src); if (!string.IsNullOrEmpty(h)) { S.TranslateNeverSites.Add(h); S.Save(); } ClearBar(tab, "tr"); }));
         }
         else
         {   // We need one or two languages we don't have yet — offer to fetch them.
@@ -321,7 +321,7 @@ public partial class MainWindow : Window
                     await StartTranslateAsync(tab, lang, to);
                 }),
                 new BarButton("Never translate " + from, () => { S.TranslateNever.Add(lang); S.TranslateAlways.Remove(lang); S.TranslateNeverLang[lang] = DateTime.Now.ToString("o"); S.Save(); ClearBar(tab, "tr"); }),
-                new BarButton("Never for this site", () => { var h = AdSiteKey(src); if (!string.IsNullOrEmpty(h)) { S.TranslateNeverSites.Add(h); S.Save(); } ClearBar(tab, "tr"); }));
+                new BarButton("Never for this site", () => { var h = SiteKey(src); if (!string.IsNullOrEmpty(h)) { S.TranslateNeverSites.Add(h); S.Save(); } ClearBar(tab, "tr"); }));
         }
     }
 

@@ -121,7 +121,7 @@ public partial class MainWindow : Window
         var view = new WebView2 { Visibility = Visibility.Collapsed };
         var tab = new BrowserTab(view) { IsPrivate = isPrivate, Win = this,
                                          ContainerId = containerId,
-                                         ContainerOnceSite = once && url != null ? AdSiteKey(url) : null };
+                                         ContainerOnceSite = once && url != null ? SiteKey(url) : null };
         view.ZoomFactorChanged += (_, _) =>
         {
             if (tab.Win._active == tab) tab.Win.UpdateZoomText();   // fires when ANY tab's zoom changes
