@@ -82,7 +82,7 @@ public partial class MainWindow : Window
             if (host == s || host.EndsWith("." + s)) return true;
         return false;
     }
-    private static string N(long n) => n.ToString("N0", UkNum);
+    private static string FormatCount(long n) => n.ToString("N0", UkNum);
     internal void UpdateAdButtonSoon()
     {
         if (_adButtonQueued) return;
@@ -96,9 +96,9 @@ public partial class MainWindow : Window
         RollAdDay();
         var tab = _active;
         var parts = new List<string>();
-        if (S.AdShowPage) parts.Add(N(tab?.AdPageCount ?? 0));
-        if (S.AdShowToday) parts.Add(N(AdC.Today));
-        if (S.AdShowAll) parts.Add(N(AdC.AllTime));
+        if (S.AdShowPage) parts.Add(FormatCount(tab?.AdPageCount ?? 0));
+        if (S.AdShowToday) parts.Add(FormatCount(AdC.Today));
+        if (S.AdShowAll) parts.Add(FormatCount(AdC.AllTime));
         if (AdButton.Parent is FrameworkElement pb && pb.Parent is FrameworkElement sp)
         {
             if (!_adWatchingWidth) { _adWatchingWidth = true; sp.SizeChanged += (_, _) => UpdateAdButtonSoon(); }
@@ -109,7 +109,7 @@ public partial class MainWindow : Window
         bool allowed = src.StartsWith("http") && AdSiteAllowed(src);
         AdButton.Opacity = allowed ? 0.45 : 1;
         AdButton.ToolTip = (allowed ? "Adverts are allowed on this site.\n" : "") +
-            $"Adverts blocked - this page: {N(tab?.AdPageCount ?? 0)} · today: {N(AdC.Today)} · since you switched it on: {N(AdC.AllTime)}" +
+            $"Adverts blocked - this page: {FormatCount(tab?.AdPageCount ?? 0)} · today: {FormatCount(AdC.Today)} · since you switched it on: {FormatCount(AdC.AllTime)}" +
             "\nClick for this site's ad blocking";
     }
     private void AdButton_Click(object sender, RoutedEventArgs e)
@@ -137,7 +137,7 @@ public partial class MainWindow : Window
         UIElement CountRow(string label, long n)
         {
             var row = new DockPanel { Margin = new Thickness(0, 4, 0, 0) };
-            var num = new TextBlock { Text = N(n), FontWeight = FontWeights.SemiBold, Foreground = Ui.Navy };
+            var num = new TextBlock { Text = FormatCount(n), FontWeight = FontWeights.SemiBold, Foreground = Ui.Navy };
             DockPanel.SetDock(num, Dock.Right);
             row.Children.Add(num);
             row.Children.Add(new TextBlock { Text = label, Foreground = Ui.Muted });
