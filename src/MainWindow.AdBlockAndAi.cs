@@ -46,7 +46,7 @@ public partial class MainWindow : Window
     };
     private void OnAdRequest(BrowserTab tab, CoreWebView2 core, CoreWebView2WebResourceRequestedEventArgs e)
     {
-        var ad = _ad;
+        var ad = _adEngine;
         if (ad == null) return;
         string url;
         try { url = e.Request.Uri; } catch { return; }
@@ -69,7 +69,7 @@ public partial class MainWindow : Window
         try { e.Response = AdResources.Response(core.Environment, v.Redirect, type); }
         catch {  }
     }
-    internal static string AdSiteKey(string url)
+    internal static string SiteKey(string url)
     {
         string host = FilterEngine.HostOf(url);
         return host.StartsWith("www.") ? host.Substring(4) : host;
@@ -82,7 +82,7 @@ public partial class MainWindow : Window
             if (host == s || host.EndsWith("." + s)) return true;
         return false;
     }
-    private static string N(long n) => n.ToString("N0", UkNum);
+    private static string FormatCount(long n) => n.ToString("N0", UkNum);
     internal void UpdateAdButtonSoon()
     {
         if (_adButtonQueued) return;
@@ -96,9 +96,9 @@ public partial class MainWindow : Window
         RollAdDay();
         var tab = _active;
         var parts = new List<string>();
-        if (S.AdShowPage) parts.Add(N(tab?.AdPageCount ?? 0));
-        if (S.AdShowToday) parts.Add(N(AdC.Today));
-        if (S.AdShowAll) parts.Add(N(AdC.AllTime));
+        if (S.AdShowPage) parts.Add(FormatCount(tab?.AdPageCount ?? 0));
+        if (S.AdShowToday) parts.Add(FormatCount(AdC.Today));
+        if (S.AdShowAll) parts.Add(FormatCount(AdC.AllTime));
         if (AdButton.Parent is FrameworkElement pb && pb.Parent is FrameworkElement sp)
         {
             if (!_adWatchingWidth) { _adWatchingWidth = true; sp.SizeChanged += (_, _) => UpdateAdButtonSoon(); }
@@ -109,7 +109,7 @@ public partial class MainWindow : Window
         bool allowed = src.StartsWith("http") && AdSiteAllowed(src);
         AdButton.Opacity = allowed ? 0.45 : 1;
         AdButton.ToolTip = (allowed ? "Adverts are allowed on this site.\n" : "") +
-            $"Adverts blocked - this page: {N(tab?.AdPageCount ?? 0)} · today: {N(AdC.Today)} · since you switched it on: {N(AdC.AllTime)}" +
+            $"Adverts blocked - this page: {FormatCount(tab?.AdPageCount ?? 0)} · today: {FormatCount(AdC.Today)} · since you switched it on: {FormatCount(AdC.AllTime)}" +
             "\nClick for this site's ad blocking";
     }
     private void AdButton_Click(object sender, RoutedEventArgs e)
@@ -137,7 +137,7 @@ public partial class MainWindow : Window
         UIElement CountRow(string label, long n)
         {
             var row = new DockPanel { Margin = new Thickness(0, 4, 0, 0) };
-            var num = new TextBlock { Text = N(n), FontWeight = FontWeights.SemiBold, Foreground = Ui.Navy };
+            var num = new TextBlock { Text = FormatCount(n), FontWeight = FontWeights.SemiBold, Foreground = Ui.Navy };
             DockPanel.SetDock(num, Dock.Right);
             row.Children.Add(num);
             row.Children.Add(new TextBlock { Text = label, Foreground = Ui.Muted });
@@ -145,7 +145,7 @@ public partial class MainWindow : Window
         }
         settings.Inlines.Add(b);
         sp.Children.Add(settings);
-        popup = new Popup { PlacementTarget = AdButton, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom, StaysOpen = false, AllowsTransparency = true };
+        popup = new Popup { PlacementTarget = AdButton, Placement = PlacementMode.Bottom, StaysOpen = false, AllowsTransparency = true };
         popup.Child = new Border
         {
             Background = Brushes.White,
@@ -156,15 +156,15 @@ public partial class MainWindow : Window
             Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 12, ShadowDepth = 2, Opacity = 0.25 },
             Child = sp,
         };
-        ((FrameworkElement)popup.Child).SetValue(TextElement.FontFamilyProperty, new FontFamily("Segoe UI"));
-        ((FrameworkElement)popup.Child).SetValue(TextElement.FontSizeProperty, 14.0);
+        popup.Child.SetValue(TextElement.FontFamilyProperty, new FontFamily("Segoe UI"));
+        popup.Child.SetValue(TextElement.FontSizeProperty, 14.0);
         popup.IsOpen = true;
     }
     internal void AddAdSiteSwitch(StackPanel sp, BrowserTab tab)
     {
         string? src = tab.View.CoreWebView2?.Source;
         if (!S.AdBlock || !(src ?? "").StartsWith("http")) return;
-        string site = AdSiteKey(src!);
+        string site = SiteKey(src!);
         string? entry = S.AdAllowedSites.FirstOrDefault(s => site == s || site.EndsWith("." + s));
         var cb = new CheckBox
         {
@@ -185,7 +185,7 @@ public partial class MainWindow : Window
     private async Task ReportBrokenPageAsync(string pageUrl)
     {
         string page;
-        try { var u = new Uri(pageUrl); page = u.GetLeftPart(UriPartial.Path); } catch { return; }
+        try { page = new Uri(pageUrl).GetLeftPart(UriPartial.Path); } catch { return; }
         string? what = Ui.Ask(this, "This page is broken",
             "CyvaVo will be sent this page's address so we can fix it:\n" + page +
             "\n\nNothing else is sent. If you like, say what's wrong (optional):", "", false);
@@ -210,9 +210,8 @@ public partial class MainWindow : Window
         foreach (var t in AllTabs)
         {
             if (!(t.View.CoreWebView2?.Source ?? "").StartsWith("http")) continue;
-            var tab = t;
             t.Win.ShowBar(t, "adb-reload", "The ad blocker is on. Reload this page so it can block everything here.",
-                new BarButton("Reload", () => tab.View.CoreWebView2?.Reload()));
+                new BarButton("Reload", () => t.View.CoreWebView2?.Reload()));
         }
     }
     private void AddAdBlockSettings(StackPanel sp)
@@ -246,7 +245,7 @@ public partial class MainWindow : Window
         more.Children.Add(lb);
         more.Children.Add(Ui.Row(Ui.Btn("Remove selected site", () =>
         {
-            if ((lb.SelectedItem as string) is string s) { S.AdAllowedSites.Remove(s); S.Save(); FillAllowed(); }
+            if (lb.SelectedItem is string s) { S.AdAllowedSites.Remove(s); S.Save(); FillAllowed(); }
         })));
         var lastU = AdListsUpdated();
         var status = Ui.Note(lastU.HasValue ? $"Advert lists last checked: {lastU:d MMM yyyy, HH:mm}." : "Advert lists: not downloaded yet.");
@@ -307,9 +306,8 @@ public partial class MainWindow : Window
     private void SetBusy(bool busy, string? message = null)
     {
         _busy = busy;
-        bool on = !busy;
         AskBtn.IsEnabled = NewChatBtn.IsEnabled = FillBtn.IsEnabled =
-            ExplainBtn.IsEnabled = SummariseBtn.IsEnabled = on;
+            ExplainBtn.IsEnabled = SummariseBtn.IsEnabled = !busy;
         if (message != null) AnswerBox.Text = message;
         Cursor = busy ? Cursors.AppStarting : null;
     }

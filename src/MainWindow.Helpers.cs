@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         }
     }
 
-    internal static string QA(string? s) => System.Security.SecurityElement.Escape(s ?? "") ?? "";
+    internal static string EscapeText(string? s) => System.Security.SecurityElement.Escape(s ?? "") ?? "";
 
     // Always the UI thread, so event handlers can touch the window
     private void OnUiAsync(string who, string text, bool final)
@@ -61,8 +61,6 @@ public partial class MainWindow : Window
     private void OnStatus(string msg) => Dispatcher.BeginInvoke(() => CallStatus.Text = msg);
 
     internal static string JsQ(string s) => JavaScriptEncoder.Default.Encode(s ?? "");
-
-    internal static string WQ(string s) => System.Security.SecurityElement.Escape(s ?? "") ?? "";
 
     // Trimmed line i, or empty when i is out of range
     internal static string LineAt(List<string> r, int i)
@@ -110,7 +108,7 @@ public partial class MainWindow : Window
     }
 
     // One menu entry
-    internal static MenuItem Mi(string label, Action a, bool enabled = true)
+    internal static MenuItem MenuEntry(string label, Action a, bool enabled = true)
     {
         MenuItem x = new() { Header = label, IsEnabled = enabled };
         x.Click += (_, __) => a();
@@ -126,8 +124,6 @@ public partial class MainWindow : Window
             ["ws"] = token == null ? null : "ws://localhost:7100/ws?share=" + token,
             ["error"] = error
         });
-
-    internal static string EscapeText(string s) => System.Security.SecurityElement.Escape(s ?? "") ?? "";
 
     private static TextBlock Cell(string s, int col, [Optional, DefaultParameterValue(false)] bool mono, Grid g)
     {
@@ -172,8 +168,6 @@ public partial class MainWindow : Window
         catch { return null; }
     }
 
-    internal static string AttrQ(string s) => System.Security.SecurityElement.Escape(s ?? "") ?? "";
-
     // A small inline button with a tooltip
     internal static Button IconBtn(string t, string tip, Action a)
     {
@@ -189,14 +183,6 @@ public partial class MainWindow : Window
         c.Checked += (_, __) => { set(true); S.Save(); };
         c.Unchecked += (_, __) => { set(false); S.Save(); };
         return c;
-    }
-
-    // One menu entry
-    internal static MenuItem MenuEntry(string label, Action a, bool enabled = true)
-    {
-        MenuItem x = new() { Header = label, IsEnabled = enabled };
-        x.Click += (_, __) => a();
-        return x;
     }
 
     private record AdList(string Name, string Url, bool Annoyance);
@@ -228,7 +214,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                FilterEngine? e = _ad;
+                FilterEngine? e = _adEngine;
                 if (!S.AdBlock || e == null || !_adHasCosmetic || url.StartsWith(MainWindow.StartUrl)
                     || !url.StartsWith("http"))
                     return "{\"off\":true}";
@@ -264,7 +250,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                FilterEngine? e = _ad;
+                FilterEngine? e = _adEngine;
                 if (e == null || !S.AdBlock) return "";
                 string[] keys = JsonSerializer.Deserialize<string[]>(keysJson) ?? [];
                 return e.GenericFor(url, keys);

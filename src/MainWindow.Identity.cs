@@ -344,7 +344,7 @@ public partial class MainWindow
             if (value != "ask") SetPerm(origin, kind.key, value, false);
             deferral.Complete();
         }
-        string site = AdSiteKey(e.Uri);
+        string site = SiteKey(e.Uri);
         ShowBar(tab, new BarMessage("perm", site + " wants to " + kind.ask + ".", new[]
         {
             new BarButton("Allow", () => Answer("allow")),

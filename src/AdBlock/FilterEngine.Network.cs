@@ -332,23 +332,23 @@ public sealed partial class FilterEngine
         string? best = null; int score = -1;
         int i = 0;
         // A leading | anchor counts as a boundary.
-        bool leadStar = p.StartsWith('|');
+        bool leadAnchor = p.StartsWith('|');
         while (i < p.Length)
         {
             if (!IsTokChar(p[i])) { i++; continue; }
             int s = i;
             while (i < p.Length && IsTokChar(p[i])) i++;
-            char lb = s == 0 ? (leadStar ? '|' : '\0') : p[s - 1];
+            char lb = s == 0 ? (leadAnchor ? '|' : '\0') : p[s - 1];
             char rb = i >= p.Length ? (p.EndsWith('|') ? '|' : '\0') : p[i];
             // A token with an open end or a * beside it may be cut short,
             // so it is no good for indexing.
-            bool bound = lb != '\0' && lb != '*';
-            bool bound2 = rb != '\0' && rb != '*';
-            if (!bound || !bound2) continue;
+            bool leftBound = lb != '\0' && lb != '*';
+            bool rightBound = rb != '\0' && rb != '*';
+            if (!leftBound || !rightBound) continue;
             var t = p[s..i];
             if (t.Length < 2) continue;
-            int ps = t.Length + (CommonTokens.Contains(t) ? -50 : 0);
-            if (ps > score) { score = ps; best = t; }
+            int tokenScore = t.Length + (CommonTokens.Contains(t) ? -50 : 0);
+            if (tokenScore > score) { score = tokenScore; best = t; }
         }
         return best;
     }
@@ -515,8 +515,7 @@ public sealed partial class FilterEngine
         // ||host hostname shape: filter host itself or any subdomain of it.
         if (f.HostOnly is not null)
         {
-            var h2 = r.Host;
-            if (h2 != f.HostOnly && !(h2.EndsWith(f.HostOnly) && h2[h2.Length - f.HostOnly.Length - 1] == '.')) return false;
+            if (r.Host != f.HostOnly && !(r.Host.EndsWith(f.HostOnly) && r.Host[r.Host.Length - f.HostOnly.Length - 1] == '.')) return false;
         }
         return true;
     }
@@ -735,7 +734,7 @@ public sealed partial class FilterEngine
     }
 
     public int GenericKeyCount => _genericByKey.Count;
-    public string Sizes => $"hostBlock {_hostBlock.Count}, hostAllow {_hostAllow.Count}, tokBlock {_tokBlock.Count} ({_tokBlock.Values.Sum(l => l.Count)}), tokAllow {_tokAllow.Count}, anyBlock {_anyBlock.Count}, anyAllow {_anyAllow.Count}, redirects {_redirects.Count()} (any {_rdAny.Count}), siteBlock {_siteBlock.Count}, pageAllow {_pageAllow.Count}, biggest token buckets: " + string.Join(", ", _tokBlock.OrderByDescending(kv => kv.Value.Count).Take(8).Select(kv => $"{kv.Key}={kv.Value.Count}"));
+    public string Sizes => $"hostBlock {_hostBlock.Count}, hostAllow {_hostAllow.Count}, tokBlock {_tokBlock.Count} ({_tokBlock.Values.Sum(l => l.Count)}), tokAllow {_tokAllow.Count}, anyBlock {_anyBlock.Count}, anyAllow {_anyAllow.Count}, redirects {AllRedirects.Count()} (any {_rdAny.Count}), siteBlock {_siteBlock.Count}, pageAllow {_pageAllow.Count}, biggest token buckets: " + string.Join(", ", _tokBlock.OrderByDescending(kv => kv.Value.Count).Take(8).Select(kv => $"{kv.Key}={kv.Value.Count}"));
     public string Why(string url, string page, ReqType t)
     {
         var r = new Req { UrlRaw = url, Url = url.ToLowerInvariant(), Host = HostOf(url), PageHost = HostOf(page), Type = t };

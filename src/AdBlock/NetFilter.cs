@@ -8,12 +8,12 @@ namespace AlnoLio.AdBlock
 
     internal sealed class NetFilter
     {
-        /// <summary>The rule as kept in Settings, the original raw line.</summary>
+        /// <summary>The rule's raw line, as its list gives it.</summary>
         public string Text = "";
         public bool Exception;          // @@ prefix
         public bool Important;          // $important
         public bool MatchCase;          // $match-case / $matchCase
-        public sbyte Party = 0;         // 0 any, 1 third-party($third-party/$3p), -1 first-party($first-party/$1p)
+        public sbyte Party = 0;         // 0 any, 1 first-party only ($first-party/$1p), 3 third-party only ($third-party/$3p)
 
         public ReqType Types = ReqType.AllNormal;
         public DomainList? Domains;     // $domain / $from / $from=  (initiator domains)
