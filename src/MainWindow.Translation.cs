@@ -303,15 +303,9 @@ public partial class MainWindow : Window
         {
             ShowBar(tab, "tr", $"This page is in {fromName}. Translate it into {toName}?",
                 new BarButton("Translate", () => StartTranslateAsync(tab, lang, to)),
-<<<<<<< HEAD
                 new BarButton("Always translate " + fromName, () => { S.TranslateAlways.Add(lang); S.TranslateNever.Remove(lang); S.Save(); StartTranslateAsync(tab, lang, to); }),
                 new BarButton("Never translate " + fromName, () => { S.TranslateNever.Add(lang); S.TranslateAlways.Remove(lang); S.TranslateNeverLang[lang] = DateTime.Now.ToString("o"); S.Save(); ClearBar(tab, "tr"); }),
-                new BarButton("Never for this site", () => { var h = AdSiteKey(src); if (!string.IsNullOrEmpty(h)) { S.TranslateNeverSites.Add(h); S.Save(); } ClearBar(tab, "tr"); }));
-=======
-                new BarButton("Always translate " + from, () => { S.TranslateAlways.Add(lang); S.TranslateNever.Remove(lang); S.Save(); StartTranslateAsync(tab, lang, to); }),
-                new BarButton("Never translate " + from, () => { S.TranslateNever.Add(lang); S.TranslateAlways.Remove(lang); S.TranslateNeverLang[lang] = DateTime.Now.ToString("o"); S.Save(); ClearBar(tab, "tr"); }),
                 new BarButton("Never for this site", () => { var h = SiteKey(src); if (!string.IsNullOrEmpty(h)) { S.TranslateNeverSites.Add(h); S.Save(); } ClearBar(tab, "tr"); }));
->>>>>>> tidy-h1
         }
         else
         {   // We need one or two languages we don't have yet — offer to fetch them.
@@ -326,13 +320,8 @@ public partial class MainWindow : Window
                     if (!ok) { ShowBar(tab, "tr", "The download didn't finish. Check your connection and try again."); return; }
                     await StartTranslateAsync(tab, lang, to);
                 }),
-<<<<<<< HEAD
                 new BarButton("Never translate " + fromName, () => { S.TranslateNever.Add(lang); S.TranslateAlways.Remove(lang); S.TranslateNeverLang[lang] = DateTime.Now.ToString("o"); S.Save(); ClearBar(tab, "tr"); }),
-                new BarButton("Never for this site", () => { var h = AdSiteKey(src); if (!string.IsNullOrEmpty(h)) { S.TranslateNeverSites.Add(h); S.Save(); } ClearBar(tab, "tr"); }));
-=======
-                new BarButton("Never translate " + from, () => { S.TranslateNever.Add(lang); S.TranslateAlways.Remove(lang); S.TranslateNeverLang[lang] = DateTime.Now.ToString("o"); S.Save(); ClearBar(tab, "tr"); }),
                 new BarButton("Never for this site", () => { var h = SiteKey(src); if (!string.IsNullOrEmpty(h)) { S.TranslateNeverSites.Add(h); S.Save(); } ClearBar(tab, "tr"); }));
->>>>>>> tidy-h1
         }
     }
 
