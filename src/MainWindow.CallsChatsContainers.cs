@@ -230,10 +230,10 @@ public partial class MainWindow
         {
             return new Contact
             {
-                Name = LineAt(r, name).Length > 0 ? LineAt(r, name) : (LineAt(r, first) + " " + LineAt(r, last)).Trim(),
-                Mobile = LineAt(r, mob),
-                Home = LineAt(r, home),
-                Work = LineAt(r, work)
+                Name = FieldAt(r, name).Length > 0 ? FieldAt(r, name) : (FieldAt(r, first) + " " + FieldAt(r, last)).Trim(),
+                Mobile = FieldAt(r, mob),
+                Home = FieldAt(r, home),
+                Work = FieldAt(r, work)
             };
         }
     }

@@ -55,15 +55,10 @@ public partial class MainWindow : Window
 
     internal static string EscapeText(string? s) => System.Security.SecurityElement.Escape(s ?? "") ?? "";
 
-    // Always the UI thread, so event handlers can touch the window
-    private void OnUiAsync(string who, string text, bool final)
-        => Dispatcher.BeginInvoke(() => OnCaption(who, text, final));
-    private void OnStatus(string msg) => Dispatcher.BeginInvoke(() => CallStatus.Text = msg);
-
     internal static string JsQ(string s) => JavaScriptEncoder.Default.Encode(s ?? "");
 
-    // Trimmed line i, or empty when i is out of range
-    internal static string LineAt(List<string> r, int i)
+    // Trimmed field i of a row, or empty when i is out of range
+    internal static string FieldAt(List<string> r, int i)
         => i < 0 || i >= r.Count ? "" : r[i].Trim();
 
     // Small inline control used on related-tab buttons (close, open)
@@ -233,7 +228,7 @@ public partial class MainWindow : Window
                     });
                 lock (_adPageCache)
                 {
-                    if (_adPageCache.Count > CaptionLines) _adPageCache.Clear();
+                    if (_adPageCache.Count > 200) _adPageCache.Clear();
                     _adPageCache[key] = json;
                 }
                 return json;

@@ -91,8 +91,8 @@ public partial class MainWindow
         foreach (var w in _windows)
             if (w._stripButtons.TryGetValue(key, out var sb))
             {
-                sb.Item2.Text = n > 99 ? "99+" : n.ToString();
-                sb.Item2.Visibility = wanted && n > 0 ? Visibility.Visible : Visibility.Collapsed;
+                sb.Badge.Text = n > 99 ? "99+" : n.ToString();
+                sb.Badge.Visibility = wanted && n > 0 ? Visibility.Visible : Visibility.Collapsed;
             }
     }
 
@@ -214,7 +214,7 @@ public partial class MainWindow
         foreach (var w in _windows)
         {
             if (m.AlertFlash && w._stripButtons.TryGetValue(m.Id, out var sb))
-                sb.Item1.BeginAnimation(OpacityProperty, new DoubleAnimation(1, 0.2, TimeSpan.FromMilliseconds(400))
+                sb.Button.BeginAnimation(OpacityProperty, new DoubleAnimation(1, 0.2, TimeSpan.FromMilliseconds(400))
                     { AutoReverse = true, RepeatBehavior = new RepeatBehavior(4) });
             if (m.AlertTaskbar && !w.IsActive)
             {

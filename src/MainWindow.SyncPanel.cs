@@ -3,11 +3,10 @@ using System.IO.Pipes;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
 
 namespace AlnoLio;
 
-public partial class MainWindow : Window, IComponentConnector
+public partial class MainWindow : Window
 {
   private static void ListenForHandedOverLinks()
   {

@@ -21,7 +21,7 @@ public partial class MainWindow : Window
     private readonly List<BrowserTab> _tabs = new();
     private readonly List<(LayoutNode, HeldProgram)> _heldStash = new();
     private readonly HashSet<LayoutBox> _opening = new();
-    private readonly Dictionary<string, (Button, TextBlock)> _stripButtons = new();
+    private readonly Dictionary<string, (Button Button, TextBlock Badge)> _stripButtons = new();
     private readonly TaskCompletionSource _ready = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     /// <param name="isPrivate">This whole window is private — every tab in it</param>
