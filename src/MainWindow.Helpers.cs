@@ -53,8 +53,6 @@ public partial class MainWindow : Window
         }
     }
 
-    internal static string EscapeText(string? s) => System.Security.SecurityElement.Escape(s ?? "") ?? "";
-
     internal static string JsQ(string s) => JavaScriptEncoder.Default.Encode(s ?? "");
 
     // Trimmed field i of a row, or empty when i is out of range

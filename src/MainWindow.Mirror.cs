@@ -46,5 +46,5 @@ public partial class MainWindow
     // The app id the toasts are shown under when Bothy isn't installed from the Store.
     static string? _aumid;
 
-    static string XmlEscape(string? s) => EscapeText(s);
+    static string XmlEscape(string? s) => System.Security.SecurityElement.Escape(s ?? "") ?? "";
 }
